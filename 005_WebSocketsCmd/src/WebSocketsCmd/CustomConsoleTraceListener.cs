@@ -1,0 +1,60 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+namespace WebSocketsCmd
+{
+    public class CustomConsoleTraceListener : TraceListener
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType,
+            int id, string format, params object[] args)
+        {
+            string msg = string.Format(format, args);
+
+            TimeSpan currentTZOffset = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now);
+            string sign = currentTZOffset < TimeSpan.Zero ? "-" : "+";
+            string postfix = currentTZOffset.TotalHours == 0 ? string.Empty : $"({sign}{currentTZOffset})";
+
+            string fullMsg = $"{DateTime.Now}{postfix} thread:{Thread.CurrentThread.ManagedThreadId} {msg}";
+
+            switch (eventType)
+            {
+                case TraceEventType.Critical:
+                case TraceEventType.Error:
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    Console.WriteLine(fullMsg);
+                    Console.ResetColor();
+                    break;
+                case TraceEventType.Warning:
+                    Console.ForegroundColor = ConsoleColor.Yellow;
+                    Console.WriteLine(fullMsg);
+                    Console.ResetColor();
+                    break;
+                default:
+                    Console.WriteLine(fullMsg);
+                    break;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id,
+            string message)
+        {
+            TraceEvent(eventCache, source, eventType, id, message, new object[] { });
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void WriteLine(string message)
+        {
+            Console.WriteLine(message);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Write(string message)
+        {
+            Console.Write(message);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PrivoRio
+{
+    public enum SIG_LOCATION
+    {
+        TopRight, TopLeft, BottomRight, BottomLeft
+    }
+}

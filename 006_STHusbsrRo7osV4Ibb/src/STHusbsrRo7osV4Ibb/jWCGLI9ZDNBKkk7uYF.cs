@@ -1,0 +1,248 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Packaging;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+using PrivoRio.Common;
+using PrivoRio.Properties;
+
+namespace PrivoRio.Signatures
+{
+	public partial class Office : Data
+	{
+		private byte[] content;
+
+		private DateTime signingTime;
+
+		public byte[] Content
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return content;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				content = value;
+			}
+		}
+
+		public DateTime timeSigning
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return signingTime;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				signingTime = value;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public Office()
+		{
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public Office(byte[] data)
+		{
+			this.Content = data;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void SignPackage(Package package, X509Certificate2 certificate)
+		{
+			List<Uri> list = new List<Uri>();
+			List<PackageRelationshipSelector> list2 = new List<PackageRelationshipSelector>();
+			foreach (PackageRelationship relationship in package.GetRelationshipsByType(StringTable.StringLookup.GetString(28916)))
+			{
+				AddSignableItems(relationship, list, list2);
+			}
+			PackageDigitalSignatureManager packageDigitalSignatureManager = new PackageDigitalSignatureManager(package);
+			packageDigitalSignatureManager.CertificateOption = CertificateEmbeddingOption.InSignaturePart;
+			DataObject dataObject = CreateOfficeObject(StringTable.StringLookup.GetString(29084), StringTable.StringLookup.GetString(29124));
+			Reference reference = new Reference(StringTable.StringLookup.GetString(29204));
+			string signerId = StringTable.StringLookup.GetString(29084);
+			DataObject[] objects = new DataObject[1] { dataObject };
+			Reference[] additionalReferencesToSign = new Reference[1] { reference };
+			packageDigitalSignatureManager.Sign(list, certificate, list2, signerId, objects, additionalReferencesToSign);
+			package.Close();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void AddSignableItems(PackageRelationship relationship, ICollection<Uri> partsToSign, ICollection<PackageRelationshipSelector> relationshipsToSign)
+		{
+			PackageRelationshipSelector item = new PackageRelationshipSelector(relationship.SourceUri, PackageRelationshipSelectorType.Id, relationship.Id);
+			relationshipsToSign.Add(item);
+			if (relationship.TargetMode != TargetMode.Internal)
+			{
+				return;
+			}
+			PackagePart part = relationship.Package.GetPart(PackUriHelper.ResolvePartUri(relationship.SourceUri, relationship.TargetUri));
+			if (partsToSign.Contains(part.Uri))
+			{
+				return;
+			}
+			partsToSign.Add(part.Uri);
+			foreach (PackageRelationship childRelationship in part.GetRelationships())
+			{
+				AddSignableItems(childRelationship, partsToSign, relationshipsToSign);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static DataObject CreateOfficeObject(string signatureId, string manifestHashAlgorithm)
+		{
+			XmlDocument xmlDocument = new XmlDocument();
+			xmlDocument.LoadXml(string.Format(Resources.GetStringResource(), signatureId, manifestHashAlgorithm));
+			DataObject dataObject = new DataObject();
+			dataObject.LoadXml(xmlDocument.DocumentElement);
+			dataObject.Id = StringTable.StringLookup.GetString(29238);
+			return dataObject;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override byte[] Sign()
+		{
+			if (Content == null || Content.Length == 0)
+			{
+				Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29296));
+				return null;
+			}
+			try
+			{
+				using MemoryStream memoryStream = new MemoryStream();
+				memoryStream.Write(Content, 0, Content.Length);
+				Package package = Package.Open(memoryStream, FileMode.OpenOrCreate);
+				CertificateHandle certificateHandle = new CertificateHandle();
+				X509Certificate2 certificate = certificateHandle.LoadCertificateFromWindowsStore();
+				SignPackage(package, certificate);
+				if (Verify(memoryStream.ToArray()))
+				{
+					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29328));
+				}
+				else
+				{
+					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29364));
+				}
+				return memoryStream.ToArray();
+			}
+			catch (Exception ex)
+			{
+				Utils.LOG(StringTable.StringLookup.GetString(29270), ex.Message);
+			}
+			return null;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int Sign(out byte[] output)
+		{
+			CertificateHandle certificateHandle = new CertificateHandle();
+			X509Certificate2 cert = certificateHandle.LoadCertificateFromWindowsStore();
+			return Sign(out output, cert);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int Sign(out byte[] output, string serial)
+		{
+			CertificateHandle certificateHandle = new CertificateHandle();
+			X509Certificate2 cert = certificateHandle.GetCertificate(serial);
+			return Sign(out output, cert);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int Sign(out byte[] output, X509Certificate2 cert)
+		{
+			output = null;
+			if (Content == null || Content.Length == 0)
+			{
+				Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29398));
+				return 13;
+			}
+			try
+			{
+				using MemoryStream memoryStream = new MemoryStream();
+				Package package = null;
+				try
+				{
+					memoryStream.Write(Content, 0, Content.Length);
+					package = Package.Open(memoryStream, FileMode.OpenOrCreate);
+				}
+				catch (Exception ex)
+				{
+					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29452));
+					Utils.LOG(StringTable.StringLookup.GetString(29270), ex.Message);
+					return 1;
+				}
+				if (cert == null)
+				{
+					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(28778));
+					return 2;
+				}
+				if (cert.PrivateKey == null)
+				{
+					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(28824));
+					return 4;
+				}
+				SignPackage(package, cert);
+				output = memoryStream.ToArray();
+				if (Verify(output))
+				{
+					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29328));
+					return 0;
+				}
+				Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29364));
+				return 3;
+			}
+			catch (Exception ex2)
+			{
+				Utils.LOG(StringTable.StringLookup.GetString(29270), ex2.Message);
+				if (ex2.Message.Contains(StringTable.StringLookup.GetString(28624)) || ex2.Message.Contains(StringTable.StringLookup.GetString(28692)))
+				{
+					return 11;
+				}
+			}
+			return 5;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static bool VerifyPackage(Package package)
+		{
+			if (package == null)
+			{
+				throw new ArgumentException(StringTable.StringLookup.GetString(29490), StringTable.StringLookup.GetString(29548));
+			}
+			PackageDigitalSignatureManager packageDigitalSignatureManager = new PackageDigitalSignatureManager(package);
+			if (!packageDigitalSignatureManager.IsSigned)
+			{
+				return false;
+			}
+			_ = packageDigitalSignatureManager.HashAlgorithm;
+			if (packageDigitalSignatureManager.VerifySignatures(false) != VerifyResult.Success)
+			{
+				return false;
+			}
+			return true;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool Verify(byte[] data)
+		{
+			if (data == null || data.Length == 0)
+			{
+				throw new ArgumentException(StringTable.StringLookup.GetString(29566), StringTable.StringLookup.GetString(28574));
+			}
+			using MemoryStream memoryStream = new MemoryStream();
+			memoryStream.Write(data, 0, data.Length);
+			return VerifyPackage(Package.Open(memoryStream, FileMode.OpenOrCreate));
+		}
+	}
+}

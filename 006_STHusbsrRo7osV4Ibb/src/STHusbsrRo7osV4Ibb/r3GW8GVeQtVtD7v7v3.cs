@@ -1,0 +1,221 @@
+using System;
+using System.IO.Packaging;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using PrivoRio.Common;
+using PrivoRio.Properties;
+
+namespace PrivoRio.Signatures
+{
+	public partial class CmsSigner2 : Data
+	{
+		private byte[] content;
+
+		public byte[] Content
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return content;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				content = value;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public CmsSigner2()
+		{
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public CmsSigner2(byte[] data)
+		{
+			this.Content = data;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override byte[] Sign()
+		{
+			CertificateHandle certificateHandle = new CertificateHandle();
+			X509Certificate2 certificate = certificateHandle.LoadCertificateFromWindowsStore();
+			if (Content == null)
+			{
+				throw new ArgumentNullException(StringTable.StringLookup.GetString(28574));
+			}
+			if (certificate == null)
+			{
+				throw new ArgumentNullException(StringTable.StringLookup.GetString(28586));
+			}
+			SignedCms signedCms = new SignedCms(new ContentInfo(Content), detached: false);
+			SignedCms signedCms2 = signedCms;
+			CmsSigner signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, certificate);
+			signedCms2.ComputeSignature(signer);
+			return signedCms.Encode();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int Sign(out byte[] output)
+		{
+			CertificateHandle certificateHandle = new CertificateHandle();
+			X509Certificate2 cert = certificateHandle.LoadCertificateFromWindowsStore();
+			return Sign(out output, cert);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int Sign(out byte[] output, string serial)
+		{
+			CertificateHandle certificateHandle = new CertificateHandle();
+			X509Certificate2 cert = certificateHandle.GetCertificate(serial);
+			return Sign(out output, cert);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int SignHash(out byte[] output, X509Certificate2 cert)
+		{
+			output = null;
+			if (Content == null || Content.Length == 0)
+			{
+				return 1;
+			}
+			if (cert == null)
+			{
+				return 2;
+			}
+			if (cert.PrivateKey == null)
+			{
+				return 4;
+			}
+			try
+			{
+				output = ((RSACryptoServiceProvider)cert.PrivateKey).SignHash(Content, CryptoConfig.MapNameToOID(StringTable.StringLookup.GetString(28612)));
+				return 0;
+			}
+			catch (Exception ex)
+			{
+				if (ex.Message.Contains(StringTable.StringLookup.GetString(28624)) || ex.Message.Contains(StringTable.StringLookup.GetString(28692)))
+				{
+					return 11;
+				}
+				Utils.LOG(StringTable.StringLookup.GetString(28730), ex.Message);
+			}
+			return 3;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int SignData(out byte[] output, X509Certificate2 cert)
+		{
+			output = null;
+			if (Content == null || Content.Length == 0)
+			{
+				return 1;
+			}
+			if (cert == null)
+			{
+				return 2;
+			}
+			if (cert.PrivateKey == null)
+			{
+				return 4;
+			}
+			try
+			{
+				output = ((RSACryptoServiceProvider)cert.PrivateKey).SignData(Content, CryptoConfig.MapNameToOID(StringTable.StringLookup.GetString(28612)));
+				return 0;
+			}
+			catch (Exception ex)
+			{
+				Utils.LOG(StringTable.StringLookup.GetString(28730), ex.Message);
+			}
+			return 3;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public int Sign(out byte[] output, X509Certificate2 certificate)
+		{
+			output = null;
+			if (Content == null || Content.Length == 0)
+			{
+				return 1;
+			}
+			if (certificate == null)
+			{
+				Utils.LOG(StringTable.StringLookup.GetString(28758), StringTable.StringLookup.GetString(28778));
+				return 2;
+			}
+			if (certificate.PrivateKey == null)
+			{
+				Utils.LOG(StringTable.StringLookup.GetString(28758), StringTable.StringLookup.GetString(28824));
+				return 4;
+			}
+			try
+			{
+				SignedCms signedCms = new SignedCms(new ContentInfo(Content), detached: false);
+				CmsSigner signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, certificate);
+				signer.IncludeOption = X509IncludeOption.EndCertOnly;
+				signedCms.ComputeSignature(signer, silent: false);
+				output = signedCms.Encode();
+				return 0;
+			}
+			catch (Exception ex)
+			{
+				Utils.LOG(StringTable.StringLookup.GetString(28758), ex.Message);
+				if (ex.Message.Contains(StringTable.StringLookup.GetString(28624)) || ex.Message.Contains(StringTable.StringLookup.GetString(28692)))
+				{
+					return 11;
+				}
+			}
+			return 3;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool Verify(byte[] input, DateTime validateTime)
+		{
+			if (input == null)
+			{
+				throw new ArgumentNullException(StringTable.StringLookup.GetString(28870));
+			}
+			SignedCms signedCms = new SignedCms();
+			signedCms.Decode(input);
+			try
+			{
+				signedCms.CheckSignature(new X509Certificate2Collection(signedCms.Certificates), verifySignatureOnly: false);
+				return true;
+			}
+			catch (CryptographicException ex)
+			{
+				Utils.LOG(StringTable.StringLookup.GetString(28892), ex.Message);
+				return false;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool VerifyWithCertificate(byte[] input, X509Certificate2 certificate)
+		{
+			if (input == null)
+			{
+				throw new ArgumentNullException(StringTable.StringLookup.GetString(28870));
+			}
+			if (certificate == null)
+			{
+				throw new ArgumentNullException(StringTable.StringLookup.GetString(28586));
+			}
+			SignedCms signedCms = new SignedCms();
+			signedCms.Decode(input);
+			try
+			{
+				signedCms.CheckSignature(new X509Certificate2Collection(certificate), verifySignatureOnly: false);
+				return true;
+			}
+			catch (CryptographicException)
+			{
+				return false;
+			}
+		}
+	}
+}
