@@ -233,6 +233,8 @@ namespace PrivoRio.Signatures
 			return true;
 		}
 
+		public override int Verify() { return Verify(Content) ? 0 : 1; }
+
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool Verify(byte[] data)
 		{

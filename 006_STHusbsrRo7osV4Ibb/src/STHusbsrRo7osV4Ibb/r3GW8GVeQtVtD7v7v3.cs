@@ -10,7 +10,7 @@ using PrivoRio.Properties;
 
 namespace PrivoRio.Signatures
 {
-	public partial class CmsSigner2 : Data
+	public partial class Cms : Data
 	{
 		private byte[] content;
 
@@ -29,12 +29,12 @@ namespace PrivoRio.Signatures
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public CmsSigner2()
+		public Cms()
 		{
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public CmsSigner2(byte[] data)
+		public Cms(byte[] data)
 		{
 			this.Content = data;
 		}
@@ -172,6 +172,8 @@ namespace PrivoRio.Signatures
 			}
 			return 3;
 		}
+
+		public override int Verify() { return Verify(Content, DateTime.Now) ? 0 : 1; }
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool Verify(byte[] input, DateTime validateTime)

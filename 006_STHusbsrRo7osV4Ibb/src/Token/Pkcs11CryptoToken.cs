@@ -17,7 +17,7 @@ namespace PrivoRio.Token
     {
         Pkcs11Driver pkcs11Driver;
 
-        private static string defaultPkcs11Driver;
+        private static string defaultPkcs11Driver = "";
 
 
         private string _curDllName;

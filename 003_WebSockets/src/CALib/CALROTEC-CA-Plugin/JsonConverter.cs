@@ -12,6 +12,7 @@ namespace WebSocketsCmd.Server
 {
     public class JsonConverter
     {
+        public string ConvertObjectToJsonString<T>(T obj) { return ConvertObjectToJsonString((object)obj); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string ConvertObjectToJsonString(object obj)
         {

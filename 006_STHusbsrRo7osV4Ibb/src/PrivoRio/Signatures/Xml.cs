@@ -314,7 +314,7 @@ namespace PrivoRio.Signatures
                         prop1.AppendChild(signingTimeElem);
                         signaturePropertiesRoot.AppendChild(prop1);
                         DataObject d1 = new DataObject();
-                        d1.Data = signaturePropertiesRoot.SelectNodes("?");
+                        d1.Data = signaturePropertiesRoot.SelectNodes(".");
                         signedXml.AddObject(d1);
                     }
                 }
@@ -378,6 +378,8 @@ namespace PrivoRio.Signatures
 
             }
         }
+
+        public override int Verify() { return VerifySignature(data); }
 
         public static bool Verify(byte[] signedData)
         {

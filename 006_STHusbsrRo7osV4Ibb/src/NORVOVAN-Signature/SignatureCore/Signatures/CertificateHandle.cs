@@ -60,7 +60,7 @@ namespace PrivoRio.Signatures
             {
                 store.Open(OpenFlags.OpenExistingOnly);
 
-                X509Certificate2Collection certColl = store.Certificates;
+                X509Certificate2Collection certColl = new X509Certificate2Collection(store.Certificates);
                 if (certColl.Count > 0)
                 {
                     if (isOnlyFromToken)

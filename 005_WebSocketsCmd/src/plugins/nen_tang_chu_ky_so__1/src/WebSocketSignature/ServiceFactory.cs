@@ -28,7 +28,7 @@ namespace ServiceFactories
         {
             switch (connection.ConnectionType)
             {
-                case ConnectionType.HTTP:
+                case ConnectionType.Http:
                     return new HttpService(connection.Stream, connection.Path, pathToAppCA, _logger);
                 case ConnectionType.WebSocket:
                     if (connection.Path == StringLookup.Get(45234))

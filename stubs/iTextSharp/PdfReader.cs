@@ -1,0 +1,158 @@
+// Stand-in for iTextSharp 5's PdfReader and AcroFields (not served here): only the members SignatureCore calls.
+// The document is read by PDFsharp 6.2.4; the original bytes are kept for appending (PdfStamper.CreateSignature).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using iTextSharp.text;
+
+namespace iTextSharp.text.pdf
+{
+    public class PdfReader
+    {
+        // As in iText: lets a document opened without its owner password be stamped all the same.
+        public static bool unethicalreading;
+
+        internal readonly byte[] bytes;
+        internal readonly string password;
+        internal PdfDocument doc;
+        internal readonly bool ownerAccess = true;
+
+        public PdfReader(Stream isp) : this(isp, null)
+        {
+        }
+
+        public PdfReader(Stream isp, byte[] ownerPassword)
+        {
+            MemoryStream ms = new MemoryStream();
+            isp.CopyTo(ms);
+            bytes = ms.ToArray();
+            password = ownerPassword == null ? null : Encoding.Default.GetString(ownerPassword);
+            try
+            {
+                doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(bytes), password, PdfDocumentOpenMode.Modify, null);
+            }
+            catch (PdfReaderException)
+            {
+                // PDFsharp modifies only with the owner password; the user password still reads the document.
+                doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(bytes), password, PdfDocumentOpenMode.Import, null);
+                ownerAccess = false;
+            }
+        }
+
+        public int NumberOfPages
+        {
+            get { return doc.PageCount; }
+        }
+
+        public Rectangle GetPageSize(int index)
+        {
+            PdfRectangle box = doc.Pages[index - 1].MediaBox;
+            return new Rectangle((float)box.X1, (float)box.Y1, (float)box.X2, (float)box.Y2);
+        }
+
+        public AcroFields AcroFields
+        {
+            get { return new AcroFields(this); }
+        }
+
+        // Drops the form: the AcroForm entry and the pages' widget annotations (used before a full rewrite).
+        public void RemoveFields()
+        {
+            doc.Internals.Catalog.Elements.Remove("/AcroForm");
+            foreach (PdfPage page in doc.Pages)
+            {
+                PdfArray annots = page.Elements.GetArray("/Annots");
+                if (annots == null)
+                {
+                    continue;
+                }
+                for (int i = annots.Elements.Count - 1; i >= 0; i--)
+                {
+                    PdfDictionary annot = annots.Elements.GetDictionary(i);
+                    if (annot != null && annot.Elements.GetName("/Subtype") == "/Widget")
+                    {
+                        annots.Elements.RemoveAt(i);
+                    }
+                }
+            }
+        }
+
+        // PDFsharp's Save writes only the objects reachable from the trailer, which is what iText does here.
+        public void RemoveUnusedObjects()
+        {
+        }
+
+        public void Close()
+        {
+            if (doc != null)
+            {
+                doc.Dispose();
+            }
+        }
+    }
+
+    public class AcroFields
+    {
+        private readonly PdfReader reader;
+
+        internal AcroFields(PdfReader reader)
+        {
+            this.reader = reader;
+        }
+
+        // Names of the signature fields that hold a signature value.
+        public List<string> GetSignatureNames()
+        {
+            List<string> all = new List<string>(), signed = new List<string>();
+            Collect(reader, all, signed);
+            return signed;
+        }
+
+        // Full names of all terminal fields, and of the signed signature fields (/FT inherited from the parents).
+        internal static void Collect(PdfReader reader, List<string> all, List<string> signed)
+        {
+            PdfDictionary acroForm = reader.doc.Internals.Catalog.Elements.GetDictionary("/AcroForm");
+            if (acroForm != null)
+            {
+                Collect(acroForm.Elements.GetArray("/Fields"), "", null, all, signed);
+            }
+        }
+
+        private static void Collect(PdfArray kids, string prefix, string type, List<string> all, List<string> signed)
+        {
+            for (int i = 0; kids != null && i < kids.Elements.Count; i++)
+            {
+                PdfDictionary field = kids.Elements.GetDictionary(i);
+                if (field == null)
+                {
+                    continue;
+                }
+                string name = field.Elements.GetString("/T");
+                string fullName = prefix.Length == 0 ? name : (name.Length == 0 ? prefix : prefix + "." + name);
+                string fieldType = field.Elements.ContainsKey("/FT") ? field.Elements.GetName("/FT") : type;
+                PdfArray sub = field.Elements.GetArray("/Kids");
+                bool childFields = false;
+                for (int k = 0; sub != null && k < sub.Elements.Count; k++)
+                {
+                    PdfDictionary kid = sub.Elements.GetDictionary(k);
+                    childFields |= kid != null && kid.Elements.ContainsKey("/T");
+                }
+                if (childFields)
+                {
+                    Collect(sub, fullName, fieldType, all, signed);
+                }
+                else if (name.Length > 0)
+                {
+                    all.Add(fullName);
+                    if (fieldType == "/Sig" && field.Elements.GetDictionary("/V") != null)
+                    {
+                        signed.Add(fullName);
+                    }
+                }
+            }
+        }
+    }
+}
