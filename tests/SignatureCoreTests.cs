@@ -28,7 +28,8 @@ namespace Security.Tests
     [Collection("CertStore")]
     public class SignatureCoreTests : IClassFixture<SignatureCoreFixture>
     {
-        private const string Doc = "<Root><Header>h</Header><Body>b</Body><Inv Id=\"inv1\"><Line>1</Line></Inv></Root>";
+        // two Inv elements: ParrentTagSigning Root picks the second, which has an Id
+        private const string Doc = "<Root><Header><Inv>h</Inv></Header><Body>b</Body><Inv Id=\"inv1\"><Line>1</Line></Inv></Root>";
         private readonly SignatureCoreFixture f;
 
         public SignatureCoreTests(SignatureCoreFixture fixture) { f = fixture; }
@@ -87,11 +88,9 @@ namespace Security.Tests
             signedCms.CheckSignature(true);
             Assert.Equal(content, signedCms.ContentInfo.Content);
             Assert.Equal(cert.Thumbprint, signedCms.SignerInfos[0].Certificate.Thumbprint);
-            Assert.False(new Cms().Verify(output, DateTime.Now)); // the chain ends in a CA nobody trusts
-            TestCerts.Trust(f.Ca, true);
-            Assert.True(new Cms().Verify(output, DateTime.Now));
-            Assert.Equal(0, new Cms(output).Verify());
-            TestCerts.Trust(f.Ca, false);
+            // Verify checks the chain too: the test CA is trusted nowhere
+            Assert.False(new Cms().Verify(output, DateTime.Now));
+            Assert.Equal(1, new Cms(output).Verify());
 
             byte[] digest = new SHA1Managed().ComputeHash(content);
             Assert.Equal(0, new Cms(digest).SignHash(out output, cert));

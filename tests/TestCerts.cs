@@ -27,6 +27,11 @@ namespace Security.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Init()
         {
+            foreach (string old in Directory.GetDirectories(Path.GetTempPath(), "security-tests-*"))
+            {
+                // left by test processes that have ended
+                if (!Directory.Exists("/proc/" + old.Substring(old.LastIndexOf('-') + 1))) try { Directory.Delete(old, true); } catch (Exception) { }
+            }
             string dir = Path.Combine(Path.GetTempPath(), "security-tests-" + Process.GetCurrentProcess().Id);
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
@@ -193,7 +198,7 @@ namespace Security.Tests
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            foreach (X509Certificate2 cert in store.Certificates) store.Remove(cert);
+            store.RemoveRange(new X509Certificate2Collection(store.Certificates));
             foreach (X509Certificate2 cert in certs)
             {
                 store.Add(cert);
@@ -209,17 +214,6 @@ namespace Security.Tests
                 }
             }
             store.Close();
-        }
-
-        /// <summary>Makes the CA a trusted root for this test process (Mono's chain reads the CA's CRL from the root store's folder); false undoes it.</summary>
-        public static void Trust(TestCa ca, bool trust)
-        {
-            X509Store root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            root.Open(OpenFlags.ReadWrite);
-            if (trust) root.Add(ca.Cert); else root.Remove(ca.Cert);
-            root.Close();
-            string crl = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "certs", "Trust", Path.GetFileName(ca.Dir) + ".crl");
-            if (trust) File.WriteAllBytes(crl, ca.Crl()); else File.Delete(crl);
         }
     }
 

@@ -70,7 +70,7 @@ namespace iTextSharp.text.pdf
                 Match e = Regex.Match(dict, entry);
                 trailer += e.Success ? e.Value : "";
             }
-            if (reader.doc.SecuritySettings.IsEncrypted)
+            if (trailer.Contains("/Encrypt"))
             {
                 key = FileKey(reader, out aes);
             }

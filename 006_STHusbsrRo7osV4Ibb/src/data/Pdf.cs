@@ -62,6 +62,8 @@ namespace PrivoRio.Signatures
                 this.dataBytes = value;
             }
         }
+        public override byte[] Sign() { byte[] output; Sign(out output); return output; }
+        public override int Verify() { return new PdfReader(new MemoryStream(data)).AcroFields.GetSignatureNames().Count > 0 ? 0 : 2; }
         public int Sign(out byte[] output)
         {
             CertificateHandle ch = new CertificateHandle();

@@ -11,7 +11,7 @@ namespace PrivoRio.Common
     {
         private static readonly object logLock = new object();
 
-        public static string LOG_FILE = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SignatureCore", "SignatureCore.log");
+        private static readonly string LOG_FILE = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SignatureCore", "SignatureCore.log");
 
         public static void LOG(string source, string message)
         {
