@@ -23,7 +23,7 @@ namespace Security.Tests
 {
     public class InternetExplorerHostTests
     {
-        private static readonly string HostDir = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string HostDir = Path.GetDirectoryName(new Uri(typeof(InternetExplorerHostTests).Assembly.CodeBase).LocalPath);
 
         // Runs the example host with one request per stdin line and returns the event texts it prints.
         private static string[] Host(params string[] requests)
@@ -183,6 +183,16 @@ namespace Security.Tests
             return stream.ToArray();
         }
 
+        // the PDF fixtures of PdfTests (a plain PDF of N pages; each signature's CMS checked over its /ByteRange)
+        private static T FromPdfTests<T>(string name, object arg)
+        {
+            return (T)typeof(PdfTests).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new[] { arg });
+        }
+
+        private static string Pdf64(int pages) { return Convert.ToBase64String(FromPdfTests<byte[]>("MakePdf", pages)); }
+
+        private static List<SignedCms> PdfSignatures(byte[] pdf) { return FromPdfTests<List<SignedCms>>("Signatures", pdf); }
+
         [Fact]
         public void GetCertInfo_GivesTheStoreCertificate()
         {
@@ -245,6 +255,10 @@ namespace Security.Tests
 
             string docx = JsonConvert.SerializeObject(new[] { Convert.ToBase64String(MakeDocx()) });
             Assert.True(new Office().Verify(Data(JsonConvert.DeserializeObject<List<string>>(signer.SinArrData(new JArray(docx, "docx", serial)))[0])));
+
+            // pdf with its options as the fifth argument (the fourth, "0", leaves the PIN cache alone)
+            string pdf = JsonConvert.SerializeObject(new[] { Pdf64(2) });
+            Assert.Single(PdfSignatures(Data(JsonConvert.DeserializeObject<List<string>>(signer.SinArrData(new JArray(pdf, "pdf", serial, "0", "{\"page\":2}")))[0])));
         }
 
         [Fact]
@@ -256,17 +270,39 @@ namespace Security.Tests
                 JsonConvert.SerializeObject(new { type = "xml", data = B64(Doc), sigOptions = "{\"TagSigning\":\"Body\"}" }),
                 JsonConvert.SerializeObject(new { type = "cms", data = Convert.ToBase64String(content) }),
                 JsonConvert.SerializeObject(new { type = "cmsdetached", data = Convert.ToBase64String(content) }),
+                JsonConvert.SerializeObject(new { type = "pdf", data = Pdf64(1), sigOptions = "{\"Signer\":\"Trần Thị B\"}" }),
             });
             List<JObject> answers = JsonConvert.DeserializeObject<List<string>>(signer.SinArrDataAdvanced(new JArray(items, serial))).Select(JObject.Parse).ToList();
-            Assert.Equal(new[] { "xml", "cms", "cmsdetached" }, answers.Select(a => (string)a["type"]));
+            Assert.Equal(new[] { "xml", "cms", "cmsdetached", "pdf" }, answers.Select(a => (string)a["type"]));
             Assert.All(answers, a => Assert.Equal(serial, (string)a["serial"]));
             Assert.True(Xml.Verify(Convert.FromBase64String((string)answers[0]["data"])));
             byte[] detached = Convert.FromBase64String((string)answers[2]["data"]);
             Assert.True(((RSA)f.Leaf.Cert.PublicKey.Key).VerifyData(content, detached, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            Assert.Single(PdfSignatures(Convert.FromBase64String((string)answers[3]["data"])));
 
             // no certificate in the store
             TestCerts.SetUserStore();
             Assert.Equal("[\"{\\\"code\\\":2,\\\"data\\\":\\\"\\\",\\\"type\\\":null,\\\"error\\\":\\\"Not found certificate\\\",\\\"serial\\\":null}\"]", signer.SinArrDataAdvanced(new JArray(items, null)));
+        }
+
+        [Fact]
+        public void SignPDF_WithoutAndWithOptions()
+        {
+            byte[] signed = Data(signer.SignPDF(new JArray(Pdf64(2))));
+            Assert.Equal(cert.Thumbprint, PdfSignatures(signed).Single().SignerInfos[0].Certificate.Thumbprint);
+
+            signed = Data(signer.SignPDF(new JArray(Convert.ToBase64String(signed), "{\"CertificateSerial\":\"" + serial + "\",\"page\":2,\"Signer\":\"Trần Thị B\"}")));
+            Assert.Equal(2, PdfSignatures(signed).Count);
+
+            Assert.Equal("{\"code\":7,\"data\":\"\",\"type\":null,\"error\":\"Page number not allow\",\"serial\":null}", signer.SignPDF(new JArray(Pdf64(1), "{\"page\":5}")));
+        }
+
+        [Fact]
+        public void SignPDFMultiplePages_OneSignaturePerPage()
+        {
+            byte[] signed = Data(signer.SignPDFMutilplePages(new JArray(Pdf64(3), "{\"PagesArray\":[1,2,3]}")));
+            Assert.Equal(3, PdfSignatures(signed).Count);
+            Assert.Equal("{\"code\":6,\"data\":\"\",\"type\":null,\"error\":\"Not found mutilple pages pramater\",\"serial\":null}", signer.SignPDFMutilplePages(new JArray(Pdf64(3), "{}")));
         }
 
         [Fact]

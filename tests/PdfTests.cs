@@ -98,7 +98,8 @@ namespace Security.Tests
                 cms.CheckSignature(true);
                 result.Add(cms);
             }
-            Assert.Equal(pdf.Length, result.Count == 0 ? pdf.Length : int.Parse(Regex.Matches(text, @"/ByteRange\s*\[\s*0\s+\d+\s+(\d+)\s+(\d+)").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value) + int.Parse(m.Groups[2].Value)).Max().ToString()));
+            // the last signature covers the whole file
+            Assert.Equal(pdf.Length, Regex.Matches(text, @"/ByteRange\s*\[\s*0\s+\d+\s+(\d+)\s+(\d+)").Cast<Match>().Select(m => long.Parse(m.Groups[1].Value) + long.Parse(m.Groups[2].Value)).DefaultIfEmpty(pdf.Length).Max());
             return result;
         }
 

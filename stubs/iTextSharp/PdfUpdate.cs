@@ -301,7 +301,7 @@ namespace iTextSharp.text.pdf
             int p = encrypt.Elements.GetInteger("/P");
             byte[] id = Latin1.GetBytes(reader.doc.Internals.FirstDocumentID);
             bool metadata = !encrypt.Elements.ContainsKey("/EncryptMetadata") || encrypt.Elements.GetBoolean("/EncryptMetadata");
-            byte[] password = Latin1.GetBytes(reader.password ?? "");
+            byte[] password = (reader.password ?? "").Select(c => (byte)c).ToArray(); // as PDFsharp pads it
             using (MD5 md5 = MD5.Create())
             {
                 Func<byte[], byte[]> padded = pw => pw.Concat(Pad).Take(32).ToArray();

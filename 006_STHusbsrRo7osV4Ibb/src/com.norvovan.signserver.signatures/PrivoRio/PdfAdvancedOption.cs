@@ -115,12 +115,12 @@ namespace PrivoRio
         public PdfAdvancedOption(PdfSigner pdfSigner)
         {
             this.currentPage = 1;
+            this.pdfSigner = pdfSigner;
             this.InitializeComponent();
 
             this.WindowState = FormWindowState.Maximized;
             this.Panel_SignPreview.AutoScroll = true;
 
-            this.pdfSigner = pdfSigner;
             this.IsApplyConfig = false;
 
             this.cmbSignatureType.SelectedIndex = 0;
