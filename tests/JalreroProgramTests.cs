@@ -53,8 +53,8 @@ namespace Security.Tests
             using (WsClient ws = new WsClient(port, "/"))
             {
                 Assert.Equal("pong", ws.Ask("ping"));
-                Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"Can not parse json\"}]}", ws.Ask("{\"functionID\":"));
-                Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"Can not parse json\"}]}", ws.Ask("{\"type\":2,\"data\":[]}"));
+                Assert.Equal(ProgramHost.Answer(-1, "Can not parse json"), ws.Ask("{\"functionID\":"));
+                Assert.Equal(ProgramHost.Answer(-1, "Can not parse json"), ws.Ask("{\"type\":2,\"data\":[]}"));
             }
         }
 
@@ -69,8 +69,8 @@ namespace Security.Tests
                 string own = ProgramHost.OwnLicence(ca.Issue("/CN=NORVOVAN SOFTWARE - NORVOVAN CA - TEST SIGN").WithKey,
                     "<License><DonViDuocCap>*</DonViDuocCap><NgayBatDau>00:00:00</NgayBatDau><NgayKetThuc>00:00:00</NgayKetThuc></License>");
                 // a licence of our own: the thumbprint check fails, and the code leaves the reason empty
-                Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"\"}]}", ws.Ask(Request(1, own)));
-                Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"The license invalid\"}]}",
+                Assert.Equal(ProgramHost.Answer(-1, ""), ws.Ask(Request(1, own)));
+                Assert.Equal(ProgramHost.Answer(-1, "The license invalid"),
                     ws.Ask(Request(1, Convert.ToBase64String(Encoding.UTF8.GetBytes("<License><DonViDuocCap>*</DonViDuocCap></License>")))));
             }
         }
@@ -80,7 +80,7 @@ namespace Security.Tests
         {
             using (WsClient ws = new WsClient(port, "/", "Origin: https://ky-so.example.vn\r\n"))
                 foreach (int type in new[] { 0, 3, 5, 6 })
-                    Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"License not set for: https://ky-so.example.vn\"}]}", ws.Ask(Request(type)));
+                    Assert.Equal(ProgramHost.Answer(-1, "License not set for: https://ky-so.example.vn"), ws.Ask(Request(type)));
         }
     }
 

@@ -232,13 +232,13 @@ namespace Security.Tests
             Assert.Equal(SHA1.Create().ComputeHash(signerInfo.GetSignature()), token.TimeStampInfo.GetMessageImprintDigest());
         }
 
-        // Runs Pdf.Sign with AdvancedCustom on a thread of its own; act gets the dialog once it is shown.
+        // Runs Pdf.Sign with AdvancedCustom on a thread of its own; act gets the dialog once it is shown (on its thread).
         private int SignInDialog(byte[] pdf, PdfSigner signer, Action<PdfAdvancedOption> act, out byte[] output)
         {
             EventHandler idle = null;
             idle = (s, e) =>
             {
-                PdfAdvancedOption dialog = Application.OpenForms.OfType<PdfAdvancedOption>().FirstOrDefault(f => f.Visible);
+                PdfAdvancedOption dialog = Application.OpenForms.OfType<PdfAdvancedOption>().FirstOrDefault(f => f.Visible && !f.InvokeRequired);
                 if (dialog != null)
                 {
                     Application.Idle -= idle;
@@ -292,7 +292,7 @@ namespace Security.Tests
                 EventHandler idle = null;
                 idle = (s, e) =>
                 {
-                    PdfEncryptForm form = Application.OpenForms.OfType<PdfEncryptForm>().FirstOrDefault(f => f.Visible);
+                    PdfEncryptForm form = Application.OpenForms.OfType<PdfEncryptForm>().FirstOrDefault(f => f.Visible && !f.InvokeRequired);
                     if (form != null)
                     {
                         Application.Idle -= idle;

@@ -16,10 +16,8 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Windows.Forms;
-using System.Xml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PrivoRio.Model;
@@ -102,29 +100,35 @@ namespace Security.Tests
             return (IWebSocketLogger)Activator.CreateInstance(program.Assembly.GetType(loggerType));
         }
 
-        /// <summary>Starts the program's own service factory (webRoot, logger) on a free port, as its Main does on its fixed ports.</summary>
+        public static string Folder(Type program) { return Path.GetDirectoryName(new Uri(program.Assembly.CodeBase).LocalPath); }
+
+        /// <summary>Starts the program's own service factory (its folder, logger) on a free port, as its Main does on its fixed ports.</summary>
         public static WebServer Start(Type program, string factoryType, string loggerType, X509Certificate2 certificate, out int port)
         {
             IWebSocketLogger logger = NewLogger(program, loggerType);
-            IServiceFactory factory = (IServiceFactory)Activator.CreateInstance(program.Assembly.GetType(factoryType), AppDomain.CurrentDomain.BaseDirectory, logger);
+            IServiceFactory factory = (IServiceFactory)Activator.CreateInstance(program.Assembly.GetType(factoryType), Folder(program), logger);
             WebServer server = new WebServer(factory, logger);
             server.Listen(port = TestCerts.FreePort(), certificate);
             return server;
         }
 
-        /// <summary>A licence XML signed (enveloped, certificate in KeyInfo) by a certificate of the test's own, base64.</summary>
+        /// <summary>DocumentSigner.CreateJsonResult's form: the answer of the gate, the licence and the options.</summary>
+        public static string Answer(int code, string message)
+        {
+            return "{\"data\":[{\"code\": \"" + code + "\", \"content\": \"\", \"message\": \"" + message + "\"}]}";
+        }
+
+        /// <summary>A licence signed by a certificate of the test's own (with the suite's own XML signer), base64.</summary>
         public static string OwnLicence(X509Certificate2 own, string xml)
         {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(xml);
-            SignedXml signedXml = new SignedXml(doc) { SigningKey = own.PrivateKey, KeyInfo = new KeyInfo() };
-            Reference reference = new Reference("");
-            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-            signedXml.AddReference(reference);
-            signedXml.KeyInfo.AddClause(new KeyInfoX509Data(own));
-            signedXml.ComputeSignature();
-            doc.DocumentElement.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(doc.OuterXml));
+            Assert.Equal(0, new Xml(Encoding.UTF8.GetBytes(xml)).Sign(out byte[] signed, own, null));
+            return Convert.ToBase64String(signed);
+        }
+
+        /// <summary>PdfTests' own PDF maker (MakePdf(pages)) and signature check (Signatures(pdf)).</summary>
+        public static T FromPdfTests<T>(string method, object arg)
+        {
+            return (T)typeof(PdfTests).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { arg });
         }
     }
 
@@ -208,7 +212,7 @@ namespace Security.Tests
             {
                 Assert.StartsWith("HTTP/1.1 101", ws.Head);
                 Assert.Equal("pong", ws.Ask("ping"));
-                string parseError = "{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"Can not parse json\"}]}*getLastError";
+                string parseError = ProgramHost.Answer(-1, "Can not parse json") + "*getLastError";
                 Assert.Equal(parseError, ws.Ask("{\"functionID\":7,"));
                 Assert.Equal(parseError, ws.Ask("{\"functionID\":7,\"args\":[]}")); // no callback key
             }
@@ -227,9 +231,9 @@ namespace Security.Tests
                     "<License><domain>nil</domain><startDate>nil</startDate><endDate>nil</endDate></License>");
                 string unsigned = Convert.ToBase64String(Encoding.UTF8.GetBytes("<License><domain>nil</domain></License>"));
                 // a licence of our own: the thumbprint check fails, and the code leaves the reason empty
-                Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"\"}]}*cb", ws.Ask(Request(6, own)));
-                Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"Luu ??, Khong tim thay thong tin Xml Certificate\"}]}*cb", ws.Ask(Request(6, unsigned)));
-                Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"Xe18\"}]}*cb", ws.Ask(Request(6)));
+                Assert.Equal(ProgramHost.Answer(-1, "") + "*cb", ws.Ask(Request(6, own)));
+                Assert.Equal(ProgramHost.Answer(-1, "Luu ??, Khong tim thay thong tin Xml Certificate") + "*cb", ws.Ask(Request(6, unsigned)));
+                Assert.Equal(ProgramHost.Answer(-1, "Xe18") + "*cb", ws.Ask(Request(6)));
 
                 // no User-Agent: refused; with one, the licence server's key cannot be read and the code's fallback answers
                 Assert.Equal("SignalReturn:{\"status\" : \"ERR_LICENSE_OVER_LIMIT\"}*cb", ws.Ask(Request(13, "xin chao")));
@@ -243,9 +247,9 @@ namespace Security.Tests
         {
             using (WsClient ws = new WsClient(port, "/", "Origin: https://ky-so.example.vn\r\n"))
                 foreach (int function in new[] { 0, 1, 5, 29, 34, 39 })
-                    Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"License not set for: https://ky-so.example.vn\"}]}*cb", ws.Ask(Request(function)));
+                    Assert.Equal(ProgramHost.Answer(-1, "License not set for: https://ky-so.example.vn") + "*cb", ws.Ask(Request(function)));
             using (WsClient ws = new WsClient(port, "/"))
-                Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"License not set for: \"}]}*cb", ws.Ask(Request(0)));
+                Assert.Equal(ProgramHost.Answer(-1, "License not set for: ") + "*cb", ws.Ask(Request(0)));
         }
 
         [Fact]
@@ -254,7 +258,7 @@ namespace Security.Tests
             using (WsClient http = new WsClient(port, "/icon.ico", upgrade: false))
             {
                 Assert.StartsWith("HTTP/1.1 200", http.Head);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "icon.ico")), http.ReadRest());
+                Assert.Equal(File.ReadAllBytes(Path.Combine(ProgramHost.Folder(Program), "icon.ico")), http.ReadRest());
             }
             using (WsClient ws = new WsClient(port, "/chat"))
                 Assert.StartsWith("HTTP/1.1 400", ws.Head);
@@ -270,18 +274,7 @@ namespace Security.Tests
         public PluginSignerFixture()
         {
             Leaf = Ca.Issue("/CN=Nguyen Van A/UID=MST:0101234567");
-            // a plain two-page PDF
-            StringBuilder pdf = new StringBuilder("%PDF-1.4\n");
-            List<int> offsets = new List<int>();
-            foreach (string obj in new[] { "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Count 2/Kids[3 0 R 4 0 R]>>",
-                "<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<<>>>>", "<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<<>>>>" })
-            {
-                offsets.Add(pdf.Length);
-                pdf.Append(offsets.Count + " 0 obj\n" + obj + "\nendobj\n");
-            }
-            int xref = pdf.Length;
-            pdf.Append("xref\n0 5\n0000000000 65535 f \n" + string.Concat(offsets.Select(o => o.ToString("D10") + " 00000 n \n")));
-            Pdf = Encoding.ASCII.GetBytes(pdf.Append("trailer\n<</Size 5/Root 1 0 R>>\nstartxref\n" + xref + "\n%%EOF\n").ToString());
+            Pdf = ProgramHost.FromPdfTests<byte[]>("MakePdf", 2);
         }
 
         public void Dispose() { Ca.Dispose(); }
@@ -338,17 +331,7 @@ namespace Security.Tests
             return stream.ToArray();
         }
 
-        // poppler's pdfsig: one "Signature is Valid." line per valid signature
-        private static int ValidPdfSignatures(byte[] pdf)
-        {
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, pdf);
-            Process process = Process.Start(new ProcessStartInfo("pdfsig", "\"" + path + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            File.Delete(path);
-            return output.Split('\n').Count(line => line.Contains("Signature is Valid."));
-        }
+        private static int ValidPdfSignatures(byte[] pdf) { return ProgramHost.FromPdfTests<List<SignedCms>>("Signatures", pdf).Count; }
 
         private void AssertCms(byte[] signed, byte[] content)
         {
@@ -425,8 +408,9 @@ namespace Security.Tests
             TestCerts.SetUserStore(cert, f.Ca.Issue("/CN=Second Signer").WithKey);
             CertificateWindowStubTests.WhenWindowOpens("Certificate", form => ((Button)form.CancelButton).PerformClick());
             Assert.Equal(new[] { "{\"code\":11,\"data\":\"\",\"type\":null,\"error\":\"ERR_READ_FILE\",\"serial\":null}" }, Items(signer.SinArrDataAdvanced(new JArray(items, null))));
-            // no certificate with that serial
-            Assert.Equal(new[] { "{\"code\":2,\"data\":\"\",\"type\":null,\"error\":\"BAD_PASSWORD\",\"serial\":null}" }, Items(signer.SinArrDataAdvanced(new JArray(items, "0BAD"))));
+            // no certificate at all
+            TestCerts.SetUserStore();
+            Assert.Equal(new[] { "{\"code\":2,\"data\":\"\",\"type\":null,\"error\":\"BAD_PASSWORD\",\"serial\":null}" }, Items(signer.SinArrDataAdvanced(new JArray(items, serial))));
         }
 
         [Fact]
@@ -464,9 +448,9 @@ namespace Security.Tests
         [Fact]
         public void Options_Language_IgnoreList_CertificateSources_Token_ComputerInfo()
         {
-            Assert.Equal("{\"data\":[{\"code\": \"1\", \"content\": \"\", \"message\": \"SUCCESS\"}]}", signer.SetLanguage(new JArray("vi_vn")));
+            Assert.Equal(ProgramHost.Answer(1, "SUCCESS"), signer.SetLanguage(new JArray("vi_vn")));
             Assert.Equal("vi_vn", DocumentSigner.LANGUAGE);
-            Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"Xe19\"}]}", signer.SetLanguage(new JArray()));
+            Assert.Equal(ProgramHost.Answer(-1, "Xe19"), signer.SetLanguage(new JArray()));
 
             // function 29, as SigningWebSocketService runs it
             List<string> ignoreList = DocumentSigner.JArrayToArray(new JArray("[\"a.pdf\",\"b.xml\"]"));
@@ -474,16 +458,16 @@ namespace Security.Tests
             Assert.Equal(new[] { "a.pdf", "b.xml" }, DocumentSigner.IgnoreListFiles);
 
             // 37: the list opens even for one certificate (the user cancels); 35: only token certificates, and no token here
-            Assert.Equal("{\"data\":[{\"code\": \"1\", \"content\": \"\", \"message\": \"Thiết lập thành công\"}]}", signer.SetShowCertListDialog(new JArray("1")));
+            Assert.Equal(ProgramHost.Answer(1, "Thiết lập thành công"), signer.SetShowCertListDialog(new JArray("1")));
             CertificateWindowStubTests.WhenWindowOpens("Chứng thư số", form => ((Button)form.CancelButton).PerformClick());
             Assert.Equal("", signer.GetCertInfo(new JArray("0")));
             signer.SetShowCertListDialog(new JArray("0"));
-            Assert.Equal("{\"data\":[{\"code\": \"1\", \"content\": \"\", \"message\": \"SUCCESS\"}]}", signer.SetGetCertFromUsbToken(new JArray("1")));
-            Assert.Equal("{\"data\":[{\"code\": \"1\", \"content\": \"\", \"message\": \"SUCCESS\"}]}", signer.SetGetCertByPkcs11(new JArray("1")));
+            Assert.Equal(ProgramHost.Answer(1, "SUCCESS"), signer.SetGetCertFromUsbToken(new JArray("1")));
+            Assert.Equal(ProgramHost.Answer(1, "SUCCESS"), signer.SetGetCertByPkcs11(new JArray("1")));
             Assert.True(DocumentSigner.GetCertOnlyFromToken && DocumentSigner.GetCertByPkcs11);
             Assert.Equal("[\"{\\\"code\\\":2,\\\"data\\\":\\\"\\\",\\\"type\\\":null,\\\"error\\\":\\\"BAD_PASSWORD\\\",\\\"serial\\\":null}\"]",
                 signer.SinArrDataAdvanced(new JArray("[]", null)));
-            Assert.Equal("{\"data\":[{\"code\": \"-1\", \"content\": \"\", \"message\": \"Xe17\"}]}", signer.SetGetCertByPkcs11(new JArray()));
+            Assert.Equal(ProgramHost.Answer(-1, "Xe17"), signer.SetGetCertByPkcs11(new JArray()));
 
             // 34 with a SoftHSM token holding the certificate, and with none
             Assert.Equal(-1, signer.CheckToken());

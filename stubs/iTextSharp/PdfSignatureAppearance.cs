@@ -104,8 +104,15 @@ namespace iTextSharp.text.pdf
             else
             {
                 PdfReference r = pdfPage.Reference;
-                u.Write(r.ObjectNumber, r.GenerationNumber, u.Dict(pdfPage, r.ObjectNumber, r.GenerationNumber, refs,
-                    new Dictionary<string, string> { { "/Annots", Append(u, annots as PdfArray, r.ObjectNumber, r.GenerationNumber, widgetRef) } }), null);
+                Dictionary<string, string> changes = new Dictionary<string, string> { { "/Annots", Append(u, annots as PdfArray, r.ObjectNumber, r.GenerationNumber, widgetRef) } };
+                // PDFsharp flattens the page tree in memory: the page keeps the parent node that lists it in the file
+                PdfDictionary parent = doc.Internals.GetAllObjects().OfType<PdfDictionary>().FirstOrDefault(d => d != doc.Pages && d.Elements.GetName("/Type") == "/Pages"
+                    && d.Elements.GetArray("/Kids") != null && d.Elements.GetArray("/Kids").Elements.OfType<PdfReference>().Any(k => k.ObjectID == r.ObjectID));
+                if (parent != null)
+                {
+                    changes["/Parent"] = PdfUpdate.Ref(parent.Reference);
+                }
+                u.Write(r.ObjectNumber, r.GenerationNumber, u.Dict(pdfPage, r.ObjectNumber, r.GenerationNumber, refs, changes), null);
             }
             PdfDictionary catalog = doc.Internals.Catalog;
             PdfItem acroForm = catalog.Elements["/AcroForm"];

@@ -459,7 +459,7 @@ namespace PrivoRio.Signatures
                     contact = signer.Description;
                 }
             }
-            string fontPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\fonts\\MyTimeNew.ttf";
+            string fontPath = Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location) + "\\fonts\\MyTimeNew.ttf";
             Utils.LOG("ERROR", fontPath);
             iTextSharp.text.Font font = null;
             if (!File.Exists(fontPath))
