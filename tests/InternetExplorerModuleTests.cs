@@ -183,15 +183,9 @@ namespace Security.Tests
             return stream.ToArray();
         }
 
-        // the PDF fixtures of PdfTests (a plain PDF of N pages; each signature's CMS checked over its /ByteRange)
-        private static T FromPdfTests<T>(string name, object arg)
-        {
-            return (T)typeof(PdfTests).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new[] { arg });
-        }
+        private static string Pdf64(int pages) { return Convert.ToBase64String(PdfTests.MakePdf(pages)); }
 
-        private static string Pdf64(int pages) { return Convert.ToBase64String(FromPdfTests<byte[]>("MakePdf", pages)); }
-
-        private static List<SignedCms> PdfSignatures(byte[] pdf) { return FromPdfTests<List<SignedCms>>("Signatures", pdf); }
+        private static List<SignedCms> PdfSignatures(byte[] pdf) { return PdfTests.Signatures(pdf); }
 
         [Fact]
         public void GetCertInfo_GivesTheStoreCertificate()

@@ -51,7 +51,7 @@ namespace Security.Tests
         public PdfTests(PdfFixture fixture) { cert = fixture.Cert; }
 
         // A plain PDF with the given number of A4 pages.
-        private static byte[] MakePdf(int pages)
+        internal static byte[] MakePdf(int pages)
         {
             StringBuilder sb = new StringBuilder("%PDF-1.4\n");
             List<int> offsets = new List<int>();
@@ -83,7 +83,7 @@ namespace Security.Tests
         }
 
         // Each signature's CMS, checked over its byte range (which must end where the file ends for the last one).
-        private static List<SignedCms> Signatures(byte[] pdf)
+        internal static List<SignedCms> Signatures(byte[] pdf)
         {
             string text = Encoding.GetEncoding(28591).GetString(pdf);
             List<SignedCms> result = new List<SignedCms>();

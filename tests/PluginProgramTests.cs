@@ -124,12 +124,6 @@ namespace Security.Tests
             Assert.Equal(0, new Xml(Encoding.UTF8.GetBytes(xml)).Sign(out byte[] signed, own, null));
             return Convert.ToBase64String(signed);
         }
-
-        /// <summary>PdfTests' own PDF maker (MakePdf(pages)) and signature check (Signatures(pdf)).</summary>
-        public static T FromPdfTests<T>(string method, object arg)
-        {
-            return (T)typeof(PdfTests).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { arg });
-        }
     }
 
     /// <summary>A SoftHSM token holding the certificate, its driver named "softhsm2" in the code's own settings file and found
@@ -274,7 +268,7 @@ namespace Security.Tests
         public PluginSignerFixture()
         {
             Leaf = Ca.Issue("/CN=Nguyen Van A/UID=MST:0101234567");
-            Pdf = ProgramHost.FromPdfTests<byte[]>("MakePdf", 2);
+            Pdf = PdfTests.MakePdf(2);
         }
 
         public void Dispose() { Ca.Dispose(); }
@@ -331,7 +325,7 @@ namespace Security.Tests
             return stream.ToArray();
         }
 
-        private static int ValidPdfSignatures(byte[] pdf) { return ProgramHost.FromPdfTests<List<SignedCms>>("Signatures", pdf).Count; }
+        private static int ValidPdfSignatures(byte[] pdf) { return PdfTests.Signatures(pdf).Count; }
 
         private void AssertCms(byte[] signed, byte[] content)
         {
