@@ -410,16 +410,9 @@ namespace Security.Tests
         [Fact]
         public void CertificateChecks_AgainstLocalServices()
         {
-            using (TestCa ca = new TestCa("Plugin Revocation CA"))
-            using (TestHttpServer http = new TestHttpServer())
+            using (RevocationSetup r = new RevocationSetup("Plugin Revocation CA"))
             {
-                int ocspPort = TestCerts.FreePort();
-                string ocspUrl = "http://127.0.0.1:" + ocspPort + "/";
-                http.Files["ca.crt"] = ca.Cert.RawData;
-                TestLeaf good = ca.Issue("/CN=Good", http.Url + "ca.crt", ocspUrl);
-                TestLeaf revoked = ca.Issue("/CN=Revoked", http.Url + "ca.crt", ocspUrl);
-                ca.Revoke(revoked);
-                http.Files["ca.crl"] = ca.Crl();
+                TestCa ca = r.Ca; TestHttpServer http = r.Http; int ocspPort = r.OcspPort; string ocspUrl = r.OcspUrl; TestLeaf good = r.Good, revoked = r.Revoked;
                 TestCerts.SetUserStore(good.WithKey);
                 string goodSerial = good.Cert.GetSerialNumberString(), now = Time(DateTime.Now);
 

@@ -148,17 +148,10 @@ namespace Security.Tests
         [Fact]
         public void Revocation_OcspAndCrl_GoodAndRevoked()
         {
-            using (TestCa ca = new TestCa("Revocation CA"))
-            using (TestHttpServer http = new TestHttpServer())
+            using (RevocationSetup r = new RevocationSetup("Revocation CA"))
             {
-                int ocspPort = TestCerts.FreePort();
-                string ocspUrl = "http://127.0.0.1:" + ocspPort + "/";
-                http.Files["ca.crt"] = ca.Cert.RawData;
-                TestLeaf good = ca.Issue("/CN=Good", http.Url + "ca.crt", ocspUrl);
-                TestLeaf revoked = ca.Issue("/CN=Revoked", http.Url + "ca.crt", ocspUrl);
-                ca.Revoke(revoked);
-                byte[] crl = ca.Crl();
-                http.Files["ca.crl"] = crl;
+                TestCa ca = r.Ca; TestHttpServer http = r.Http; int ocspPort = r.OcspPort; string ocspUrl = r.OcspUrl; TestLeaf good = r.Good, revoked = r.Revoked;
+                byte[] crl = r.Crl;
                 CertificateHandle handle = new CertificateHandle();
                 string now = Time(DateTime.Now);
 

@@ -126,6 +126,30 @@ namespace Security.Tests
     }
 
     /// <summary>Serves fixed files (path -> bytes) over HTTP on 127.0.0.1 until disposed.</summary>
+    // A CA whose certificate and CRL are served on 127.0.0.1, a good and a revoked leaf naming them (AIA issuer and OCSP URLs)
+    public class RevocationSetup : IDisposable
+    {
+        public readonly TestCa Ca;
+        public readonly TestHttpServer Http = new TestHttpServer();
+        public readonly int OcspPort = TestCerts.FreePort();
+        public readonly TestLeaf Good, Revoked;
+        public readonly string OcspUrl;
+        public readonly byte[] Crl;
+
+        public RevocationSetup(string caName)
+        {
+            Ca = new TestCa(caName);
+            OcspUrl = "http://127.0.0.1:" + OcspPort + "/";
+            Http.Files["ca.crt"] = Ca.Cert.RawData;
+            Good = Ca.Issue("/CN=Good", Http.Url + "ca.crt", OcspUrl);
+            Revoked = Ca.Issue("/CN=Revoked", Http.Url + "ca.crt", OcspUrl);
+            Ca.Revoke(Revoked);
+            Http.Files["ca.crl"] = Crl = Ca.Crl();
+        }
+
+        public void Dispose() { Http.Dispose(); Ca.Dispose(); }
+    }
+
     public class TestHttpServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
