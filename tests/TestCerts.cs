@@ -225,17 +225,18 @@ namespace Security.Tests
             store.RemoveRange(new X509Certificate2Collection(store.Certificates));
             foreach (X509Certificate2 cert in certs)
             {
-                store.Add(cert);
                 if (cert.HasPrivateKey)
                 {
                     // Mono's store keeps only the certificate: it finds the key in the key container named by the hex hash
-                    // of the to-be-signed certificate (the signature's hash algorithm)
+                    // of the to-be-signed certificate (the signature's hash algorithm), when it loads the certificate; so the
+                    // key is saved before the certificate is added
                     byte[] tbs = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData).GetTbsCertificate();
                     byte[] hash = HashAlgorithm.Create(cert.SignatureAlgorithm.FriendlyName.Replace("RSA", "").ToUpper()).ComputeHash(tbs);
                     RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = BitConverter.ToString(hash).Replace("-", "") });
                     key.ImportParameters(((RSA)cert.PrivateKey).ExportParameters(true));
                     key.PersistKeyInCsp = true;
                 }
+                store.Add(cert);
             }
             store.Close();
         }
