@@ -61,7 +61,7 @@ namespace Security.Tests
         {
             Directory.CreateDirectory(Dir);
             File.WriteAllText(Path.Combine(Dir, "index.txt"), "");
-            File.WriteAllText(Path.Combine(Dir, "serial"), "1000\n");
+            File.WriteAllText(Path.Combine(Dir, "serial"), "1" + Guid.NewGuid().ToString("N").Substring(0, 15) + "\n"); // leaves of different CAs never share a serial
             File.WriteAllText(Path.Combine(Dir, "crlnumber"), "1000\n");
             File.WriteAllText(Path.Combine(Dir, "ca.cnf"), "[ca]\ndefault_ca = ca_default\n[ca_default]\ndir = .\ndatabase = index.txt\n"
                 + "new_certs_dir = .\nserial = serial\ncrlnumber = crlnumber\ndefault_md = sha256\ndefault_crl_days = 30\n"
