@@ -27,10 +27,11 @@ namespace Security.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Init()
         {
-            foreach (string old in Directory.GetDirectories(Path.GetTempPath(), "security-tests-*"))
+            foreach (string old in Directory.GetFileSystemEntries(Path.GetTempPath(), "security-tests-*"))
             {
-                // left by test processes that have ended
-                if (!Directory.Exists("/proc/" + old.Substring(old.LastIndexOf('-') + 1))) try { Directory.Delete(old, true); } catch (Exception) { }
+                // left by test processes that have ended (with the files that code writing Windows paths made beside them)
+                if (!Directory.Exists("/proc/" + old.Substring(old.LastIndexOf('-') + 1).Split('\\')[0]))
+                    try { if (Directory.Exists(old)) Directory.Delete(old, true); else File.Delete(old); } catch (Exception) { }
             }
             string dir = Path.Combine(Path.GetTempPath(), "security-tests-" + Process.GetCurrentProcess().Id);
             Directory.CreateDirectory(dir);
