@@ -221,37 +221,25 @@ namespace Security.Tests
         /// <summary>Empties the user's My store (of this test process) and adds the given certificates with their keys.</summary>
         public static void SetUserStore(params X509Certificate2[] certs)
         {
-            for (int attempt = 0; ; attempt++)
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.RemoveRange(new X509Certificate2Collection(store.Certificates));
+            foreach (X509Certificate2 cert in certs)
             {
-                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                store.Open(OpenFlags.ReadWrite);
-                store.RemoveRange(new X509Certificate2Collection(store.Certificates));
-                foreach (X509Certificate2 cert in certs)
+                if (cert.HasPrivateKey)
                 {
-                    if (cert.HasPrivateKey) SaveKey(cert, attempt > 0);
-                    store.Add(cert);
+                    // Mono's store keeps only the certificate: it finds the key in the key container named by the hex hash
+                    // of the to-be-signed certificate (the signature's hash algorithm), when it loads the certificate; so the
+                    // key is saved before the certificate is added
+                    byte[] tbs = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData).GetTbsCertificate();
+                    byte[] hash = HashAlgorithm.Create(cert.SignatureAlgorithm.FriendlyName.Replace("RSA", "").ToUpper()).ComputeHash(tbs);
+                    RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = BitConverter.ToString(hash).Replace("-", "") });
+                    key.ImportParameters(((RSA)cert.PrivateKey).ExportParameters(true));
+                    key.PersistKeyInCsp = true;
                 }
-                store.Close();
-                // now and then Mono loads a certificate without the key saved for it: save the key anew and add it again
-                store.Open(OpenFlags.ReadOnly);
-                bool keysFound = Array.TrueForAll(certs, c => !c.HasPrivateKey || store.Certificates.Find(X509FindType.FindByThumbprint, c.Thumbprint, false)[0].HasPrivateKey);
-                store.Close();
-                if (keysFound || attempt == 3) return;
-                Thread.Sleep(200);
+                store.Add(cert);
             }
-        }
-
-        // Mono's store keeps only the certificate: when it loads the certificate it finds the key in the key container named
-        // by the hex hash of the to-be-signed certificate (the signature's hash algorithm); so the key is saved before it is added
-        private static void SaveKey(X509Certificate2 cert, bool anew)
-        {
-            byte[] tbs = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData).GetTbsCertificate();
-            byte[] hash = HashAlgorithm.Create(cert.SignatureAlgorithm.FriendlyName.Replace("RSA", "").ToUpper()).ComputeHash(tbs);
-            CspParameters container = new CspParameters { KeyContainerName = BitConverter.ToString(hash).Replace("-", "") };
-            if (anew) new RSACryptoServiceProvider(container) { PersistKeyInCsp = false }.Clear();
-            RSACryptoServiceProvider key = new RSACryptoServiceProvider(container);
-            key.ImportParameters(((RSA)cert.PrivateKey).ExportParameters(true));
-            key.PersistKeyInCsp = true;
+            store.Close();
         }
     }
 
