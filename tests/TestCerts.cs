@@ -82,7 +82,8 @@ namespace Security.Tests
             if (ocspUrl != null) aia.Add("OCSP;URI:" + ocspUrl);
             if (aia.Count > 0) ext += "authorityInfoAccess = " + string.Join(",", aia) + "\n";
             File.WriteAllText(Path.Combine(Dir, name + ".ext"), ext);
-            TestCerts.OpenSsl(Dir, "req -new -newkey rsa:2048 -nodes -keyout " + name + ".key -out " + name + ".csr -subj \"" + subject + "\"");
+            do TestCerts.OpenSsl(Dir, "req -new -newkey rsa:2048 -nodes -keyout " + name + ".key -out " + name + ".csr -subj \"" + subject + "\"");
+            while (!FullLengthKey(Path.Combine(Dir, name + ".key")));
             TestCerts.OpenSsl(Dir, "ca -batch -notext -preserveDN -config ca.cnf -in " + name + ".csr -out " + name + ".crt -cert ca.crt -keyfile ca.key"
                 + " -extfile " + name + ".ext -extensions leaf"
                 + " -startdate " + (notBefore ?? DateTime.UtcNow.AddDays(-1)).ToUniversalTime().ToString("yyyyMMddHHmmss") + "Z"
@@ -90,6 +91,16 @@ namespace Security.Tests
             TestCerts.OpenSsl(Dir, "pkcs12 -export -in " + name + ".crt -inkey " + name + ".key -out " + name + ".pfx -passout pass:" + TestLeaf.Password
                 + " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
             return new TestLeaf { CertPath = Path.Combine(Dir, name + ".crt"), Pfx = File.ReadAllBytes(Path.Combine(Dir, name + ".pfx")) };
+        }
+
+        // Mono's store loads no private key for a certificate whose key has a part shorter than its full length (a leading
+        // zero byte, as in about one key in a hundred): such keys are made again
+        private static bool FullLengthKey(string pemFile)
+        {
+            var key = (Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(File.ReadAllText(pemFile))).ReadObject();
+            Func<Org.BouncyCastle.Math.BigInteger, int> bytes = b => (b.BitLength + 7) / 8;
+            int half = bytes(key.Modulus) / 2;
+            return bytes(key.Exponent) == 2 * half && bytes(key.DP) == half && bytes(key.DQ) == half && bytes(key.QInv) == half;
         }
 
         public void Revoke(TestLeaf leaf)
