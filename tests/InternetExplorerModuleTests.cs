@@ -162,26 +162,7 @@ namespace Security.Tests
 
         private static string Time(DateTime t) { return t.ToString("dd/MM/yyyy HH:mm:ss"); }
 
-        // the answer's data when the code is 0
-        private static byte[] Data(string answer)
-        {
-            JObject result = JObject.Parse(answer);
-            Assert.True((int)result["code"] == 0, answer);
-            return Convert.FromBase64String((string)result["data"]);
-        }
-
-        private static byte[] MakeDocx()
-        {
-            MemoryStream stream = new MemoryStream();
-            using (Package package = Package.Open(stream, FileMode.Create))
-            {
-                PackagePart document = package.CreatePart(new Uri("/word/document.xml", UriKind.Relative), "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml");
-                using (StreamWriter writer = new StreamWriter(document.GetStream()))
-                    writer.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>Xin chào</w:t></w:r></w:p></w:body></w:document>");
-                package.CreateRelationship(document.Uri, TargetMode.Internal, "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument");
-            }
-            return stream.ToArray();
-        }
+        private static byte[] Data(string answer) { return PluginSignerTests.Data(answer); }
 
         private static string Pdf64(int pages) { return Convert.ToBase64String(PdfTests.MakePdf(pages)); }
 
@@ -230,7 +211,7 @@ namespace Security.Tests
         [Fact]
         public void SignOffice_SignsADocx()
         {
-            byte[] signed = Data(signer.SignOffice(new JArray(Convert.ToBase64String(MakeDocx()))));
+            byte[] signed = Data(signer.SignOffice(new JArray(Convert.ToBase64String(OfficeStubTests.MakeDocx("Xin chào")))));
             Assert.True(new Office().Verify(signed));
         }
 
@@ -247,7 +228,7 @@ namespace Security.Tests
             cms.Decode(Data(JsonConvert.DeserializeObject<List<string>>(signer.SinArrData(new JArray(txt, "txt", serial)))[0]));
             cms.CheckSignature(true);
 
-            string docx = JsonConvert.SerializeObject(new[] { Convert.ToBase64String(MakeDocx()) });
+            string docx = JsonConvert.SerializeObject(new[] { Convert.ToBase64String(OfficeStubTests.MakeDocx("Xin chào")) });
             Assert.True(new Office().Verify(Data(JsonConvert.DeserializeObject<List<string>>(signer.SinArrData(new JArray(docx, "docx", serial)))[0])));
 
             // pdf with its options as the fifth argument (the fourth, "0", leaves the PIN cache alone)

@@ -303,7 +303,7 @@ namespace Security.Tests
         private static string Time(DateTime t) { return t.ToString("dd/MM/yyyy HH:mm:ss"); }
 
         // the signed data of an answer with code 0
-        private static byte[] Data(string answer)
+        internal static byte[] Data(string answer)
         {
             JObject result = JObject.Parse(answer);
             Assert.True((int)result["code"] == 0, answer);
@@ -311,19 +311,6 @@ namespace Security.Tests
         }
 
         private static List<string> Items(string answer) { return JsonConvert.DeserializeObject<List<string>>(answer); }
-
-        private static byte[] MakeDocx()
-        {
-            MemoryStream stream = new MemoryStream();
-            using (Package package = Package.Open(stream, FileMode.Create))
-            {
-                PackagePart document = package.CreatePart(new Uri("/word/document.xml", UriKind.Relative), "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml");
-                using (StreamWriter writer = new StreamWriter(document.GetStream()))
-                    writer.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body/></w:document>");
-                package.CreateRelationship(document.Uri, TargetMode.Internal, "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument");
-            }
-            return stream.ToArray();
-        }
 
         private static int ValidPdfSignatures(byte[] pdf) { return PdfTests.Signatures(pdf).Count; }
 
@@ -353,7 +340,7 @@ namespace Security.Tests
             AssertCms(Data(signer.SignCMS(new JArray(Convert.ToBase64String(content)))), content);
             byte[] digest = new SHA1Managed().ComputeHash(content);
             Assert.True(VerifyHash(digest, Data(signer.SignHash(new JArray(Convert.ToBase64String(digest))))));
-            Assert.True(new Office().Verify(Data(signer.SignOffice(new JArray(Convert.ToBase64String(MakeDocx()))))));
+            Assert.True(new Office().Verify(Data(signer.SignOffice(new JArray(Convert.ToBase64String(OfficeStubTests.MakeDocx("a")))))));
 
             string options = "{\"CertificateSerial\":\"" + serial + "\",\"page\":2,\"llx\":50,\"lly\":50,\"urx\":250,\"ury\":120,\"SigVisible\":true,"
                 + "\"Signer\":\"Nguyễn Văn A\",\"Description\":\"Ký thử\",\"SigColorRGB\":\"255,0,0\",\"SigTextSize\":9}";
@@ -370,7 +357,7 @@ namespace Security.Tests
         {
             string Arr(params string[] items) => JsonConvert.SerializeObject(items);
             byte[] content = Encoding.UTF8.GetBytes("tài liệu");
-            string pdf = Convert.ToBase64String(f.Pdf), docx = Convert.ToBase64String(MakeDocx()), text = Convert.ToBase64String(content);
+            string pdf = Convert.ToBase64String(f.Pdf), docx = Convert.ToBase64String(OfficeStubTests.MakeDocx("a")), text = Convert.ToBase64String(content);
             byte[] digest = new SHA1Managed().ComputeHash(content);
 
             Assert.Equal(1, ValidPdfSignatures(Data(Items(signer.SinArrData(new JArray(Arr(pdf), "pdf", serial, "0", "{\"page\":1}")))[0])));

@@ -23,7 +23,7 @@ namespace Security.Tests
 
         public void Dispose() => ca.Dispose();
 
-        private static byte[] MakeDocx(string text)
+        internal static byte[] MakeDocx(string text)
         {
             MemoryStream stream = new MemoryStream();
             using (Package package = Package.Open(stream, FileMode.Create))
