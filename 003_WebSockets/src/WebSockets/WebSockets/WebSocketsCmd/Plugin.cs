@@ -216,11 +216,12 @@ namespace WebSocketsCmd
                                 notifyIcon1.Icon = new System.Drawing.Icon(AppDomain.CurrentDomain.BaseDirectory + "icon.ico");
                                 notifyIcon1.Visible = true;
                                 notifyIcon1.ShowBalloonTip(300);
+                                SynchronizationContext uiContext = new WindowsFormsSynchronizationContext();
                                 new Thread(() =>
                                {
                                    Thread.CurrentThread.IsBackground = true;
                                    Thread.Sleep(3000);
-                                   notifyIcon1.Visible = false;
+                                   uiContext.Post(state => notifyIcon1.Visible = false, null);
                                }).Start();
                             }
                             catch (Exception iconEx)
@@ -231,7 +232,7 @@ namespace WebSocketsCmd
 
                         Utils.LOG("CALROTEC", "Startup");
 
-                        new ManualResetEvent(false).WaitOne();
+                        if (notifyIcon1 != null) Application.Run(); else new ManualResetEvent(false).WaitOne();
                     }
                 }
                 catch (Exception ex)
