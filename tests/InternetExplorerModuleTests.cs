@@ -320,7 +320,11 @@ namespace Security.Tests
                 Assert.Equal("{\"code\":1, \"data\":\"\", \"error\":\"Set option successfully\"}", signer.SetGetCertByPkcs11(new JArray("1")));
                 Assert.True(DocumentSigner.GetCertByPkcs11);
                 Assert.Equal("{\"code\":1, \"data\":\"\", \"error\":\"Set option show list successfully\"}", signer.SetShowCertListDialog(new JArray("1")));
-                Assert.True(DocumentSigner.ShowCertListDialog);
+                // one certificate in the store, and the list opens for it: the user cancels
+                bool opened = false;
+                CertificateWindowStubTests.WhenWindowOpens("Certificate", form => { opened = true; ((System.Windows.Forms.Button)form.CancelButton).PerformClick(); });
+                Assert.Equal("", signer.GetCertInfo(new JArray("0")));
+                Assert.True(opened);
                 Assert.Equal("{\"code\":-1, \"data\":\"\", \"error\":\"Failed to set option get cert by pkcs11\"}", signer.SetGetCertByPkcs11(new JArray()));
 
                 // certificates only from a PKCS#11 token, and no token here: none to give

@@ -1012,7 +1012,7 @@ namespace WebSocketsCmd.Server
                     all = true;
                 }
             }
-            return new CertificateHandle().GetCertInfo(LANGUAGE, all, DocumentSigner.GetCertByPkcs11);
+            return new CertificateHandle { ShowCertListDialog = ShowCertListDialog }.GetCertInfo(LANGUAGE, all, DocumentSigner.GetCertByPkcs11);
         }
     }
 }
