@@ -147,7 +147,7 @@ namespace Security.Tests
         public void Sign_WithOptions_PageRectangleTextColourImage_PageBeyond_Invisible()
         {
             byte[] pdf = MakePdf(3), output;
-            PdfSigner signer = new PdfSigner { page = 2, llx = 300, lly = 100, urx = 550, ury = 200, Signer = "Người ký", Description = "Hợp đồng số 1", SigColorRGB = "255,0,0", SigTextSize = 11, ImageBase64 = Png() };
+            PdfSigner signer = new PdfSigner { page = 2, llx = 300, lly = 100, urx = 550, ury = 200, Signer = "Người ký", Description = "Hợp đồng số 1", SigColorRGB = "255,0,0", SigTextSize = 11, ImageBase64 = Png(), SigningTime = "21:44:05 10/12/2026" };
             Assert.Equal(0, Sign(pdf, signer, out output));
             Signatures(output).Single();
             Tuple<int, string, string> box = Boxes(output).Single();
@@ -156,6 +156,8 @@ namespace Security.Tests
             Assert.Contains("1 0 0 rg", box.Item3);
             Assert.Contains("/F0 11 Tf", box.Item3);
             Assert.EndsWith("[image]", box.Item3);
+            // the signing time in 24-hour form, as DejaVu Sans glyph ids (ASCII code less 29)
+            Assert.Contains(string.Concat("21:44:05".Select(c => (c - 29).ToString("X4"))), box.Item3.Replace("\n", ""));
 
             Assert.Equal(7, Sign(pdf, new PdfSigner { page = 4 }, out output));
             Assert.Null(output);

@@ -513,11 +513,11 @@ namespace PrivoRio.Signatures
                 }
                 else if (subject.Equals(""))
                 {
-                    sap.Layer2Text = String.Format("Kí ngày: {0:dd/MM/yyyy hh:mm:ss} {1}", signingTime, contact);
+                    sap.Layer2Text = String.Format("Kí ngày: {0:dd/MM/yyyy HH:mm:ss} {1}", signingTime, contact);
                 }
                 else
                 {
-                    sap.Layer2Text = String.Format("Được kí bởi: {0}\r\nKí ngày: {1:dd/MM/yyyy hh:mm:ss}\r\n{2}", subject, signingTime, contact);
+                    sap.Layer2Text = String.Format("Được kí bởi: {0}\r\nKí ngày: {1:dd/MM/yyyy HH:mm:ss}\r\n{2}", subject, signingTime, contact);
                 }
                 Utils.LOG("ERROR", "sap.Layer2Text: " + sap.Layer2Text);
             }
@@ -529,11 +529,11 @@ namespace PrivoRio.Signatures
                 }
                 else if (subject.Equals(""))
                 {
-                    sap.Layer2Text = String.Format("Kí ngày: {0:dd/MM/yyyy hh:mm:ss} {1}", signingTime, contact);
+                    sap.Layer2Text = String.Format("Kí ngày: {0:dd/MM/yyyy HH:mm:ss} {1}", signingTime, contact);
                 }
                 else
                 {
-                    sap.Layer2Text = String.Format("Được kí bởi: {0}\r\nKí ngày: {1:dd/MM/yyyy hh:mm:ss}\r\n{2}", subject, signingTime, contact);
+                    sap.Layer2Text = String.Format("Được kí bởi: {0}\r\nKí ngày: {1:dd/MM/yyyy HH:mm:ss}\r\n{2}", subject, signingTime, contact);
                 }
             }
             if (signer != null && signer.ImageBase64 != null)
