@@ -16,6 +16,7 @@ namespace FileLogging
             try
             {
                 var line = DateTime.Now.ToString() + " [" + source + "]: " + message;
+                Directory.CreateDirectory(Path.GetDirectoryName(LogFilePath));
                 File.AppendAllText(LogFilePath, line + Environment.NewLine);
             }
             catch (Exception)

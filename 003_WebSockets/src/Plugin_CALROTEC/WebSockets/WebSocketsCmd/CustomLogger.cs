@@ -18,6 +18,7 @@ namespace FileLogging
             {
                 var now = DateTime.Now.ToString();
                 var text = now + "\t" + source + "\t" + message;
+                Directory.CreateDirectory(Path.GetDirectoryName(logFilePath));
                 System.IO.File.AppendAllText(logFilePath, text + Environment.NewLine);
             }
             catch (Exception)
