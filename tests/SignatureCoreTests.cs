@@ -15,14 +15,16 @@ namespace Security.Tests
     public class SignatureCoreFixture : IDisposable
     {
         public readonly TestCa Ca = new TestCa();
+        public readonly TestCa Untrusted = new TestCa("Untrusted CA");
         public readonly TestLeaf Leaf;
 
         public SignatureCoreFixture()
         {
+            Ca.Trust();
             Leaf = Ca.Issue("/CN=Nguyen Van A/UID=MST:0101234567");
         }
 
-        public void Dispose() { Ca.Dispose(); }
+        public void Dispose() { Ca.Dispose(); Untrusted.Dispose(); }
     }
 
     [Collection("CertStore")]
@@ -74,6 +76,11 @@ namespace Security.Tests
             byte[] broken = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(output).Replace("<Body>b</Body>", "<Body>c</Body>"));
             Assert.False(Xml.Verify(broken));
             Assert.Equal(10, new Xml(broken).Sign(out output, cert, new XmlSigner { ValidateBefore = true }));
+
+            // signed with a key whose certificate no trusted root vouches for
+            new Xml(Encoding.UTF8.GetBytes(Doc)).Sign(out output, f.Untrusted.Issue("/CN=Tu Ky").WithKey, null);
+            Assert.Equal(1, Xml.VerifySignature(output));
+            Assert.Equal(10, new Xml(output).Sign(out output, cert, new XmlSigner { ValidateBefore = true }));
         }
 
         [Fact]
@@ -88,7 +95,7 @@ namespace Security.Tests
             signedCms.CheckSignature(true);
             Assert.Equal(content, signedCms.ContentInfo.Content);
             Assert.Equal(cert.Thumbprint, signedCms.SignerInfos[0].Certificate.Thumbprint);
-            // Verify checks the chain too: the test CA is trusted nowhere
+            // Verify checks the chain and its revocation too: Mono fetches no CRL for the test CA
             Assert.False(new Cms().Verify(output, DateTime.Now));
             Assert.Equal(1, new Cms(output).Verify());
 
@@ -164,6 +171,12 @@ namespace Security.Tests
                     // revoked only from now on: still good at a time before the revocation
                     Assert.Equal((int)SignatureError.FILE_SIGN_OCSP_STATUS_GOOD, handle.CheckOCSPBase64(revoked.Base64, Time(DateTime.Now.AddHours(-1)), null));
                 }
+                // an answer signed by an ordinary certificate of the CA, not an OCSP responder's, proves nothing
+                int leafPort = TestCerts.FreePort();
+                using (ca.StartOcspResponder(leafPort, good))
+                {
+                    Assert.Equal((int)SignatureError.FILE_SIGN_OCSP_STATUS_UNKNOWN, handle.CheckOCSPBase64(good.Base64, now, "http://127.0.0.1:" + leafPort + "/"));
+                }
                 // responder gone
                 Assert.Equal((int)SignatureError.FILE_SIGN_OCSP_STATUS_UNKNOWN, handle.CheckOCSPBase64(good.Base64, now, null));
                 Assert.Equal((int)ValidateStatus.CAN_NOT_CHECK_REVOCATION, handle.ValidateCertificateBase64(good.Base64, now, null));
@@ -175,6 +188,12 @@ namespace Security.Tests
                 // a CRL not signed by the issuer, or none at the URL, proves nothing
                 Assert.Equal((int)ValidateStatus.CAN_NOT_CHECK_REVOCATION, handle.CheckCRLBase64(revoked.Base64, now, null, Convert.ToBase64String(f.Ca.Crl())));
                 Assert.Equal((int)ValidateStatus.CAN_NOT_CHECK_REVOCATION, handle.CheckCRLBase64(revoked.Base64, now, http.Url + "none.crl", null));
+
+                // an issuer URL that serves a CA no trusted root vouches for
+                http.Files["untrusted.crt"] = f.Untrusted.Cert.RawData;
+                string forged = f.Untrusted.Issue("/CN=Forged", http.Url + "untrusted.crt", ocspUrl).Base64;
+                Assert.Equal((int)SignatureError.FILE_SIGN_ISSUER_CERT_NULL, handle.CheckOCSPBase64(forged, now, null));
+                Assert.Equal((int)ValidateStatus.NOT_FOUND_ISSUER_CERT, handle.ValidateCertificateBase64(forged, now, null));
 
                 // no AIA issuer URL: the issuer cannot be found
                 Assert.Equal((int)SignatureError.FILE_SIGN_ISSUER_CERT_NULL, handle.CheckOCSPBase64(f.Leaf.Base64, now, ocspUrl));

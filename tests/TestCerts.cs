@@ -72,6 +72,15 @@ namespace Security.Tests
 
         public X509Certificate2 Cert => new X509Certificate2(Path.Combine(Dir, "ca.crt"));
 
+        /// <summary>Puts the CA among the user's trusted roots (Mono's chain then trusts it).</summary>
+        public void Trust()
+        {
+            X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(Cert);
+            store.Close();
+        }
+
         /// <summary>subject as "/CN=.../UID=MST:..."; notBefore/notAfter default to yesterday / a year on.</summary>
         public TestLeaf Issue(string subject, string issuerUrl = null, string ocspUrl = null, DateTime? notBefore = null, DateTime? notAfter = null)
         {
@@ -116,10 +125,11 @@ namespace Security.Tests
             return File.ReadAllBytes(Path.Combine(Dir, "crl.der"));
         }
 
-        /// <summary>An openssl OCSP responder for this CA's index on the given port; dispose to stop it.</summary>
-        public IDisposable StartOcspResponder(int port)
+        /// <summary>An openssl OCSP responder for this CA's index on the given port, signing as the CA or the given leaf; dispose to stop it.</summary>
+        public IDisposable StartOcspResponder(int port, TestLeaf signer = null)
         {
-            Process process = Process.Start(new ProcessStartInfo("openssl", "ocsp -index index.txt -port " + port + " -rsigner ca.crt -rkey ca.key -CA ca.crt -ignore_err")
+            string name = signer == null ? "ca" : Path.GetFileNameWithoutExtension(signer.CertPath);
+            Process process = Process.Start(new ProcessStartInfo("openssl", "ocsp -index index.txt -port " + port + " -rsigner " + name + ".crt -rkey " + name + ".key -CA ca.crt -ignore_err")
             {
                 WorkingDirectory = Dir,
                 UseShellExecute = false,
@@ -138,7 +148,7 @@ namespace Security.Tests
     }
 
     /// <summary>Serves fixed files (path -> bytes) over HTTP on 127.0.0.1 until disposed.</summary>
-    // A CA whose certificate and CRL are served on 127.0.0.1, a good and a revoked leaf naming them (AIA issuer and OCSP URLs)
+    // A trusted CA whose certificate and CRL are served on 127.0.0.1, a good and a revoked leaf naming them (AIA issuer and OCSP URLs)
     public class RevocationSetup : IDisposable
     {
         public readonly TestCa Ca;
@@ -151,6 +161,7 @@ namespace Security.Tests
         public RevocationSetup(string caName)
         {
             Ca = new TestCa(caName);
+            Ca.Trust();
             OcspUrl = "http://127.0.0.1:" + OcspPort + "/";
             Http.Files["ca.crt"] = Ca.Cert.RawData;
             Good = Ca.Issue("/CN=Good", Http.Url + "ca.crt", OcspUrl);

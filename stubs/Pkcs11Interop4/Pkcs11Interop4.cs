@@ -86,15 +86,7 @@ namespace Net.Pkcs11Interop.HighLevelAPI
 
         public void FindObjectsInit(List<ObjectAttribute> attributes) => _session.FindObjectsInit(ObjectAttribute.Unwrap(attributes));
 
-        // The callers start the search with FindObjectsInit and end it with FindObjectsFinal: read out the started search
-        public List<ObjectHandle> FindAllObjects(List<ObjectAttribute> attributes)
-        {
-            List<ObjectHandle> found = new List<ObjectHandle>();
-            List<IObjectHandle> batch;
-            while ((batch = _session.FindObjects(100)).Count > 0)
-                found.AddRange(batch.ConvertAll(h => new ObjectHandle(h)));
-            return found;
-        }
+        public List<ObjectHandle> FindObjects(int objectCount) => _session.FindObjects(objectCount).ConvertAll(h => new ObjectHandle(h));
 
         public void FindObjectsFinal() => _session.FindObjectsFinal();
 

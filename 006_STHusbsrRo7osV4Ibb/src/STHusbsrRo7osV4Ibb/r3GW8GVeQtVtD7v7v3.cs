@@ -93,7 +93,7 @@ namespace PrivoRio.Signatures
 			}
 			try
 			{
-				output = ((RSACryptoServiceProvider)cert.PrivateKey).SignHash(Content, CryptoConfig.MapNameToOID(StringTable.StringLookup.GetString(28612)));
+				output = cert.GetRSAPrivateKey().SignHash(Content, new HashAlgorithmName(StringTable.StringLookup.GetString(28612)), RSASignaturePadding.Pkcs1);
 				return 0;
 			}
 			catch (Exception ex)
@@ -125,7 +125,7 @@ namespace PrivoRio.Signatures
 			}
 			try
 			{
-				output = ((RSACryptoServiceProvider)cert.PrivateKey).SignData(Content, CryptoConfig.MapNameToOID(StringTable.StringLookup.GetString(28612)));
+				output = cert.GetRSAPrivateKey().SignData(Content, new HashAlgorithmName(StringTable.StringLookup.GetString(28612)), RSASignaturePadding.Pkcs1);
 				return 0;
 			}
 			catch (Exception ex)
@@ -183,9 +183,9 @@ namespace PrivoRio.Signatures
 				throw new ArgumentNullException(StringTable.StringLookup.GetString(28870));
 			}
 			SignedCms signedCms = new SignedCms();
-			signedCms.Decode(input);
 			try
 			{
+				signedCms.Decode(input);
 				signedCms.CheckSignature(new X509Certificate2Collection(signedCms.Certificates), verifySignatureOnly: false);
 				return true;
 			}
@@ -208,9 +208,9 @@ namespace PrivoRio.Signatures
 				throw new ArgumentNullException(StringTable.StringLookup.GetString(28586));
 			}
 			SignedCms signedCms = new SignedCms();
-			signedCms.Decode(input);
 			try
 			{
+				signedCms.Decode(input);
 				signedCms.CheckSignature(new X509Certificate2Collection(certificate), verifySignatureOnly: false);
 				return true;
 			}

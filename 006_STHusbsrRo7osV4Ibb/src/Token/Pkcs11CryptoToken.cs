@@ -120,7 +120,7 @@ namespace PrivoRio.Token
                                 attributes.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
 
                                 session.FindObjectsInit(attributes);
-                                List<ObjectHandle> foundObjects = session.FindAllObjects(attributes);
+                                List<ObjectHandle> foundObjects = session.FindObjects(100);
                                 session.FindObjectsFinal();
                                 foreach (ObjectHandle foundObject in foundObjects)
                                 {
@@ -290,7 +290,7 @@ namespace PrivoRio.Token
                     }
                 }
 
-                string[] dllListConfig = pkcs11Driver.dllList.Split(',');
+                string[] dllListConfig = Array.ConvertAll(pkcs11Driver.dllList.Split(','), name => name.Trim());
                 status = DetectTokenByList(dllListConfig, dllListChecked);
                 if (status == 1)
                 {
@@ -486,6 +486,7 @@ namespace PrivoRio.Token
                                 {
                                     Utils.LOG(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                                 }
+                                rkSubKeyName.Close();
                             }
                         }
                     }

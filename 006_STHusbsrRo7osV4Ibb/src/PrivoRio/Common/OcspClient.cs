@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Ocsp;
@@ -40,7 +41,7 @@ namespace PrivoRio.Common
 
         /// <summary>
         /// Status of the certificate at timeCheck (dd/MM/yyyy HH:mm:ss, now when empty) in a response signed by the issuer
-        /// or by a responder certificate the issuer signed.
+        /// or by a valid OCSP-signing responder certificate the issuer signed.
         /// </summary>
         public static OcspCertStatus ProcessOcspResponse(X509Certificate subjectCert, X509Certificate issuerCert, byte[] response, string timeCheck)
         {
@@ -56,6 +57,11 @@ namespace PrivoRio.Common
             if (certs.Length > 0 && !certs[0].Equals(issuerCert))
             {
                 certs[0].Verify(key);
+                certs[0].CheckValidity();
+                if (certs[0].GetExtendedKeyUsage() == null || !certs[0].GetExtendedKeyUsage().Contains(KeyPurposeID.IdKPOcspSigning.Id))
+                {
+                    return OcspCertStatus.UNKNOWN;
+                }
                 key = certs[0].GetPublicKey();
             }
             if (!basicResp.Verify(key))

@@ -177,7 +177,7 @@ namespace PrivoRio.Signatures
                     return 4;
                 }
 
-                signedXml.SigningKey = (RSACryptoServiceProvider)cert.PrivateKey;
+                signedXml.SigningKey = cert.GetRSAPrivateKey();
 
                 if (xmlSigner != null && xmlSigner.SignatureMethod != null)
                 {
@@ -425,7 +425,11 @@ namespace PrivoRio.Signatures
 
             signedXml.LoadXml((XmlElement) nodeList[0]);
 
-            if (signedXml.CheckSignature())
+            // the signature must be made with its embedded certificate, and that certificate must chain to a trusted root
+            X509Certificate2 cert = GetCertificate(Encoding.UTF8.GetBytes(nodeList[0].OuterXml));
+            X509Chain chain = new X509Chain();
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            if (cert != null && signedXml.CheckSignature(cert, true) && chain.Build(cert))
                 return 0;
 
             return 1;

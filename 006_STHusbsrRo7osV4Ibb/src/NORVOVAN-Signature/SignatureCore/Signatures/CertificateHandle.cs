@@ -173,6 +173,7 @@ namespace PrivoRio.Signatures
             catch (CryptographicException e)
             {
                 Utils.LOG(MethodBase.GetCurrentMethod().Name, e.Message);
+                code = (int)ErrorCode.ERR_NUMBER_TRANSACTION_FAILED;
             }
             finally
             {
@@ -204,6 +205,7 @@ namespace PrivoRio.Signatures
             store.Open(OpenFlags.ReadOnly);
 
             X509Certificate2Collection store_collection = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber.ToLower(), false);
+            store.Close();
 
             if (store_collection.Count == 0)
             {
@@ -234,6 +236,7 @@ namespace PrivoRio.Signatures
             store.Open(OpenFlags.ReadOnly);
 
             X509Certificate2Collection store_collection = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber.ToLower(), false);
+            store.Close();
 
             if (store_collection.Count == 0)
             {
@@ -352,6 +355,7 @@ namespace PrivoRio.Signatures
             store.Open(OpenFlags.ReadOnly);
 
             X509Certificate2Collection store_collection = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber.ToLower(), false);
+            store.Close();
 
             if (store_collection.Count == 0)
             {
@@ -558,6 +562,7 @@ namespace PrivoRio.Signatures
                     string url = lstIssuerCert[0];
                     WebClient client = new WebClient();
                     byte[] issuerCertData = client.DownloadData(new Uri(url));
+                    client.Dispose();
 
                     if (issuerCertData == null)
                     {
@@ -571,7 +576,12 @@ namespace PrivoRio.Signatures
                         }
                         return null;
                     }
-                    return new X509Certificate2(issuerCertData);
+                    // the downloaded issuer counts only where it chains the subject to a trusted root (validity time is checked apart)
+                    X509Chain chain = new X509Chain();
+                    chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                    chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
+                    chain.ChainPolicy.ExtraStore.Add(new X509Certificate2(issuerCertData));
+                    return chain.Build(subjectX509) ? chain.ChainElements[1].Certificate : null;
                 }
             }
             catch (Exception e1)
@@ -877,6 +887,10 @@ namespace PrivoRio.Signatures
                     }
 
                     bResult = true;
+                }
+                if (hProv != IntPtr.Zero)
+                {
+                    Crypto.CryptReleaseContext(hProv, 0);
                 }
             }
             catch (Exception ex)
