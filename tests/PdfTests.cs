@@ -38,7 +38,7 @@ namespace Security.Tests
 
         public PdfFixture()
         {
-            Cert = Ca.Issue("/CN=Nguyễn Văn Ký/O=Test").WithKey;
+            Cert = Ca.Issue("/CN=Nguyễn Văn Ký/street=LeLoi/title=GiamDoc/O=Test").WithKey;
         }
 
         public void Dispose() { Ca.Dispose(); }
@@ -137,6 +137,11 @@ namespace Security.Tests
 
             SignedCms cms = Signatures(output).Single();
             Assert.Equal(cert.Thumbprint, cms.SignerInfos[0].Certificate.Thumbprint);
+            Assert.Equal("2.16.840.1.101.3.4.2.1", cms.SignerInfos[0].DigestAlgorithm.Value); // SHA-256
+            Assert.Equal(0, new Pdf(output).Verify());
+            Assert.Equal(2, new Pdf(MakePdf(1)).Verify());
+            byte[] changed = Encoding.GetEncoding(28591).GetBytes(Encoding.GetEncoding(28591).GetString(output).Replace("(Page 1)", "(Page 9)"));
+            Assert.Equal(1, new Pdf(changed).Verify());
             Tuple<int, string, string> box = Boxes(output).Single();
             Assert.Equal(1, box.Item1);
             Assert.Equal("[ 0 0 150 75 ]", box.Item2);
@@ -175,6 +180,7 @@ namespace Security.Tests
             Assert.Equal(0, Sign(first, null, out second));
             Assert.Equal(first, second.Take(first.Length).ToArray());
             Assert.Equal(2, Signatures(second).Count);
+            Assert.Equal(0, new Pdf(second).Verify());
             Assert.Equal("[ 120 0 270 75 ]", Boxes(second)[1].Item2);
 
             Assert.Equal(0, new Pdf(MakePdf(3)).SignMultiplePages(out multi, cert, new PdfSigner { PagesArray = new[] { 1, 2, 3 } }));
@@ -231,7 +237,7 @@ namespace Security.Tests
             TimeStampToken token = new TimeStampToken(new Org.BouncyCastle.Cms.CmsSignedData(attribute.RawData));
             token.Validate(tsaCert);
             Assert.Equal(42, token.TimeStampInfo.SerialNumber.IntValue);
-            Assert.Equal(SHA1.Create().ComputeHash(signerInfo.GetSignature()), token.TimeStampInfo.GetMessageImprintDigest());
+            Assert.Equal(SHA256.Create().ComputeHash(signerInfo.GetSignature()), token.TimeStampInfo.GetMessageImprintDigest());
         }
 
         // Runs Pdf.Sign with AdvancedCustom on a thread of its own; act gets the dialog once it is shown (on its thread).
@@ -282,6 +288,9 @@ namespace Security.Tests
             }, out output));
             Signatures(output).Single();
             int llx = (int)(40 / radio), lly = (int)((int)(height - 60 - 50) / radio);
+            // the position is the subject's title (T=), not its street (STREET=)
+            Assert.Contains(string.Concat("GiamDoc".Select(c => (c - 29).ToString("X4"))), Boxes(output).Single().Item3.Replace("\n", ""));
+            Assert.DoesNotContain(string.Concat("LeLoi".Select(c => (c - 29).ToString("X4"))), Boxes(output).Single().Item3.Replace("\n", ""));
             Assert.Equal(Tuple.Create(2, "[ " + llx + " " + lly + " " + (llx + (int)(120 / radio)) + " " + (lly + (int)(50 / radio)) + " ]"), Tuple.Create(Boxes(output).Single().Item1, Boxes(output).Single().Item2));
             PdfSigner saved = JsonConvert.DeserializeObject<PdfSigner>(File.ReadAllText(config));
             Assert.Equal(new[] { 40, 60, 120, 50, 2 }, new[] { saved.llx, saved.lly, saved.urx, saved.ury, saved.page });

@@ -7,6 +7,7 @@ using System.Text;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using iTextSharp.text;
+using iTextSharp.text.pdf.security;
 
 namespace iTextSharp.text.pdf
 {
@@ -111,17 +112,46 @@ namespace iTextSharp.text.pdf
             return signed;
         }
 
+        // The signature of a signed field: its /Contents and the bytes its /ByteRange covers, as the file holds them.
+        public PdfPKCS7 VerifySignature(string name)
+        {
+            Dictionary<string, PdfDictionary> values = new Dictionary<string, PdfDictionary>();
+            Collect(reader, new List<string>(), new List<string>(), values);
+            PdfDictionary v;
+            if (!values.TryGetValue(name, out v))
+            {
+                return null;
+            }
+            PdfArray byteRange = v.Elements.GetArray("/ByteRange");
+            int[] r = new int[4];
+            for (int i = 0; i < 4; i++)
+            {
+                r[i] = byteRange.Elements.GetInteger(i);
+            }
+            MemoryStream signedBytes = new MemoryStream();
+            signedBytes.Write(reader.bytes, r[0], r[1]);
+            signedBytes.Write(reader.bytes, r[2], r[3]);
+            // the gap between the two ranges is the hex string <...> of /Contents
+            string hex = Encoding.ASCII.GetString(reader.bytes, r[0] + r[1] + 1, r[2] - r[0] - r[1] - 2);
+            byte[] contents = new byte[hex.Length / 2];
+            for (int i = 0; i < contents.Length; i++)
+            {
+                contents[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+            }
+            return new PdfPKCS7(contents, signedBytes.ToArray());
+        }
+
         // Full names of all terminal fields, and of the signed signature fields (/FT inherited from the parents).
-        internal static void Collect(PdfReader reader, List<string> all, List<string> signed)
+        internal static void Collect(PdfReader reader, List<string> all, List<string> signed, Dictionary<string, PdfDictionary> values = null)
         {
             PdfDictionary acroForm = reader.doc.Internals.Catalog.Elements.GetDictionary("/AcroForm");
             if (acroForm != null)
             {
-                Collect(acroForm.Elements.GetArray("/Fields"), "", null, all, signed);
+                Collect(acroForm.Elements.GetArray("/Fields"), "", null, all, signed, values);
             }
         }
 
-        private static void Collect(PdfArray kids, string prefix, string type, List<string> all, List<string> signed)
+        private static void Collect(PdfArray kids, string prefix, string type, List<string> all, List<string> signed, Dictionary<string, PdfDictionary> values)
         {
             for (int i = 0; kids != null && i < kids.Elements.Count; i++)
             {
@@ -142,7 +172,7 @@ namespace iTextSharp.text.pdf
                 }
                 if (childFields)
                 {
-                    Collect(sub, fullName, fieldType, all, signed);
+                    Collect(sub, fullName, fieldType, all, signed, values);
                 }
                 else if (name.Length > 0)
                 {
@@ -150,6 +180,10 @@ namespace iTextSharp.text.pdf
                     if (fieldType == "/Sig" && field.Elements.GetDictionary("/V") != null)
                     {
                         signed.Add(fullName);
+                        if (values != null)
+                        {
+                            values[fullName] = field.Elements.GetDictionary("/V");
+                        }
                     }
                 }
             }

@@ -1,7 +1,7 @@
 // Stand-in for iTextSharp 5's iTextSharp.text.pdf.security (not served here): only the members SignatureCore calls.
 // MakeSignature.SignDetached builds a detached CMS (PKCS#7) over the byte range with BouncyCastle 1.9.0: signed
 // attributes (content type, message digest, and for CAdES the signing certificate v2), the signer's certificates,
-// and the RFC 3161 time-stamp token of the TSA as unsigned attribute.
+// and the RFC 3161 time-stamp token of the TSA as unsigned attribute. PdfPKCS7 checks such a CMS read back from a document.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -186,6 +186,37 @@ namespace iTextSharp.text.pdf.security
         {
             digest.BlockUpdate(data, 0, data.Length);
             return digest;
+        }
+    }
+
+    // A signature read back from a document (AcroFields.VerifySignature): the CMS over the bytes of its /ByteRange.
+    public class PdfPKCS7
+    {
+        private readonly Org.BouncyCastle.Cms.CmsSignedData signedData;
+
+        internal PdfPKCS7(byte[] contentsKey, byte[] signedBytes)
+        {
+            signedData = new Org.BouncyCastle.Cms.CmsSignedData(new Org.BouncyCastle.Cms.CmsProcessableByteArray(signedBytes), contentsKey);
+        }
+
+        // True when the signer's message digest matches the signed bytes and its signature matches its certificate's key.
+        public bool Verify()
+        {
+            foreach (Org.BouncyCastle.Cms.SignerInformation signer in signedData.GetSignerInfos().GetSigners())
+            {
+                foreach (BcCertificate cert in signedData.GetCertificates("Collection").GetMatches(signer.SignerID))
+                {
+                    try
+                    {
+                        return signer.Verify(cert);
+                    }
+                    catch (Org.BouncyCastle.Cms.CmsException)
+                    {
+                        return false;
+                    }
+                }
+            }
+            return false;
         }
     }
 

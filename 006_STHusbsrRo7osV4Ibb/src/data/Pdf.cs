@@ -63,7 +63,19 @@ namespace PrivoRio.Signatures
             }
         }
         public override byte[] Sign() { byte[] output; Sign(out output); return output; }
-        public override int Verify() { return new PdfReader(new MemoryStream(data)).AcroFields.GetSignatureNames().Count > 0 ? 0 : 2; }
+        public override int Verify()
+        {
+            PdfReader reader = new PdfReader(new MemoryStream(data));
+            try
+            {
+                List<string> names = reader.AcroFields.GetSignatureNames();
+                return names.Count == 0 ? 2 : names.All(name => reader.AcroFields.VerifySignature(name).Verify()) ? 0 : 1;
+            }
+            finally
+            {
+                reader.Close();
+            }
+        }
         public int Sign(out byte[] output)
         {
             CertificateHandle ch = new CertificateHandle();
@@ -228,7 +240,7 @@ namespace PrivoRio.Signatures
                             signer = new PdfSigner();
                         }
 
-                        errorCode = SignWithCertificate(sap, certificate, chain, DigestAlgorithm.SHA1, signer.TsaUrl, signer.TsaUsername, signer.TsaPassword);
+                        errorCode = SignWithCertificate(sap, certificate, chain, DigestAlgorithm.SHA256, signer.TsaUrl, signer.TsaUsername, signer.TsaPassword);
 
                         if (errorCode != 1)
                         {
@@ -269,7 +281,7 @@ namespace PrivoRio.Signatures
 
                 if (!String.IsNullOrEmpty(tsaUrl))
                 {
-                    tsaClient = new TSAClientBouncyCastle(tsaUrl, tsaUser, tsaPass, 4096, "SHA-1");
+                    tsaClient = new TSAClientBouncyCastle(tsaUrl, tsaUser, tsaPass, 4096, "SHA-256");
                 }
 
                 MakeSignature.SignDetached(sap, pkisig, otherCerts, null, null, tsaClient, 0, CryptoStandard.CADES);
@@ -593,7 +605,7 @@ namespace PrivoRio.Signatures
                         string[] fields = (certificate.SubjectName.Name).Split(',');
                         foreach (string item in fields)
                         {
-                            if (item.Contains("T="))
+                            if (item.Trim().StartsWith("T="))
                             {
                                 string[] arrPosition = item.Trim().Split('=');
                                 if (arrPosition.Length > 1)
@@ -766,6 +778,10 @@ namespace PrivoRio.Signatures
             if (!string.IsNullOrEmpty(signer.ImageBase64))
             {
                 string fontPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\fonts\\MyTimeNew.ttf";
+                if (!File.Exists(fontPath))
+                {
+                    throw new FileNotFoundException("Không tìm thấy font chữ", fontPath);
+                }
 
                 // font for image
                 iTextSharp.text.Font baseFont = null;

@@ -162,6 +162,7 @@ namespace PrivoRio
                     this.tableLayoutPanel7.Enabled = false;
                 }
 
+                this.numericUpDown1.Maximum = pdfSigner.PdfReader.NumberOfPages;
                 this.numericUpDown1.Value = pdfSigner.page > 0 ? pdfSigner.page : 1;
                 int totalNumPages = pdfSigner.PdfReader.NumberOfPages;
                 this.numericUpDown1.Value = this.numericUpDown1.Value < totalNumPages ? this.numericUpDown1.Value : totalNumPages;
@@ -307,7 +308,16 @@ namespace PrivoRio
                     g.ReleaseHdc();
                 }
             }
+            Image shownImage = this.pbVisibleDigitalSign.Image;
             this.pbVisibleDigitalSign.Image = ResizeBitmap(pageImage, (int)(this.pdfWrapper.PageWidth * rateScale), (int)(this.pdfWrapper.PageHeight * rateScale));
+            if (shownImage != null)
+            {
+                shownImage.Dispose();
+            }
+            if (this.pbVisibleDigitalSign.Image != pageImage)
+            {
+                pageImage.Dispose();
+            }
             this.pbVisibleDigitalSign.ClientBounds = new Rectangle(0, 0, this.pbVisibleDigitalSign.Image.Width, this.pbVisibleDigitalSign.Image.Height);
             this.pbVisibleDigitalSign.Width = this.pbVisibleDigitalSign.Image.Width;
             this.pbVisibleDigitalSign.Height = this.pbVisibleDigitalSign.Image.Height;
@@ -599,6 +609,7 @@ namespace PrivoRio
                 thread.Join();
             }
             this.TopMost = true;
+            dialogRunner.openFileDialog.Dispose();
 
             string filePath = dialogRunner.fileName;
             if (filePath != null)
@@ -1612,10 +1623,13 @@ namespace PrivoRio
 
             internal void RunDialog(object param)
             {
-                DialogResult dialogResult = this.openFileDialog.ShowDialog(new Form() { TopMost = true, WindowState = FormWindowState.Minimized });
-                if (DialogResult.OK == dialogResult)
+                using (Form owner = new Form() { TopMost = true, WindowState = FormWindowState.Minimized })
                 {
-                    this.fileName = this.openFileDialog.FileName;
+                    DialogResult dialogResult = this.openFileDialog.ShowDialog(owner);
+                    if (DialogResult.OK == dialogResult)
+                    {
+                        this.fileName = this.openFileDialog.FileName;
+                    }
                 }
             }
         }
