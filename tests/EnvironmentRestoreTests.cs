@@ -56,9 +56,9 @@ namespace Security.Tests
             }
         }
 
-        int RunEnvironmentRestore()
+        int RunEnvironmentRestore(string workingDirectory = null)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "EnvironmentRestore.exe") { UseShellExecute = false, WorkingDirectory = dir };
+            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(dir, "EnvironmentRestore.exe")) { UseShellExecute = false, WorkingDirectory = workingDirectory ?? dir };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             Process run = Process.Start(start);
             Assert.True(run.WaitForExit(60000));
@@ -88,10 +88,14 @@ namespace Security.Tests
             Assert.True(holder.WaitForExit(5000));
             Assert.Equal(new[] { "EnvironmentRestore.exe", "unrelated.txt" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray());
 
-            // again, with most files and all processes gone: it deletes what is there and exits quietly
+            // again, started from another folder, with most files and all processes but the module's holder gone:
+            // it ends the holder, deletes what is there and exits quietly
             File.WriteAllText(Path.Combine(dir, "SignatureCore.dll"), "x");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PluginProtocol.dll"), Path.Combine(dir, "PluginProtocol.dll"));
-            Assert.Equal(0, RunEnvironmentRestore());
+            holder = StartHolding(Path.Combine(dir, "InternetExplorerModule.dll"));
+            Wait(() => File.ReadAllText("/proc/" + holder.Id + "/maps").Contains("InternetExplorerModule.dll"));
+            Assert.Equal(0, RunEnvironmentRestore(branchDir));
+            Assert.True(holder.WaitForExit(5000));
             Assert.Equal(new[] { "EnvironmentRestore.exe", "unrelated.txt" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray());
         }
     }

@@ -32,7 +32,7 @@ namespace EnvironmentRestore
                     PluginConfig.AppConfig.KillProcess(Process.GetProcessesByName(BRANCH_NAME));
                     PluginConfig.AppConfig.KillProcess(Process.GetProcessesByName(UPDATE_APP_NAME));
                     PluginConfig.AppConfig.KillProcess(Process.GetProcessesByName(PLUGIN_AGENT_NAME));
-                    var processes = ProcessUtil.WhoIsLocking(Directory.GetCurrentDirectory() + "\\" + InternetExplorerModule);
+                    var processes = ProcessUtil.WhoIsLocking(PluginConfig.AppConfig.GetExeFolder() + "\\" + InternetExplorerModule);
                     if(processes != null && processes.Count > 0)
                     {
                         PluginConfig.AppConfig.KillProcess(processes.ToArray());
@@ -54,6 +54,10 @@ namespace EnvironmentRestore
                 try
                 {
                     File.Delete(folder.ToString() + @"\" + APP_NAME + ".exe");
+                }
+                catch (Exception) { }
+                try
+                {
                     File.Delete(folder.ToString() + @"\" + APP_NAME + ".exe.config");
                 }
                 catch (Exception) { }
