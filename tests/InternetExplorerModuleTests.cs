@@ -50,6 +50,14 @@ namespace Security.Tests
         {
             Assert.Equal(new[] { "1*cb", "1.0.1.0*ver" }, Host("{\"functionID\":7,\"funcCallback\":\"cb\",\"args\":[]}", "{\"functionID\":11,\"funcCallback\":\"ver\",\"args\":[]}"));
 
+            // the page's script callback set twice: each answer reaches it once
+            ScriptCallback script = new ScriptCallback();
+            IE::InternetExplorerModule.Main main = new IE::InternetExplorerModule.Main();
+            main.PluginEvents.ScriptCallbackObject = script;
+            main.PluginEvents.ScriptCallbackObject = script;
+            main.Handle("{\"functionID\":7,\"funcCallback\":\"cb\",\"args\":[]}");
+            Assert.Equal(new[] { "1*cb" }, script.Texts);
+
             string config = Path.Combine(HostDir, "ExampleHost.exe.config");
             File.WriteAllText(config, "<configuration><appSettings><add key=\"Version\" value=\"2.5.0.7\" /></appSettings></configuration>");
             try
@@ -124,6 +132,14 @@ namespace Security.Tests
                 "{\"functionID\":7,",
                 "{\"funcCallback\":\"cb\",\"args\":[]}"));
         }
+    }
+
+    // a script function as IE hands it: called through its default member
+    [System.Reflection.DefaultMember("Call")]
+    public class ScriptCallback
+    {
+        public readonly List<string> Texts = new List<string>();
+        public void Call(string text) { Texts.Add(text); }
     }
 
     public class InternetExplorerSignerFixture : IDisposable

@@ -361,7 +361,7 @@ namespace InternetExplorerModule
                     functionID = jsonArr[FUNC_ID].Value<int>();
                     Args = jsonArr[FUNC_ARGS].Value<JArray>();
                     callback = jsonArr[FUNC_CALLBACK].Value<string>();
-                    if (text.Contains(DOMAIN)) {
+                    if (jsonArr[DOMAIN] != null) {
                         message = jsonArr[DOMAIN].Value<string>();
                         ConnectionDetails.domainConnect = message;
                     }

@@ -151,6 +151,8 @@ namespace InternetExplorerModule
                 m_scriptCallbackObject = value;
                 if (m_scriptCallbackObject != null)
                 {
+                    // once only: a callback set again replaces the object, not the subscription
+                    RemoveEventHandler(TriggerScriptCallback, EventCondition.FireToNoSubscriber);
                     AddEventHandler(TriggerScriptCallback, EventCondition.FireToNoSubscriber);
                 }
                 else
@@ -171,6 +173,10 @@ namespace InternetExplorerModule
             lock (m_EventLock)
             {
                 tmpScriptObject = m_scriptCallbackObject;
+            }
+            if (tmpScriptObject == null)
+            {
+                return;
             }
 
             Type thisType = tmpScriptObject.GetType();

@@ -638,11 +638,13 @@ namespace WebSocketsCmd.Server
             {
                 OpenFileDialog openFileDialog1 = new OpenFileDialog();             
                 openFileDialog1.FilterIndex = 1;
-                openFileDialog1.Multiselect = true;
+                openFileDialog1.Multiselect = false; // the answer carries one file
                 List<System.Threading.Thread> threads = new List<System.Threading.Thread>();
                 var t = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart((param) =>   //Wrapper thread
                 {
-                    DialogResult showDialog = openFileDialog1.ShowDialog(new Form() { TopMost = true, WindowState = FormWindowState.Minimized });
+                    Form owner = new Form() { TopMost = true, WindowState = FormWindowState.Minimized };
+                    DialogResult showDialog = openFileDialog1.ShowDialog(owner);
+                    owner.Dispose();
                     if(DialogResult.OK == (showDialog))
                     {
                         string content = Convert.ToBase64String(FileUtils.ReadFileToByte(openFileDialog1.FileName));
@@ -657,6 +659,7 @@ namespace WebSocketsCmd.Server
                 {
                     thread.Join();
                 }
+                openFileDialog1.Dispose();
             }
             catch(Exception e)
             {
