@@ -164,7 +164,7 @@ namespace Security.Tests
         }
     }
 
-    // the server sets ConnectionDetails' static fields: run with the other server tests, one at a time
+    // the server's services share static state: run with the other server tests, one at a time
     [Collection("PluginProtocol")]
     public class PluginServerTests : IDisposable
     {

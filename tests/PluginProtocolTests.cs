@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // the server sets ConnectionDetails' static fields, which other tests read: run alone
+    // the servers' services share static state (DocumentSigner's) with other tests: run alone
     [CollectionDefinition("PluginProtocol", DisableParallelization = true)]
     public class PluginProtocolCollection { }
 
@@ -194,6 +194,13 @@ namespace Security.Tests
                 Assert.Equal("https://ky-so.example.vn|ky-so.example.vn|True", Echo(ws, "details"));
             using (SslStream ws = OpenWebSocket())
                 Assert.Equal("||False", Echo(ws, "details"));
+            // two connections open at once: each sees its own Origin
+            using (SslStream a = OpenWebSocket("Origin: https://a.example.vn\r\n"))
+            using (SslStream b = OpenWebSocket("Origin: https://b.example.vn\r\n"))
+            {
+                Assert.Equal("https://a.example.vn|a.example.vn|False", Echo(a, "details"));
+                Assert.Equal("https://b.example.vn|b.example.vn|False", Echo(b, "details"));
+            }
         }
 
         [Fact]

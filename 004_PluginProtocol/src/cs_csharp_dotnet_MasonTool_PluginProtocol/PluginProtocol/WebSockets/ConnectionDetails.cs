@@ -24,10 +24,10 @@ namespace WebSockets.Server
     public class ConnectionDetails
     {
         // set by the WebServer from each request it reads: the Origin header, the Origin without its scheme,
-        // and whether a User-Agent header was sent
-        public static string domainConnect;
-        public static string domainWithoutHttp;
-        public static bool UserAgentExists;
+        // and whether a User-Agent header was sent; one value per thread, as each connection is handled on its own
+        [ThreadStatic] public static string domainConnect;
+        [ThreadStatic] public static string domainWithoutHttp;
+        [ThreadStatic] public static bool UserAgentExists;
 
         public Stream Stream { get; private set; }
         public TcpClient TcpClient { get; private set; }
