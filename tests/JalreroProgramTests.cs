@@ -56,6 +56,7 @@ namespace Security.Tests
                 Assert.Equal(ProgramHost.Answer(-1, "Can not parse json"), ws.Ask("{\"functionID\":"));
                 Assert.Equal(ProgramHost.Answer(-1, "Can not parse json"), ws.Ask("{\"type\":2,\"data\":[]}"));
             }
+            Assert.Contains("{\"a\":1}", ProgramHost.Traced(new Jalrero::WebSocketsCmd.CustomConsoleTraceListener(), "{\"a\":1}"));
         }
 
         [Fact]

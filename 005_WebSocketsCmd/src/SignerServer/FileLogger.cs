@@ -7,7 +7,7 @@ namespace FileLogging
 {
     internal class FileLogger : IWebSocketLogger
     {
-        private static string LogFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\NORVOVAN-JALRERO",
+        private static string LogFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\NORVOVAN-JALRERO",
             DateTime.Now.ToString("dd-MM-yyyy") + ".txt");
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -42,7 +42,7 @@ namespace WebSocketsCmd
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id,
             string message)
         {
-            TraceEvent(eventCache, source, eventType, id, message, new object[] { });
+            TraceEvent(eventCache, source, eventType, id, "{0}", new object[] { message });
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

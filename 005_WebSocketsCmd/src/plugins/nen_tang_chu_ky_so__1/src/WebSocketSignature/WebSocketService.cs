@@ -118,6 +118,7 @@ namespace WebSocketHandlers
             catch (Exception e)
             {
                 _logger.Error(GetType(), e);
+                Send(DocumentSigner.CreateJsonResult(-1, "", e.GetType().Name));
             }
         }
     }
