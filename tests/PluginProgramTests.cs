@@ -100,6 +100,17 @@ namespace Security.Tests
             return (IWebSocketLogger)Activator.CreateInstance(program.Assembly.GetType(loggerType));
         }
 
+        /// <summary>What a trace listener writes to the console for one plain message.</summary>
+        public static string Traced(TraceListener listener, string message)
+        {
+            TextWriter console = Console.Out;
+            StringWriter written = new StringWriter();
+            Console.SetOut(written);
+            try { listener.TraceEvent(null, "test", TraceEventType.Information, 0, message); }
+            finally { Console.SetOut(console); }
+            return written.ToString();
+        }
+
         public static string Folder(Type program) { return Path.GetDirectoryName(new Uri(program.Assembly.CodeBase).LocalPath); }
 
         /// <summary>Starts the program's own service factory (its folder, logger) on a free port, as its Main does on its fixed ports.</summary>
@@ -210,6 +221,9 @@ namespace Security.Tests
                 Assert.Equal(parseError, ws.Ask("{\"functionID\":7,"));
                 Assert.Equal(parseError, ws.Ask("{\"functionID\":7,\"args\":[]}")); // no callback key
             }
+            // a plain trace message with braces is written as it is; bytes with line breaks come back as text with them
+            Assert.Contains("{\"a\":1}", ProgramHost.Traced(new Plugin::WebSocketsCmd.CustomConsoleTraceListener(), "{\"a\":1}"));
+            Assert.Equal("a\r\nb\n", new Plugin::WebSocketsCmd.Server.JsonConverter().Bytes2String(Encoding.UTF8.GetBytes("a\r\nb\n")));
         }
 
         [Fact]

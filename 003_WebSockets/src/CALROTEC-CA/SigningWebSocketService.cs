@@ -158,7 +158,7 @@ namespace SigningHost
 					break;
 				case 29:
 					ignoreList = DocumentSigner.JArrayToArray(parameters);
-					DocumentSigner.IgnoreListFiles = JsonConvert.DeserializeObject<List<string>>((ignoreList.Count > 0) ? ignoreList[0] : null);
+					DocumentSigner.IgnoreListFiles = (ignoreList.Count > 0) ? JsonConvert.DeserializeObject<List<string>>(ignoreList[0]) : null;
 					result = StringResources.StringResources.GetTrans(42494);
 					break;
 				case 34:
@@ -196,6 +196,7 @@ namespace SigningHost
 			catch (Exception ex)
 			{
 				logger.Error(GetType(), ex);
+				Send(DocumentSigner.CreateJsonResult(-1, "", ex.GetType().Name) + StringResources.StringResources.GetTrans(65722) + StringResources.StringResources.GetTrans(66416));
 			}
 		}
 

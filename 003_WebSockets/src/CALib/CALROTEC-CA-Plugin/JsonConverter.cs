@@ -209,10 +209,10 @@ namespace WebSocketsCmd.Server
 
                     StringBuilder sbRet = new StringBuilder();
 
-                    string lineArgs;
-                    while ((lineArgs = srAgr.ReadLine()) != null)
+                    int lineArgs;
+                    while ((lineArgs = srAgr.Read()) != -1)
                     {
-                        sbRet.Append(lineArgs);
+                        sbRet.Append((char)lineArgs);
                     }
 
                     text = sbRet.ToString();

@@ -660,7 +660,7 @@ namespace WebSocketsCmd.Server
 			{
 				var openFileDialog1 = new OpenFileDialog();
 				openFileDialog1.FilterIndex = 1;
-				openFileDialog1.Multiselect = true;
+				openFileDialog1.Multiselect = false;
 				//Thread is must be in STA MODE to avoid error
 				var t = new Thread((ParameterizedThreadStart)(param =>
 				{

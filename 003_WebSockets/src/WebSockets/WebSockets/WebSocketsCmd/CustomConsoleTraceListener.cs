@@ -44,7 +44,7 @@ namespace WebSocketsCmd
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
         {
-            this.TraceEvent(eventCache, source, eventType, id, message, new object[0]);
+            this.TraceEvent(eventCache, source, eventType, id, "{0}", new object[] { message });
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -58,6 +58,7 @@ namespace WebSocketsCmd
                     {
                         process.Kill();
                     }
+                    process.Dispose();
                 }
             }
             catch (Exception ex)
