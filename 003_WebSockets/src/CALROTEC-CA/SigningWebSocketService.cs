@@ -25,12 +25,12 @@ namespace SigningHost
 
 		protected override void OnTextFrame(string o)
 		{
+			string callback = StringResources.StringResources.GetTrans(66416);
 			try
 			{
 				JObject request = null;
 				int function = -1;
 				JArray parameters = null;
-				string callback = StringResources.StringResources.GetTrans(66416);
 				string result = "";
 				DocumentSigner signer;
 				string domain;
@@ -196,7 +196,7 @@ namespace SigningHost
 			catch (Exception ex)
 			{
 				logger.Error(GetType(), ex);
-				Send(DocumentSigner.CreateJsonResult(-1, "", ex.GetType().Name) + StringResources.StringResources.GetTrans(65722) + StringResources.StringResources.GetTrans(66416));
+				Send(DocumentSigner.CreateJsonResult(-1, "", ex.GetType().Name) + StringResources.StringResources.GetTrans(65722) + callback);
 			}
 		}
 
