@@ -5,7 +5,7 @@ using System.Text;
 
 namespace BinaryIO
 {
-    partial class EndianBinaryIO
+    class EndianBinaryIO
     {
         public static byte[] ReadExactBytes(int count, object stream)
         {
@@ -17,7 +17,7 @@ namespace BinaryIO
             {
                 int read = ReadFromStream(stream, buffer, offset, count - offset);
                 if (read == 0)
-                    throw new EndOfStreamException((string)FormatText(GetMessageText(2516), count));
+                    throw new EndOfStreamException(FormatText(GetMessageText(2516), count));
                 offset += read;
             }
             return buffer;
@@ -26,7 +26,7 @@ namespace BinaryIO
         
         public static ushort ReadUInt16(object stream, bool littleEndian)
         {
-            byte[] buffer = (byte[])ReadBytesChecked(2, stream);
+            byte[] buffer = ReadBytesChecked(2, stream);
             if (!littleEndian)
                 ReverseBytes(buffer);
             return ConvertToUInt16(buffer, 0);
@@ -35,7 +35,7 @@ namespace BinaryIO
         
         public static ulong ReadUInt64(object stream, bool littleEndian)
         {
-            byte[] buffer = (byte[])ReadBytesChecked(8, stream);
+            byte[] buffer = ReadBytesChecked(8, stream);
             if (!littleEndian)
                 ReverseBytes(buffer);
             return ConvertToUInt64(buffer, 0);
@@ -44,7 +44,7 @@ namespace BinaryIO
         
         public static long ReadInt64(object stream, bool littleEndian)
         {
-            byte[] buffer = (byte[])ReadBytesChecked(8, stream);
+            byte[] buffer = ReadBytesChecked(8, stream);
             if (!littleEndian)
                 ReverseBytes(buffer);
             return ConvertToInt64(buffer, 0);
@@ -53,7 +53,7 @@ namespace BinaryIO
         
         public static void WriteUInt64(ulong value, object stream, bool littleEndian)
         {
-            byte[] buffer = (byte[])GetBytesFromUInt64(value);
+            byte[] buffer = GetBytesFromUInt64(value);
             if (BitConverter.IsLittleEndian && !littleEndian)
                 ReverseBytes(buffer);
             WriteToStream(stream, buffer, 0, buffer.Length);
@@ -62,7 +62,7 @@ namespace BinaryIO
         
         public static void WriteInt64(long value, object stream, bool littleEndian)
         {
-            byte[] buffer = (byte[])GetBytesFromInt64(value);
+            byte[] buffer = GetBytesFromInt64(value);
             if (BitConverter.IsLittleEndian && !littleEndian)
                 ReverseBytes(buffer);
             WriteToStream(stream, buffer, 0, buffer.Length);
@@ -71,35 +71,29 @@ namespace BinaryIO
         
         public static void WriteUInt16(ushort value, object stream, bool littleEndian)
         {
-            byte[] buffer = (byte[])GetBytesFromUInt16(value);
+            byte[] buffer = GetBytesFromUInt16(value);
             if (BitConverter.IsLittleEndian && !littleEndian)
                 ReverseBytes(buffer);
             WriteToStream(stream, buffer, 0, buffer.Length);
         }
         
         
-        public EndianBinaryIO()
-        {
-            InitializeBootstrap();
-            Y6woPmxKtt3St3wrSgb(this);
-        }
-                
         internal static int ReadFromStream(object stream, object buffer, int offset, int count)
         {
             return ((Stream)stream).Read((byte[])buffer, offset, count);
         }
                 
-        internal static object GetMessageText(int messageId)
+        internal static string GetMessageText(int messageId)
         {
-            return kafH0k7GxlflQInVHl.ResourceStrings.nmqWSTmxkh(messageId);
+            return ResourceStrings.GetString(messageId);
         }
                 
-        internal static object FormatText(object format, object argument)
+        internal static string FormatText(string format, object argument)
         {
-            return System.String.Format((string)format, argument);
+            return System.String.Format(format, argument);
         }
         
-        internal static object ReadBytesChecked(int count, object stream)
+        internal static byte[] ReadBytesChecked(int count, object stream)
         {
             return EndianBinaryIO.ReadExactBytes(count, stream);
         }
@@ -124,7 +118,7 @@ namespace BinaryIO
             return System.BitConverter.ToInt64((byte[])buffer, offset);
         }
                 
-        internal static object GetBytesFromUInt64(ulong value)
+        internal static byte[] GetBytesFromUInt64(ulong value)
         {
             return System.BitConverter.GetBytes(value);
         }
@@ -134,19 +128,14 @@ namespace BinaryIO
             ((Stream)stream).Write((byte[])buffer, offset, count);
         }
         
-        internal static object GetBytesFromInt64(long value)
+        internal static byte[] GetBytesFromInt64(long value)
         {
             return System.BitConverter.GetBytes(value);
         }
         
-        internal static object GetBytesFromUInt16(ushort value)
+        internal static byte[] GetBytesFromUInt16(ushort value)
         {
             return System.BitConverter.GetBytes(value);
-        }
-        
-        internal static void InitializeBootstrap()
-        {
-            qid1GCjUKCbpfsVlTG.Bootstrap.BFPW5NozPNv7h();
         }
     }
 }
