@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace StringTable
 {
     /// <summary>
-    /// The strings of Office.cs and Cms (r3GW8GVeQtVtD7v7v3.cs, jWCGLI9ZDNBKkk7uYF.cs). An id is an offset: the next id lies
+    /// The strings of Office.cs and Cms.cs. An id is an offset: the next id lies
     /// 4 + 2 x length further, which fixes each length. Office signing values are the standard OPC/Office XML-DSig constants;
     /// where no twin tells, the plainest text of that length was chosen (marked "plainest").
     /// </summary>
