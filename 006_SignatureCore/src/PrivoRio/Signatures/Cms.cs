@@ -1,6 +1,5 @@
 using System;
 using System.IO.Packaging;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -16,30 +15,25 @@ namespace PrivoRio.Signatures
 
 		public byte[] Content
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return content;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				content = value;
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Cms()
 		{
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Cms(byte[] data)
 		{
 			this.Content = data;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override byte[] Sign()
 		{
 			CertificateHandle certificateHandle = new CertificateHandle();
@@ -59,7 +53,6 @@ namespace PrivoRio.Signatures
 			return signedCms.Encode();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Sign(out byte[] output)
 		{
 			CertificateHandle certificateHandle = new CertificateHandle();
@@ -67,7 +60,6 @@ namespace PrivoRio.Signatures
 			return Sign(out output, cert);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Sign(out byte[] output, string serial)
 		{
 			CertificateHandle certificateHandle = new CertificateHandle();
@@ -75,7 +67,6 @@ namespace PrivoRio.Signatures
 			return Sign(out output, cert);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int SignHash(out byte[] output, X509Certificate2 cert)
 		{
 			output = null;
@@ -107,7 +98,6 @@ namespace PrivoRio.Signatures
 			return 3;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int SignData(out byte[] output, X509Certificate2 cert)
 		{
 			output = null;
@@ -135,7 +125,6 @@ namespace PrivoRio.Signatures
 			return 3;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Sign(out byte[] output, X509Certificate2 certificate)
 		{
 			output = null;
@@ -175,7 +164,6 @@ namespace PrivoRio.Signatures
 
 		public override int Verify() { return Verify(Content, DateTime.Now) ? 0 : 1; }
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool Verify(byte[] input, DateTime validateTime)
 		{
 			if (input == null)
@@ -196,7 +184,6 @@ namespace PrivoRio.Signatures
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool VerifyWithCertificate(byte[] input, X509Certificate2 certificate)
 		{
 			if (input == null)

@@ -1,10 +1,7 @@
-using System.Runtime.CompilerServices;
-
 namespace PrivoRio.Signatures
 {
 	public abstract class Data
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected Data()
 		{
 		}

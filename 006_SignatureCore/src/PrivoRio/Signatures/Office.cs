@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Packaging;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -20,12 +19,10 @@ namespace PrivoRio.Signatures
 
 		public byte[] Content
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return content;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				content = value;
@@ -34,30 +31,25 @@ namespace PrivoRio.Signatures
 
 		public DateTime timeSigning
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return signingTime;
 			}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
 				signingTime = value;
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Office()
 		{
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Office(byte[] data)
 		{
 			this.Content = data;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void SignPackage(Package package, X509Certificate2 certificate)
 		{
 			List<Uri> list = new List<Uri>();
@@ -77,7 +69,6 @@ namespace PrivoRio.Signatures
 			package.Close();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static void AddSignableItems(PackageRelationship relationship, ICollection<Uri> partsToSign, ICollection<PackageRelationshipSelector> relationshipsToSign)
 		{
 			PackageRelationshipSelector item = new PackageRelationshipSelector(relationship.SourceUri, PackageRelationshipSelectorType.Id, relationship.Id);
@@ -98,7 +89,6 @@ namespace PrivoRio.Signatures
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static DataObject CreateOfficeObject(string signatureId, string manifestHashAlgorithm)
 		{
 			XmlDocument xmlDocument = new XmlDocument();
@@ -109,7 +99,6 @@ namespace PrivoRio.Signatures
 			return dataObject;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override byte[] Sign()
 		{
 			if (Content == null || Content.Length == 0)
@@ -142,7 +131,6 @@ namespace PrivoRio.Signatures
 			return null;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Sign(out byte[] output)
 		{
 			CertificateHandle certificateHandle = new CertificateHandle();
@@ -150,7 +138,6 @@ namespace PrivoRio.Signatures
 			return Sign(out output, cert);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Sign(out byte[] output, string serial)
 		{
 			CertificateHandle certificateHandle = new CertificateHandle();
@@ -158,7 +145,6 @@ namespace PrivoRio.Signatures
 			return Sign(out output, cert);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Sign(out byte[] output, X509Certificate2 cert)
 		{
 			output = null;
@@ -213,7 +199,6 @@ namespace PrivoRio.Signatures
 			return 5;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static bool VerifyPackage(Package package)
 		{
 			if (package == null)
@@ -235,7 +220,6 @@ namespace PrivoRio.Signatures
 
 		public override int Verify() { return Verify(Content) ? 0 : 1; }
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool Verify(byte[] data)
 		{
 			if (data == null || data.Length == 0)
