@@ -47,9 +47,8 @@ namespace PrivoRio.Signatures
 				throw new ArgumentNullException(StringTable.StringLookup.GetString(28586));
 			}
 			SignedCms signedCms = new SignedCms(new ContentInfo(Content), detached: false);
-			SignedCms signedCms2 = signedCms;
 			CmsSigner signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, certificate);
-			signedCms2.ComputeSignature(signer);
+			signedCms.ComputeSignature(signer);
 			return signedCms.Encode();
 		}
 

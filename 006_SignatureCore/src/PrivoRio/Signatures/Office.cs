@@ -210,7 +210,6 @@ namespace PrivoRio.Signatures
 			{
 				return false;
 			}
-			_ = packageDigitalSignatureManager.HashAlgorithm;
 			if (packageDigitalSignatureManager.VerifySignatures(false) != VerifyResult.Success)
 			{
 				return false;

@@ -406,15 +406,11 @@ namespace PrivoRio.Signatures
         }
         private float HeightForWidth(float width, float height, float target)
         {
-            float num = 0f;
-            num = height / width;
-            return target * num;
+            return target * (height / width);
         }
         private float WidthForHeight(float width, float height, float target)
         {
-            float num = 0f;
-            num = width / height;
-            return target * num;
+            return target * (width / height);
         }
         public DateTime ConvertStringToDateTime(string SigningTime)
         {

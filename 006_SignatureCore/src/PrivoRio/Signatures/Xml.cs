@@ -324,7 +324,7 @@ namespace PrivoRio.Signatures
                 keyInfo.AddClause(new RSAKeyValue((RSA)cert.PublicKey.Key));
 
                 // Create a new KeyInfo X509KeyInfoX509Data object, add the X509 Certificate.
-                var keyInfoX509Data = new KeyInfoX509Data((X509Certificate)cert);
+                var keyInfoX509Data = new KeyInfoX509Data(cert);
 
                 keyInfoX509Data.AddSubjectName(cert.SubjectName.Name);
                 keyInfo.AddClause(keyInfoX509Data);
