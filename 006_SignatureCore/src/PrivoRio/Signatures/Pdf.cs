@@ -219,17 +219,17 @@ namespace PrivoRio.Signatures
                         {
                             if (signAdvanced)
                             {
-                                rect(sap, reader.AcroFields.GetSignatureNames().Count, chain, signer);
-                                twoLansAdvances(sap, chain, certificate, signer);
+                                SetSignatureRectangle(sap, reader.AcroFields.GetSignatureNames().Count, chain, signer);
+                                SetAdvancedAppearance(sap, chain, certificate, signer);
                             }
                             else if (signer != null && signer.SetImageBackground)
                             {
-                                LuSignDocEveryWhere(sap, chain, signer);
+                                SetImageBackgroundAppearance(sap, chain, signer);
                             }
                             else
                             {
-                                rect(sap, reader.AcroFields.GetSignatureNames().Count, chain, signer);
-                                JuSigningPage(sap, chain, signer);
+                                SetSignatureRectangle(sap, reader.AcroFields.GetSignatureNames().Count, chain, signer);
+                                SetAppearance(sap, chain, signer);
                             }
                         }
 
@@ -425,16 +425,16 @@ namespace PrivoRio.Signatures
                         int h = int.Parse(arrHour[0]);
                         int min = int.Parse(arrHour[1]);
                         int s = int.Parse(arrHour[2]);
-                        int m;
-                        int d;
+                        int day;
+                        int month;
                         int y;
                         string[] arrday = arrSign[1].Split('/');
                         if (arrday.Length > 2)
                         {
-                            m = int.Parse(arrday[0]);
-                            d = int.Parse(arrday[1]);
+                            day = int.Parse(arrday[0]);
+                            month = int.Parse(arrday[1]);
                             y = int.Parse(arrday[2]);
-                            return new DateTime(y, d, m, h, min, s);
+                            return new DateTime(y, month, day, h, min, s);
                         }
                     }
                 }
@@ -445,7 +445,7 @@ namespace PrivoRio.Signatures
             }
             return DateTime.Now;
         }
-        private void JuSigningPage(PdfSignatureAppearance sap, IList<Org.BouncyCastle.X509.X509Certificate> chain, PdfSigner signer)
+        private void SetAppearance(PdfSignatureAppearance sap, IList<Org.BouncyCastle.X509.X509Certificate> chain, PdfSigner signer)
         {
             sap.SignDate = DateTime.Now;
             string subject;
@@ -571,7 +571,7 @@ namespace PrivoRio.Signatures
                 sap.Acro6Layers = false;
             }
         }
-        private void twoLansAdvances(PdfSignatureAppearance sap, IList<Org.BouncyCastle.X509.X509Certificate> chain, X509Certificate2 certificate, PdfSigner signer)
+        private void SetAdvancedAppearance(PdfSignatureAppearance sap, IList<Org.BouncyCastle.X509.X509Certificate> chain, X509Certificate2 certificate, PdfSigner signer)
         {
             sap.SignDate = DateTime.Now;
             string contact = "";
@@ -647,18 +647,18 @@ namespace PrivoRio.Signatures
                     contact = contact + ", Ngày ký: " + signingTime.ToString("dd/MM/yyyy");
                 }
             }
-            string exeDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\fonts\\MyTimeNew.ttf";
-            Utils.LOG("ERROR", exeDir);
+            string fontPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\fonts\\MyTimeNew.ttf";
+            Utils.LOG("ERROR", fontPath);
             iTextSharp.text.Font font = null;
-            if (File.Exists(exeDir) == false)
+            if (File.Exists(fontPath) == false)
             {
                 byte[] content = Resources.GetByteArrayResource();
-                string font2 = Path.GetTempPath() + Guid.NewGuid().ToString() + ".ttf";
-                FileUtils.WriteFileFromByte(content, font2);
-                exeDir = font2;
-                tempFontPath = font2;
+                string tempFont = Path.GetTempPath() + Guid.NewGuid().ToString() + ".ttf";
+                FileUtils.WriteFileFromByte(content, tempFont);
+                fontPath = tempFont;
+                tempFontPath = tempFont;
             }
-            if (File.Exists(exeDir) == true)
+            if (File.Exists(fontPath) == true)
             {
                 Utils.LOG("ERROR", "font file exist");
                 if (signer != null && signer.SigTextSize > 0)
@@ -691,7 +691,7 @@ namespace PrivoRio.Signatures
                     g = this.defaultGreen;
                 }
                 color = new BaseColor(r, g, b);
-                font = iTextSharp.text.FontFactory.GetFont(exeDir, "Identity-H", true, (float)(textSize), 0, color);
+                font = iTextSharp.text.FontFactory.GetFont(fontPath, "Identity-H", true, (float)(textSize), 0, color);
                 font.Size = textSize;
                 font.BaseFont.Subset = false;
                 sap.Layer2Font = font;
@@ -739,7 +739,7 @@ namespace PrivoRio.Signatures
                 sap.Acro6Layers = false;
             }
         }
-        private void rect(PdfSignatureAppearance sap,  int size, IList<Org.BouncyCastle.X509.X509Certificate> chain, PdfSigner signer)
+        private void SetSignatureRectangle(PdfSignatureAppearance sap,  int size, IList<Org.BouncyCastle.X509.X509Certificate> chain, PdfSigner signer)
         {
             string subject = CertificateInfo.GetSubjectFields(chain[0]).GetField("CN");
             int subjectLength = subject.Length;
@@ -767,7 +767,7 @@ namespace PrivoRio.Signatures
             }
         }
 
-        private void LuSignDocEveryWhere(PdfSignatureAppearance sap, IList<Org.BouncyCastle.X509.X509Certificate> chain, PdfSigner signer)
+        private void SetImageBackgroundAppearance(PdfSignatureAppearance sap, IList<Org.BouncyCastle.X509.X509Certificate> chain, PdfSigner signer)
         {
             // set sign area
             sap.SetVisibleSignature(new iTextSharp.text.Rectangle(signer.llx, signer.lly, signer.urx, signer.ury), signer.page, null);
@@ -794,10 +794,10 @@ namespace PrivoRio.Signatures
                 sap.Layer2Font = baseFont;
                 sap.Acro6Layers = signer.ValidationOption;
                 iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(Convert.FromBase64String(signer.ImageBase64));
-                float ratio = WidthForHeight(img.Width, img.Height, signer.ury - signer.lly);
-                float ratio1 = HeightForWidth(img.Width, img.Height, signer.urx - signer.llx);
-                img.ScaleToFit(ratio, ratio1);
-                float x = (signer.urx - signer.llx - ratio) / 2;
+                float fitWidth = WidthForHeight(img.Width, img.Height, signer.ury - signer.lly);
+                float fitHeight = HeightForWidth(img.Width, img.Height, signer.urx - signer.llx);
+                img.ScaleToFit(fitWidth, fitHeight);
+                float x = (signer.urx - signer.llx - fitWidth) / 2;
                 img.SetAbsolutePosition(x, imageY);
                 sap.GetLayer(2).AddImage(img);
 
