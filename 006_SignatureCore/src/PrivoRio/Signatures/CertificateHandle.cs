@@ -68,8 +68,8 @@ namespace PrivoRio.Signatures
                         if (usePkcs11)
                         {
                             Pkcs11CryptoToken token = new Pkcs11CryptoToken(null);
-                            int result0 = token.CheckToken();
-                            if (result0 == (int)ErrorCode.ERR_NUMBER_OK)
+                            int tokenStatus = token.CheckToken();
+                            if (tokenStatus == (int)ErrorCode.ERR_NUMBER_OK)
                             {
                                 Utils.LOG(MethodBase.GetCurrentMethod().Name, "File Dll:" + token.curDllName + " Slot:" + token.curSlotID);
                                 List<X509Certificate2> listCert = token.GetObjectCerts(token.curDllName, token.curSlotID); // Get only cert in object

@@ -52,11 +52,11 @@ namespace PrivoRio.Signatures
 
 		private void SignPackage(Package package, X509Certificate2 certificate)
 		{
-			List<Uri> list = new List<Uri>();
-			List<PackageRelationshipSelector> list2 = new List<PackageRelationshipSelector>();
+			List<Uri> partsToSign = new List<Uri>();
+			List<PackageRelationshipSelector> relationshipsToSign = new List<PackageRelationshipSelector>();
 			foreach (PackageRelationship relationship in package.GetRelationshipsByType(StringTable.StringLookup.GetString(28916)))
 			{
-				AddSignableItems(relationship, list, list2);
+				AddSignableItems(relationship, partsToSign, relationshipsToSign);
 			}
 			PackageDigitalSignatureManager packageDigitalSignatureManager = new PackageDigitalSignatureManager(package);
 			packageDigitalSignatureManager.CertificateOption = CertificateEmbeddingOption.InSignaturePart;
@@ -65,7 +65,7 @@ namespace PrivoRio.Signatures
 			string signerId = StringTable.StringLookup.GetString(29084);
 			DataObject[] objects = new DataObject[1] { dataObject };
 			Reference[] additionalReferencesToSign = new Reference[1] { reference };
-			packageDigitalSignatureManager.Sign(list, certificate, list2, signerId, objects, additionalReferencesToSign);
+			packageDigitalSignatureManager.Sign(partsToSign, certificate, relationshipsToSign, signerId, objects, additionalReferencesToSign);
 			package.Close();
 		}
 
@@ -188,10 +188,10 @@ namespace PrivoRio.Signatures
 				Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29364));
 				return 3;
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Utils.LOG(StringTable.StringLookup.GetString(29270), ex2.Message);
-				if (ex2.Message.Contains(StringTable.StringLookup.GetString(28624)) || ex2.Message.Contains(StringTable.StringLookup.GetString(28692)))
+				Utils.LOG(StringTable.StringLookup.GetString(29270), ex.Message);
+				if (ex.Message.Contains(StringTable.StringLookup.GetString(28624)) || ex.Message.Contains(StringTable.StringLookup.GetString(28692)))
 				{
 					return 11;
 				}

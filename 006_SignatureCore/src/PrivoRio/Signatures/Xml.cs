@@ -510,14 +510,14 @@ namespace PrivoRio.Signatures
                 if (dates.Length != 3 || times.Length != 3) return null;
 
                 int day = int.Parse(dates[0]);
-                int mount = int.Parse(dates[1]);
+                int month = int.Parse(dates[1]);
                 int year = int.Parse(dates[2]);
 
                 int hour = int.Parse(times[0]);
                 int minute = int.Parse(times[1]);
                 int second = int.Parse(times[2]);
 
-                var formDate = new DateTime(year, mount, day, hour, minute, second, DateTimeKind.Local);
+                var formDate = new DateTime(year, month, day, hour, minute, second, DateTimeKind.Local);
                 var toDate = formDate.ToUniversalTime();
 
                 return toDate.ToString(Constants.XML_DATE_FORM, System.Globalization.CultureInfo.InvariantCulture);

@@ -71,8 +71,8 @@ namespace PrivoRio.Token
                     List<Slot> slots = pkcs11.GetSlotList(SlotsType.WithTokenPresent);
                     foreach (Slot slot in slots)
                     {
-                        SlotInfo tokenInfo = slot.GetSlotInfo();
-                        if (tokenInfo.SlotFlags.TokenPresent)
+                        SlotInfo slotInfo = slot.GetSlotInfo();
+                        if (slotInfo.SlotFlags.TokenPresent)
                         {
                             TokenInfo token = slot.GetTokenInfo();
                             listToken.Add(token);
@@ -107,8 +107,8 @@ namespace PrivoRio.Token
                     List<Slot> slots = pkcs11.GetSlotList(SlotsType.WithTokenPresent);
                     foreach (Slot slot in slots)
                     {
-                        SlotInfo tokenInfo = slot.GetSlotInfo();
-                        if (tokenInfo.SlotId == slotID && tokenInfo.SlotFlags.TokenPresent)
+                        SlotInfo slotInfo = slot.GetSlotInfo();
+                        if (slotInfo.SlotId == slotID && slotInfo.SlotFlags.TokenPresent)
                         {
                             TokenInfo token = slot.GetTokenInfo();
 
