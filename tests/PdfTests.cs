@@ -275,23 +275,23 @@ namespace Security.Tests
             string config = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Settings.APP_DATA_FOLDER + Settings.FILE_PDF_OPTION_CONFIG;
             File.Delete(config);
             byte[] pdf = MakePdf(2), output;
-            float radio = 0;
+            float scaleRatio = 0;
             int height = 0;
             PdfSigner signer = new PdfSigner { AdvancedCustom = true, page = 2 };
             Assert.Equal(0, SignInDialog(pdf, signer, dialog =>
             {
                 ResizableSelectionBox box = Field<ResizableSelectionBox>(dialog, "pbVisibleDigitalSign");
                 box.SetSelection(new System.Drawing.Rectangle(40, 60, 120, 50));
-                radio = Field<float>(dialog, "radio");
+                scaleRatio = Field<float>(dialog, "scaleRatio");
                 height = box.Height;
-                Field<Button>(dialog, "button9").PerformClick();
+                Field<Button>(dialog, "btnApply").PerformClick();
             }, out output));
             Signatures(output).Single();
-            int llx = (int)(40 / radio), lly = (int)((int)(height - 60 - 50) / radio);
+            int llx = (int)(40 / scaleRatio), lly = (int)((int)(height - 60 - 50) / scaleRatio);
             // the position is the subject's title (T=), not its street (STREET=)
             Assert.Contains(string.Concat("GiamDoc".Select(c => (c - 29).ToString("X4"))), Boxes(output).Single().Item3.Replace("\n", ""));
             Assert.DoesNotContain(string.Concat("LeLoi".Select(c => (c - 29).ToString("X4"))), Boxes(output).Single().Item3.Replace("\n", ""));
-            Assert.Equal(Tuple.Create(2, "[ " + llx + " " + lly + " " + (llx + (int)(120 / radio)) + " " + (lly + (int)(50 / radio)) + " ]"), Tuple.Create(Boxes(output).Single().Item1, Boxes(output).Single().Item2));
+            Assert.Equal(Tuple.Create(2, "[ " + llx + " " + lly + " " + (llx + (int)(120 / scaleRatio)) + " " + (lly + (int)(50 / scaleRatio)) + " ]"), Tuple.Create(Boxes(output).Single().Item1, Boxes(output).Single().Item2));
             PdfSigner saved = JsonConvert.DeserializeObject<PdfSigner>(File.ReadAllText(config));
             Assert.Equal(new[] { 40, 60, 120, 50, 2 }, new[] { saved.llx, saved.lly, saved.urx, saved.ury, saved.page });
 
@@ -313,7 +313,7 @@ namespace Security.Tests
                 };
                 Application.Idle += idle;
                 Field<CheckBox>(dialog, "cbxIsEncryptFile").Checked = true;
-                Field<Button>(dialog, "button9").PerformClick();
+                Field<Button>(dialog, "btnApply").PerformClick();
             }, out output));
             Signatures(output).Single();
             Assert.ThrowsAny<Exception>(() => Boxes(output));

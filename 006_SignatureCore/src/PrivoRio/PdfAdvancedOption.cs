@@ -25,16 +25,16 @@ namespace PrivoRio
 
         private int currentPage = 1; // current page number
 
-        private Bitmap rotate180Bitmap = null;
+        private Bitmap originalBitmap = null;
 
-        private float radio;
+        private float scaleRatio;
 
         private string password;
 
         private bool isApplyConfig;
 
         private System.ComponentModel.IContainer components;
-        private Button button9;
+        private Button btnApply;
         private TableLayoutPanel tableLayoutPanelMain;
         private TableLayoutPanel tableLayoutPanelContent;
         private GroupBox groupBoxPreview;
@@ -292,7 +292,7 @@ namespace PrivoRio
             this.pdfWrapper.RenderPage(this.pbVisibleDigitalSign.Handle);
             this.pdfWrapper.RenderPage(IntPtr.Zero);
             float rateScale = GetScaleRatio(this.Panel_SignPreview.Width, this.Panel_SignPreview.Height, this.pdfWrapper.PageWidth, this.pdfWrapper.PageHeight);
-            this.radio = rateScale;
+            this.scaleRatio = rateScale;
 
             Bitmap pageImage = new Bitmap(this.pdfWrapper.PageWidth, this.pdfWrapper.PageHeight);
             this.pdfWrapper.ClientBounds = new Rectangle(0, 0, this.pdfWrapper.PageWidth, this.pdfWrapper.PageHeight);
@@ -365,18 +365,18 @@ namespace PrivoRio
             this.pbVisibleDigitalSign.Anchor = AnchorStyles.None;
         }
 
-        private void button9_Click(object sender, EventArgs e)
+        private void btnApply_Click(object sender, EventArgs e)
         {
             Rectangle visibleRectangle = this.pbVisibleDigitalSign.GetSelection();
 
             //Because you currently get X,Y Cordinates from top
             //And to create the pdf you you need The cordinates from bottom
             
-            this.pdfSigner.llx = (int)(visibleRectangle.X / radio);
+            this.pdfSigner.llx = (int)(visibleRectangle.X / scaleRatio);
             int heightInPdfFile = (int)(this.pbVisibleDigitalSign.Height - visibleRectangle.Y - visibleRectangle.Height);
-            this.pdfSigner.lly = (int)(heightInPdfFile / radio);
-            this.pdfSigner.urx = this.pdfSigner.llx + (int)(visibleRectangle.Width / radio);
-            this.pdfSigner.ury = this.pdfSigner.lly + (int)(visibleRectangle.Height / radio);
+            this.pdfSigner.lly = (int)(heightInPdfFile / scaleRatio);
+            this.pdfSigner.urx = this.pdfSigner.llx + (int)(visibleRectangle.Width / scaleRatio);
+            this.pdfSigner.ury = this.pdfSigner.lly + (int)(visibleRectangle.Height / scaleRatio);
             this.pdfSigner.page = (int)this.numericUpDown1.Value > 0 ? (int)this.numericUpDown1.Value : 1;
             if (this.chkTsa.Checked)
             {
@@ -411,11 +411,10 @@ namespace PrivoRio
                 this.pdfSigner.ImageBase64 = Convert.ToBase64String(resultImageBytes);
                 this.pdfSigner.ImageResizeBase64 = Convert.ToBase64String(resultImageBytes);
 
-                if (this.rotate180Bitmap != null)
+                if (this.originalBitmap != null)
                 {
-                    Bitmap resultRotateBmImage = rotate180Bitmap;
-                    byte[] resultRotateBmBytes = (byte[])converter.ConvertTo(resultRotateBmImage, typeof(byte[]));
-                    this.pdfSigner.ImageBase64 = Convert.ToBase64String(resultRotateBmBytes);
+                    byte[] originalBytes = (byte[])converter.ConvertTo(this.originalBitmap, typeof(byte[]));
+                    this.pdfSigner.ImageBase64 = Convert.ToBase64String(originalBytes);
                 }
             }
             this.pdfSigner.ValidationOption = this.cbxDSLTAdd.Checked;
@@ -451,7 +450,7 @@ namespace PrivoRio
                 directoryPath + Settings.FILE_PDF_OPTION_CONFIG);
         }
 
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void chkIsVisible_CheckedChanged(object sender, EventArgs e)
         {
             this.chkDisplaySignerCompany.Enabled = this.chkIsVisible.Checked;
             this.chkDisplaySignTime.Enabled = this.chkIsVisible.Checked;
@@ -468,22 +467,22 @@ namespace PrivoRio
             }            
         }
 
-        private void btnH0n90_Click(object sender, EventArgs e)
+        private void rdoTopRight_CheckedChanged(object sender, EventArgs e)
         {
             this.pbVisibleDigitalSign.SnapToLocation(SIG_LOCATION.TopRight);
         }
 
-        private void btnH90_Click(object sender, EventArgs e)
+        private void rdoTopLeft_CheckedChanged(object sender, EventArgs e)
         {
             this.pbVisibleDigitalSign.SnapToLocation(SIG_LOCATION.TopLeft);
         }
 
-        private void btnH180_Click(object sender, EventArgs e)
+        private void rdoBottomRight_CheckedChanged(object sender, EventArgs e)
         {
             this.pbVisibleDigitalSign.SnapToLocation(SIG_LOCATION.BottomRight);
         }
 
-        private void btnH270_Click(object sender, EventArgs e)
+        private void rdoBottomLeft_CheckedChanged(object sender, EventArgs e)
         {
             this.pbVisibleDigitalSign.SnapToLocation(SIG_LOCATION.BottomLeft);
         }
@@ -581,12 +580,12 @@ namespace PrivoRio
             this.CenterPictureBox();
         }
 
-        private void btnPrevStep_Click(object sender, EventArgs e)
+        private void Panel_SignPreview_MouseHover(object sender, EventArgs e)
         {
             this.Panel_SignPreview.Focus();
         }
 
-        private void btnNextStep_Click(object sender, EventArgs e)
+        private void pbVisibleDigitalSign_MouseHover(object sender, EventArgs e)
         {
             this.Panel_SignPreview.Focus();
         }
@@ -618,7 +617,7 @@ namespace PrivoRio
                 
                 float rateScale = GetScaleRatio(this.pictureBox1.Width, this.pictureBox1.Height, resultImage.Width, resultImage.Height);
                 Bitmap resultResizeImage = ResizeBitmap(resultImage, (int)(resultImage.Width * rateScale), (int)(resultImage.Height * rateScale));
-                this.rotate180Bitmap = resultImage;
+                this.originalBitmap = resultImage;
                 this.pictureBox1.Image = resultResizeImage;
             }
         }
@@ -626,7 +625,7 @@ namespace PrivoRio
         private void btnReset_Click(object sender, EventArgs e)
         {
             this.pictureBox1.Image = null;
-            this.rotate180Bitmap = null;
+            this.originalBitmap = null;
         }
 
         private void chkTsa_CheckedChanged(object sender, EventArgs e)
@@ -669,7 +668,7 @@ namespace PrivoRio
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(PdfAdvancedOption));
-            this.button9 = new Button();
+            this.btnApply = new Button();
             this.tableLayoutPanelMain = new TableLayoutPanel();
             this.tableLayoutPanelContent = new TableLayoutPanel();
             this.groupBoxPreview = new GroupBox();
@@ -758,18 +757,18 @@ namespace PrivoRio
             this.tableLayoutPanelButtons.SuspendLayout();
             this.SuspendLayout();
             // 
-            // button9
+            // btnApply
             // 
-            this.button9.Image = global::PrivoRio.Properties.Resources.GetBitmapTwo();
-            this.button9.ImageAlign = ContentAlignment.MiddleLeft;
-            this.button9.Location = new Point(796, 3);
-            this.button9.Name = "button9";
-            this.button9.Size = new Size(77, 26);
-            this.button9.TabIndex = 0;
-            this.button9.Text = "Apply";
-            this.button9.TextAlign = ContentAlignment.MiddleRight;
-            this.button9.UseVisualStyleBackColor = true;
-            this.button9.Click += new EventHandler(this.button9_Click);
+            this.btnApply.Image = global::PrivoRio.Properties.Resources.GetBitmapTwo();
+            this.btnApply.ImageAlign = ContentAlignment.MiddleLeft;
+            this.btnApply.Location = new Point(796, 3);
+            this.btnApply.Name = "btnApply";
+            this.btnApply.Size = new Size(77, 26);
+            this.btnApply.TabIndex = 0;
+            this.btnApply.Text = "Apply";
+            this.btnApply.TextAlign = ContentAlignment.MiddleRight;
+            this.btnApply.UseVisualStyleBackColor = true;
+            this.btnApply.Click += new EventHandler(this.btnApply_Click);
             // 
             // tableLayoutPanelMain
             // 
@@ -839,7 +838,7 @@ namespace PrivoRio
             this.Panel_SignPreview.Name = "Panel_SignPreview";
             this.Panel_SignPreview.Size = new Size(715, 747);
             this.Panel_SignPreview.TabIndex = 48;
-            this.Panel_SignPreview.MouseHover += new EventHandler(this.btnPrevStep_Click);
+            this.Panel_SignPreview.MouseHover += new EventHandler(this.Panel_SignPreview_MouseHover);
             // 
             // pbVisibleDigitalSign
             // 
@@ -850,7 +849,7 @@ namespace PrivoRio
             this.pbVisibleDigitalSign.Size = new Size(504, 592);
             this.pbVisibleDigitalSign.TabIndex = 0;
             this.pbVisibleDigitalSign.TabStop = false;
-            this.pbVisibleDigitalSign.MouseHover += new EventHandler(this.btnNextStep_Click);
+            this.pbVisibleDigitalSign.MouseHover += new EventHandler(this.pbVisibleDigitalSign_MouseHover);
             // 
             // tableLayoutPanelNavigation
             // 
@@ -1219,7 +1218,7 @@ namespace PrivoRio
             this.chkIsVisible.TabIndex = 4;
             this.chkIsVisible.Text = "Visible signature";
             this.chkIsVisible.UseVisualStyleBackColor = true;
-            this.chkIsVisible.CheckedChanged += new EventHandler(this.checkBox1_CheckedChanged);
+            this.chkIsVisible.CheckedChanged += new EventHandler(this.chkIsVisible_CheckedChanged);
             // 
             // cbxIsEncryptFile
             // 
@@ -1455,7 +1454,7 @@ namespace PrivoRio
             this.rdoTopLeft.TabIndex = 3;
             this.rdoTopLeft.Text = "Top left";
             this.rdoTopLeft.UseVisualStyleBackColor = true;
-            this.rdoTopLeft.CheckedChanged += new EventHandler(this.btnH90_Click);
+            this.rdoTopLeft.CheckedChanged += new EventHandler(this.rdoTopLeft_CheckedChanged);
             // 
             // rdoTopRight
             // 
@@ -1467,7 +1466,7 @@ namespace PrivoRio
             this.rdoTopRight.TabIndex = 2;
             this.rdoTopRight.Text = "Top right";
             this.rdoTopRight.UseVisualStyleBackColor = true;
-            this.rdoTopRight.CheckedChanged += new EventHandler(this.btnH0n90_Click);
+            this.rdoTopRight.CheckedChanged += new EventHandler(this.rdoTopRight_CheckedChanged);
             // 
             // rdoBottomLeft
             // 
@@ -1479,7 +1478,7 @@ namespace PrivoRio
             this.rdoBottomLeft.TabIndex = 5;
             this.rdoBottomLeft.Text = "Bottom left";
             this.rdoBottomLeft.UseVisualStyleBackColor = true;
-            this.rdoBottomLeft.CheckedChanged += new EventHandler(this.btnH270_Click);
+            this.rdoBottomLeft.CheckedChanged += new EventHandler(this.rdoBottomLeft_CheckedChanged);
             // 
             // rdoBottomRight
             // 
@@ -1491,7 +1490,7 @@ namespace PrivoRio
             this.rdoBottomRight.TabIndex = 4;
             this.rdoBottomRight.Text = "Bottom right";
             this.rdoBottomRight.UseVisualStyleBackColor = true;
-            this.rdoBottomRight.CheckedChanged += new EventHandler(this.btnH180_Click);
+            this.rdoBottomRight.CheckedChanged += new EventHandler(this.rdoBottomRight_CheckedChanged);
             // 
             // tableLayoutPanelPage
             // 
@@ -1539,7 +1538,7 @@ namespace PrivoRio
             this.tableLayoutPanelButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120F));
             this.tableLayoutPanelButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120F));
             this.tableLayoutPanelButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 20F));
-            this.tableLayoutPanelButtons.Controls.Add(this.button9, 1, 0);
+            this.tableLayoutPanelButtons.Controls.Add(this.btnApply, 1, 0);
             this.tableLayoutPanelButtons.Controls.Add(this.btnExit, 2, 0);
             this.tableLayoutPanelButtons.Dock = DockStyle.Fill;
             this.tableLayoutPanelButtons.Location = new Point(3, 832);
