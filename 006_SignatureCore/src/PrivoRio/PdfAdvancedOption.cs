@@ -759,7 +759,7 @@ namespace PrivoRio
             // 
             // btnApply
             // 
-            this.btnApply.Image = global::PrivoRio.Properties.Resources.GetBitmapTwo();
+            this.btnApply.Image = global::PrivoRio.Properties.Resources.GetApplyIcon();
             this.btnApply.ImageAlign = ContentAlignment.MiddleLeft;
             this.btnApply.Location = new Point(796, 3);
             this.btnApply.Name = "btnApply";
@@ -870,7 +870,7 @@ namespace PrivoRio
             // btnPreviousSizeUp
             // 
             this.btnPreviousSizeUp.Dock = DockStyle.Right;
-            this.btnPreviousSizeUp.Image = global::PrivoRio.Properties.Resources.GetBitmapSix();
+            this.btnPreviousSizeUp.Image = global::PrivoRio.Properties.Resources.GetPreviousPageIcon();
             this.btnPreviousSizeUp.Location = new Point(289, 3);
             this.btnPreviousSizeUp.Name = "btnPreviousSizeUp";
             this.btnPreviousSizeUp.Size = new Size(46, 28);
@@ -881,7 +881,7 @@ namespace PrivoRio
             // btnNextSizeUp
             // 
             this.btnNextSizeUp.Dock = DockStyle.Left;
-            this.btnNextSizeUp.Image = global::PrivoRio.Properties.Resources.GetBitmapSeven();
+            this.btnNextSizeUp.Image = global::PrivoRio.Properties.Resources.GetNextPageIcon();
             this.btnNextSizeUp.Location = new Point(378, 3);
             this.btnNextSizeUp.Name = "btnNextSizeUp";
             this.btnNextSizeUp.Size = new Size(46, 28);
@@ -964,7 +964,7 @@ namespace PrivoRio
             // btnSelectImage
             // 
             this.btnSelectImage.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            this.btnSelectImage.Image = global::PrivoRio.Properties.Resources.GetBitmapFive();
+            this.btnSelectImage.Image = global::PrivoRio.Properties.Resources.GetSelectImageIcon();
             this.btnSelectImage.Location = new Point(145, 6);
             this.btnSelectImage.Name = "btnSelectImage";
             this.btnSelectImage.Size = new Size(44, 22);
@@ -987,7 +987,7 @@ namespace PrivoRio
             // btnReset
             // 
             this.btnReset.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            this.btnReset.Image = global::PrivoRio.Properties.Resources.GetBitmapEight();
+            this.btnReset.Image = global::PrivoRio.Properties.Resources.GetResetIcon();
             this.btnReset.Location = new Point(215, 6);
             this.btnReset.Name = "btnReset";
             this.btnReset.Size = new Size(46, 22);
@@ -1550,7 +1550,7 @@ namespace PrivoRio
             // 
             // btnExit
             // 
-            this.btnExit.Image = global::PrivoRio.Properties.Resources.GetBitmapFour();
+            this.btnExit.Image = global::PrivoRio.Properties.Resources.GetExitIcon();
             this.btnExit.ImageAlign = ContentAlignment.MiddleLeft;
             this.btnExit.Location = new Point(916, 3);
             this.btnExit.Name = "btnExit";

@@ -8,7 +8,7 @@ namespace PrivoRio.Properties
         /// <summary>
         /// The Office signature object (SignatureInfoV1): {0} the signature id, {1} the manifest hash algorithm.
         /// </summary>
-        public static string GetStringResource()
+        public static string GetOfficeObjectTemplate()
         {
             return "<Object xmlns=\"http://www.w3.org/2000/09/xmldsig#\"><SignatureProperties>"
                 + "<SignatureProperty Id=\"idOfficeV1Details\" Target=\"#{0}\">"
@@ -24,7 +24,7 @@ namespace PrivoRio.Properties
         /// <summary>
         /// TrueType font for the signature text, Vietnamese included: DejaVu Sans (DejaVuSans.LICENSE.txt), embedded.
         /// </summary>
-        public static byte[] GetByteArrayResource()
+        public static byte[] GetSignatureFont()
         {
             using (Stream stream = typeof(Resources).Assembly.GetManifestResourceStream("PrivoRio.Properties.DejaVuSans.ttf"))
             using (MemoryStream memoryStream = new MemoryStream())
@@ -35,11 +35,11 @@ namespace PrivoRio.Properties
         }
 
         // Button images of the PdfAdvancedOption dialog: blank placeholders
-        public static Bitmap GetBitmapTwo() { return new Bitmap(16, 16); }
-        public static Bitmap GetBitmapFour() { return new Bitmap(16, 16); }
-        public static Bitmap GetBitmapFive() { return new Bitmap(16, 16); }
-        public static Bitmap GetBitmapSix() { return new Bitmap(16, 16); }
-        public static Bitmap GetBitmapSeven() { return new Bitmap(16, 16); }
-        public static Bitmap GetBitmapEight() { return new Bitmap(16, 16); }
+        public static Bitmap GetApplyIcon() { return new Bitmap(16, 16); }
+        public static Bitmap GetExitIcon() { return new Bitmap(16, 16); }
+        public static Bitmap GetSelectImageIcon() { return new Bitmap(16, 16); }
+        public static Bitmap GetPreviousPageIcon() { return new Bitmap(16, 16); }
+        public static Bitmap GetNextPageIcon() { return new Bitmap(16, 16); }
+        public static Bitmap GetResetIcon() { return new Bitmap(16, 16); }
     }
 }

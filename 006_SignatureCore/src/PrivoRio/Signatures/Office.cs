@@ -92,7 +92,7 @@ namespace PrivoRio.Signatures
 		private static DataObject CreateOfficeObject(string signatureId, string manifestHashAlgorithm)
 		{
 			XmlDocument xmlDocument = new XmlDocument();
-			xmlDocument.LoadXml(string.Format(Resources.GetStringResource(), signatureId, manifestHashAlgorithm));
+			xmlDocument.LoadXml(string.Format(Resources.GetOfficeObjectTemplate(), signatureId, manifestHashAlgorithm));
 			DataObject dataObject = new DataObject();
 			dataObject.LoadXml(xmlDocument.DocumentElement);
 			dataObject.Id = StringTable.StringLookup.GetString(29238);

@@ -472,7 +472,7 @@ namespace PrivoRio.Signatures
             iTextSharp.text.Font font = null;
             if (!File.Exists(fontPath))
             {
-                byte[] content = Resources.GetByteArrayResource();
+                byte[] content = Resources.GetSignatureFont();
                 string tempFont = Path.GetTempPath() + Guid.NewGuid().ToString() + ".ttf";
                 FileUtils.WriteFileFromByte(content, tempFont);
                 fontPath = tempFont;
@@ -652,7 +652,7 @@ namespace PrivoRio.Signatures
             iTextSharp.text.Font font = null;
             if (File.Exists(fontPath) == false)
             {
-                byte[] content = Resources.GetByteArrayResource();
+                byte[] content = Resources.GetSignatureFont();
                 string tempFont = Path.GetTempPath() + Guid.NewGuid().ToString() + ".ttf";
                 FileUtils.WriteFileFromByte(content, tempFont);
                 fontPath = tempFont;
