@@ -71,30 +71,30 @@ namespace PrivoRio.Signatures
 			output = null;
 			if (Content == null || Content.Length == 0)
 			{
-				return 1;
+				return (int)SIGNING_RESULT.sigBadInput;
 			}
 			if (cert == null)
 			{
-				return 2;
+				return (int)SIGNING_RESULT.sigBadKey;
 			}
 			if (cert.PrivateKey == null)
 			{
-				return 4;
+				return (int)SIGNING_RESULT.sigNotFoundPrvKey;
 			}
 			try
 			{
 				output = cert.GetRSAPrivateKey().SignHash(Content, new HashAlgorithmName(StringTable.StringLookup.GetString(28612)), RSASignaturePadding.Pkcs1);
-				return 0;
+				return (int)SIGNING_RESULT.sigSuccess;
 			}
 			catch (Exception ex)
 			{
 				if (ex.Message.Contains(StringTable.StringLookup.GetString(28624)) || ex.Message.Contains(StringTable.StringLookup.GetString(28692)))
 				{
-					return 11;
+					return (int)SIGNING_RESULT.sigUserCancel;
 				}
 				Utils.LOG(StringTable.StringLookup.GetString(28730), ex.Message);
 			}
-			return 3;
+			return (int)SIGNING_RESULT.sigSigningFailed;
 		}
 
 		public int SignData(out byte[] output, X509Certificate2 cert)
@@ -102,26 +102,26 @@ namespace PrivoRio.Signatures
 			output = null;
 			if (Content == null || Content.Length == 0)
 			{
-				return 1;
+				return (int)SIGNING_RESULT.sigBadInput;
 			}
 			if (cert == null)
 			{
-				return 2;
+				return (int)SIGNING_RESULT.sigBadKey;
 			}
 			if (cert.PrivateKey == null)
 			{
-				return 4;
+				return (int)SIGNING_RESULT.sigNotFoundPrvKey;
 			}
 			try
 			{
 				output = cert.GetRSAPrivateKey().SignData(Content, new HashAlgorithmName(StringTable.StringLookup.GetString(28612)), RSASignaturePadding.Pkcs1);
-				return 0;
+				return (int)SIGNING_RESULT.sigSuccess;
 			}
 			catch (Exception ex)
 			{
 				Utils.LOG(StringTable.StringLookup.GetString(28730), ex.Message);
 			}
-			return 3;
+			return (int)SIGNING_RESULT.sigSigningFailed;
 		}
 
 		public int Sign(out byte[] output, X509Certificate2 certificate)
@@ -129,17 +129,17 @@ namespace PrivoRio.Signatures
 			output = null;
 			if (Content == null || Content.Length == 0)
 			{
-				return 1;
+				return (int)SIGNING_RESULT.sigBadInput;
 			}
 			if (certificate == null)
 			{
 				Utils.LOG(StringTable.StringLookup.GetString(28758), StringTable.StringLookup.GetString(28778));
-				return 2;
+				return (int)SIGNING_RESULT.sigBadKey;
 			}
 			if (certificate.PrivateKey == null)
 			{
 				Utils.LOG(StringTable.StringLookup.GetString(28758), StringTable.StringLookup.GetString(28824));
-				return 4;
+				return (int)SIGNING_RESULT.sigNotFoundPrvKey;
 			}
 			try
 			{
@@ -148,20 +148,20 @@ namespace PrivoRio.Signatures
 				signer.IncludeOption = X509IncludeOption.EndCertOnly;
 				signedCms.ComputeSignature(signer, silent: false);
 				output = signedCms.Encode();
-				return 0;
+				return (int)SIGNING_RESULT.sigSuccess;
 			}
 			catch (Exception ex)
 			{
 				Utils.LOG(StringTable.StringLookup.GetString(28758), ex.Message);
 				if (ex.Message.Contains(StringTable.StringLookup.GetString(28624)) || ex.Message.Contains(StringTable.StringLookup.GetString(28692)))
 				{
-					return 11;
+					return (int)SIGNING_RESULT.sigUserCancel;
 				}
 			}
-			return 3;
+			return (int)SIGNING_RESULT.sigSigningFailed;
 		}
 
-		public override int Verify() { return Verify(Content, DateTime.Now) ? 0 : 1; }
+		public override int Verify() { return Verify(Content, DateTime.Now) ? (int)VALIDATE_RESULT.verifySuccess : (int)VALIDATE_RESULT.verifyFailed; }
 
 		public bool Verify(byte[] input, DateTime validateTime)
 		{

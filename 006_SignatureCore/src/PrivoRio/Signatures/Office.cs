@@ -151,7 +151,7 @@ namespace PrivoRio.Signatures
 			if (Content == null || Content.Length == 0)
 			{
 				Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29398));
-				return 13;
+				return (int)SIGNING_RESULT.sigInputNull;
 			}
 			try
 			{
@@ -166,37 +166,37 @@ namespace PrivoRio.Signatures
 				{
 					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29452));
 					Utils.LOG(StringTable.StringLookup.GetString(29270), ex.Message);
-					return 1;
+					return (int)SIGNING_RESULT.sigBadInput;
 				}
 				if (cert == null)
 				{
 					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(28778));
-					return 2;
+					return (int)SIGNING_RESULT.sigBadKey;
 				}
 				if (cert.PrivateKey == null)
 				{
 					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(28824));
-					return 4;
+					return (int)SIGNING_RESULT.sigNotFoundPrvKey;
 				}
 				SignPackage(package, cert);
 				output = memoryStream.ToArray();
 				if (Verify(output))
 				{
 					Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29328));
-					return 0;
+					return (int)SIGNING_RESULT.sigSuccess;
 				}
 				Utils.LOG(StringTable.StringLookup.GetString(29270), StringTable.StringLookup.GetString(29364));
-				return 3;
+				return (int)SIGNING_RESULT.sigSigningFailed;
 			}
 			catch (Exception ex)
 			{
 				Utils.LOG(StringTable.StringLookup.GetString(29270), ex.Message);
 				if (ex.Message.Contains(StringTable.StringLookup.GetString(28624)) || ex.Message.Contains(StringTable.StringLookup.GetString(28692)))
 				{
-					return 11;
+					return (int)SIGNING_RESULT.sigUserCancel;
 				}
 			}
-			return 5;
+			return (int)SIGNING_RESULT.sigUnknow;
 		}
 
 		private static bool VerifyPackage(Package package)
@@ -217,7 +217,7 @@ namespace PrivoRio.Signatures
 			return true;
 		}
 
-		public override int Verify() { return Verify(Content) ? 0 : 1; }
+		public override int Verify() { return Verify(Content) ? (int)VALIDATE_RESULT.verifySuccess : (int)VALIDATE_RESULT.verifyFailed; }
 
 		public bool Verify(byte[] data)
 		{

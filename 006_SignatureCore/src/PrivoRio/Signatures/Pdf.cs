@@ -69,7 +69,7 @@ namespace PrivoRio.Signatures
             try
             {
                 List<string> names = reader.AcroFields.GetSignatureNames();
-                return names.Count == 0 ? 2 : names.All(name => reader.AcroFields.VerifySignature(name).Verify()) ? 0 : 1;
+                return names.Count == 0 ? (int)VALIDATE_RESULT.verifyNotFoundSig : names.All(name => reader.AcroFields.VerifySignature(name).Verify()) ? (int)VALIDATE_RESULT.verifySuccess : (int)VALIDATE_RESULT.verifyFailed;
             }
             finally
             {
@@ -94,17 +94,17 @@ namespace PrivoRio.Signatures
             if (this.data == null || this.data.Length == 0)
             {
                 Utils.LOG("ERROR", "Dữ liệu đầu vào\nĐọc dữ liệu từ: file chữ ký/ mass Data...");
-                return 1;
+                return (int)SIGNING_RESULT.sigBadInput;
             }
             if (certificate == null)
             {
                 Utils.LOG("ERROR", "Không lấy được chứng thư");
-                return 2;
+                return (int)SIGNING_RESULT.sigBadKey;
             }
             if (certificate.PrivateKey == null)
             {
                 Utils.LOG("ERROR", "Không lấy được khóa bí mật chứng thư");
-                return 4;
+                return (int)SIGNING_RESULT.sigNotFoundPrvKey;
             }
             PdfReader reader = null;
 
@@ -122,7 +122,7 @@ namespace PrivoRio.Signatures
                 if (signer != null && reader != null && signer.page > reader.NumberOfPages)
                 {
                     Utils.LOG("ERROR", "Trang hiển thị chữ ký vượt số trang của tài liệu");
-                    return 7;
+                    return (int)SIGNING_RESULT.sigPDFPageNumberNotAllow;
                 }
                 bool setAdvancedConfig = false;
                 if (signer != null && signer.AdvancedCustom)
@@ -147,14 +147,14 @@ namespace PrivoRio.Signatures
                             }
                             else
                             {
-                                return 12;
+                                return (int)SIGNING_RESULT.sigPDFCantEncryptFile;
                             }
                         }
                     }
                     else
                     {
                         output = null;
-                        return 11;
+                        return (int)SIGNING_RESULT.sigUserCancel;
                     }
                 }
                 return Sign(reader, signer, chain, certificate, setAdvancedConfig, out output);
@@ -191,7 +191,7 @@ namespace PrivoRio.Signatures
                     return this.Sign(reader, signer, chain, certificate, false  ,out output);
 
                 }
-                return 3;
+                return (int)SIGNING_RESULT.sigSigningFailed;
             }
             finally
             {
@@ -233,7 +233,7 @@ namespace PrivoRio.Signatures
                             }
                         }
 
-                        int errorCode = 3;
+                        int errorCode = (int)SIGNING_RESULT.sigSigningFailed;
 
                         if (signer == null)
                         {
@@ -247,14 +247,14 @@ namespace PrivoRio.Signatures
                             return errorCode;
                         }
                         output = os.ToArray();
-                        return 0;
+                        return (int)SIGNING_RESULT.sigSuccess;
                     }
                 }
             }
             catch (Exception error)
             {
                 Utils.LOG("ERROR", error.Message);
-                return 3;
+                return (int)SIGNING_RESULT.sigSigningFailed;
             }
             finally
             {
@@ -295,7 +295,7 @@ namespace PrivoRio.Signatures
                 {
                     return 11;
                 }
-                return 3;
+                return (int)SIGNING_RESULT.sigSigningFailed;
             }
             return 1;
         }
@@ -304,7 +304,7 @@ namespace PrivoRio.Signatures
             output = null;
             if (signer.PagesArray == null || signer.PagesArray.Length == 0)
             {
-                return 6;
+                return (int)SIGNING_RESULT.sigMultiplePagesNotfound;
             }
             try
             {
@@ -316,9 +316,9 @@ namespace PrivoRio.Signatures
                     int result = Sign(out tempOut, certificate, signer);
                     if (result != 0)
                     {
-                        if (result == 7 && count > 0)
+                        if (result == (int)SIGNING_RESULT.sigPDFPageNumberNotAllow && count > 0)
                         {
-                            result = 0;
+                            result = (int)SIGNING_RESULT.sigSuccess;
                         }
                         return result;
                     }
@@ -329,13 +329,13 @@ namespace PrivoRio.Signatures
                         output = tempOut;
                     }
                 }
-                return 0;
+                return (int)SIGNING_RESULT.sigSuccess;
             }
             catch (Exception error)
             {
                 Utils.LOG("ERROR", error.Message);
             }
-            return 5;
+            return (int)SIGNING_RESULT.sigUnknow;
         }
 
 

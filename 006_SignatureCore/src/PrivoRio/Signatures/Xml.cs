@@ -65,7 +65,7 @@ namespace PrivoRio.Signatures
                     var clientHelper = new CertificateHandle();
                     var cert = clientHelper.LoadCertificateFromWindowsStore();
 
-                    if (Sign(out output, cert, null) == 0)
+                    if (Sign(out output, cert, null) == (int)SIGNING_RESULT.sigSuccess)
                         return output;
                 }
                 catch (Exception e)
@@ -109,14 +109,14 @@ namespace PrivoRio.Signatures
                 if (data == null || data.Length == 0)
                 {
                     Utils.LOG("XML.Sign", "data.null");
-                    return 1;
+                    return (int)SIGNING_RESULT.sigBadInput;
                 }
 
                 if(xmlSigner != null && xmlSigner.ValidateBefore)
                 {
-                    if(VerifySignature(data) == 1)
+                    if(VerifySignature(data) == (int)VALIDATE_RESULT.verifyFailed)
                     {
-                        return 10;
+                        return (int)SIGNING_RESULT.sigDataIncludeSigInvalid;
                     }
                 }
 
@@ -138,13 +138,13 @@ namespace PrivoRio.Signatures
                     if (xmlDoc == null)
                     {
                         Utils.LOG("XML.Sign", "xmlDoc.null");
-                        return 1;
+                        return (int)SIGNING_RESULT.sigBadInput;
                     }
                 }
                 catch (Exception e)
                 {
                     Utils.LOG("XML.Sign", e.Message);
-                    return 1;
+                    return (int)SIGNING_RESULT.sigBadInput;
                 }
 
 
@@ -169,12 +169,12 @@ namespace PrivoRio.Signatures
                 if (cert == null)
                 {
                     Utils.LOG("XML.Sign", "cert.null");
-                    return 2;
+                    return (int)SIGNING_RESULT.sigBadKey;
                 }
                 if (cert.PrivateKey == null)
                 {
                     Utils.LOG("XML.Sign", "cert.privatekey.null");
-                    return 4;
+                    return (int)SIGNING_RESULT.sigNotFoundPrvKey;
                 }
 
                 signedXml.SigningKey = cert.GetRSAPrivateKey();
@@ -197,7 +197,7 @@ namespace PrivoRio.Signatures
                     XmlNodeList lstNode = xmlDoc.GetElementsByTagName(xmlSigner.TagSigning);
                     if (lstNode == null || lstNode.Count == 0)
                     {
-                        return 8;
+                        return (int)SIGNING_RESULT.sigXmlNotFoundTagName;
                     }
 
                     XmlNode node1 = null;
@@ -253,7 +253,7 @@ namespace PrivoRio.Signatures
                     }
 
                     if (String.IsNullOrEmpty(pId))
-                        return 9;
+                        return (int)SIGNING_RESULT.sigXmlCantRefID;
 
 
                     Reference reference1 = new Reference("#" + pId);
@@ -361,7 +361,7 @@ namespace PrivoRio.Signatures
 
                 output = Encoding.UTF8.GetBytes(xmlDoc.OuterXml);
 
-                return 0;
+                return (int)SIGNING_RESULT.sigSuccess;
             }
             catch (Exception e)
             {
@@ -374,7 +374,7 @@ namespace PrivoRio.Signatures
                     //Khong tim thay cert
                     return 11;
                 //Lỗi khi ký
-                return 3;
+                return (int)SIGNING_RESULT.sigSigningFailed;
 
             }
         }
@@ -409,7 +409,7 @@ namespace PrivoRio.Signatures
         {
             if (signedData == null)
             {
-                return 3;
+                return (int)VALIDATE_RESULT.verifyBadInput;
             }
             var doc = new XmlDocument();
             doc.XmlResolver = null;
@@ -420,7 +420,7 @@ namespace PrivoRio.Signatures
 
             if (nodeList == null || nodeList.Count == 0)
             {
-                return 2;
+                return (int)VALIDATE_RESULT.verifyNotFoundSig;
             }
 
             signedXml.LoadXml((XmlElement) nodeList[0]);
@@ -430,9 +430,9 @@ namespace PrivoRio.Signatures
             X509Chain chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             if (cert != null && signedXml.CheckSignature(cert, true) && chain.Build(cert))
-                return 0;
+                return (int)VALIDATE_RESULT.verifySuccess;
 
-            return 1;
+            return (int)VALIDATE_RESULT.verifyFailed;
 
         }
 
