@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using WebSockets.Common;
 
 namespace FileLogging
@@ -11,7 +10,6 @@ namespace FileLogging
                           Environment.SpecialFolder.ApplicationData) + "\\SmartSignPlugin\\log\\", 
                           DateTime.Now.ToString("yyyy-MM-dd hh-mm-ss") + ".logger.txt");
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void AppendLogLine(string source, string message)
         {
             try
@@ -25,27 +23,22 @@ namespace FileLogging
             {
             }
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Information(Type type, string message, params object[] args)
         {
             AppendLogLine(type.ToString(), string.Format(message, args));
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Information(string source, string message, params object[] args)
         {
             AppendLogLine(source, string.Format(message, args));
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Warning(Type type, string message, params object[] args)
         {
             AppendLogLine(type.ToString(), string.Format(message, args));
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Error(Type type, string message, params object[] args)
         {
             AppendLogLine(type.ToString(), string.Format(message, args));
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Error(Type type, Exception exception)
         {
             AppendLogLine(type.ToString(), string.Format("Exception {0}", exception));

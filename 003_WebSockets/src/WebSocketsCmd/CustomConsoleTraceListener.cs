@@ -1,12 +1,10 @@
 using System.Diagnostics;
 using System;
-using System.Runtime.CompilerServices;
 
 namespace WebSocketsCmd
 {
     public class CustomConsoleTraceListener : TraceListener
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
         {
             string message = string.Format(format, args);
@@ -41,19 +39,16 @@ namespace WebSocketsCmd
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
         {
             this.TraceEvent(eventCache, source, eventType, id, "{0}", new object[] { message });
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void WriteLine(string message)
         {
             Console.WriteLine(message);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Write(string message)
         {
             Console.Write(message);

@@ -1,6 +1,5 @@
 using System.CodeDom.Compiler;
 using System.Configuration;
-using System.Runtime.CompilerServices;
 
 namespace WebSocketsCmd.Properties
 {
@@ -10,13 +9,11 @@ namespace WebSocketsCmd.Properties
         private static Settings defaultInstance;
         public static Settings Default
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return defaultInstance;
             }
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static Settings() { defaultInstance = (Settings)Synchronized(new Settings()); }
     }
 }

@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -53,7 +52,6 @@ namespace WebSocketsCmd.Server
 		public static List<string> IgnoreListFiles { get; set; } = null;
 
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string CreateJsonResult(int code, string baseData, string errDesc)
 		{
 			string cont = string.Format("{{\"code\": \"{0}\", \"content\": \"{1}\", \"message\": \"{2}\"}}", code, baseData, errDesc);
@@ -61,7 +59,6 @@ namespace WebSocketsCmd.Server
 			return json;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string CreateJsonResult(int code, string baseData, string type, string errDesc)
 		{
 			string cont = string.Format("{{\"code\": \"{0}\", \"content\": \"{1}\", \"type\": \"{2}\", \"message\": \"{3}\"}}", new object[] { code, baseData, type, errDesc });
@@ -69,7 +66,6 @@ namespace WebSocketsCmd.Server
 			return json;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string CreateJsonResult(int code, string baseData, string type, string errDesc, string serial)
 		{
 			DataResponse dataRes = new DataResponse(code, baseData, type, errDesc, serial);
@@ -79,19 +75,16 @@ namespace WebSocketsCmd.Server
 			return json;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private string CreateResult(int returnCode, byte[] data)
 		{
 			return CreateResult(returnCode, data, null);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private string CreateResult(int returnCode, byte[] data, string type)
 		{
 			return CreateResult(returnCode, data, type, null);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private string CreateResult(int returnCode, byte[] data, string type, string serial)
 		{
 			string strResponse = "";
@@ -158,7 +151,6 @@ namespace WebSocketsCmd.Server
 			return strResponse;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static List<string> JArrayToArray(JArray jArr)
 		{
 			List<string> theList = new List<string>();
@@ -170,7 +162,6 @@ namespace WebSocketsCmd.Server
 			return theList;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public DocumentSigner(IWebSocketLogger logger)
 		{
 			LICENSE_OVER_LIMIT = "{\"status\" : \"ERR_LICENSE_OVER_LIMIT\"}";
@@ -179,7 +170,6 @@ namespace WebSocketsCmd.Server
 			this.logger = logger;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public DocumentSigner()
 		{
 			LICENSE_OVER_LIMIT = "{\"status\" : \"ERR_LICENSE_OVER_LIMIT\"}";
@@ -188,7 +178,6 @@ namespace WebSocketsCmd.Server
 			DocumentSigner.IsLicenseChecked = false;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SignXML(JArray jArray)
 		{
 			List<string> args = JArrayToArray(jArray);
@@ -226,7 +215,6 @@ namespace WebSocketsCmd.Server
 			return CreateResult(returnCode, theResultData);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SignCMS(JArray jArray)
 		{
 			List<string> args = JArrayToArray(jArray);
@@ -238,7 +226,6 @@ namespace WebSocketsCmd.Server
 		}
 
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SignHash(JArray jArray)
 		{
 			List<string> args = JArrayToArray(jArray);
@@ -252,7 +239,6 @@ namespace WebSocketsCmd.Server
 			return CreateResult(returnCode, theResultData);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SignPDF(JArray jArray)
 		{
 			byte[] theResultData = null;
@@ -291,7 +277,6 @@ namespace WebSocketsCmd.Server
 		}
 
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SignPDFMutilplePages(JArray jArray)
 		{
 			byte[] theResultData = null;
@@ -314,7 +299,6 @@ namespace WebSocketsCmd.Server
 			return CreateResult(returnCode, theResultData);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SignOffice(JArray jArray)
 		{
 			List<string> args = JArrayToArray(jArray);
@@ -325,7 +309,6 @@ namespace WebSocketsCmd.Server
 			return CreateResult(returnCode, theResultData);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SinArrData(JArray jArray)
 		{
 			List<string> ls = new List<string>();
@@ -427,7 +410,6 @@ namespace WebSocketsCmd.Server
 			return new JsonConverter().ConvertObjectToJsonString<List<string>>(ls);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SinArrDataAdvanced(JArray jArray)
 		{
 			try
@@ -604,7 +586,6 @@ namespace WebSocketsCmd.Server
 			return JsonConvert.SerializeObject(lsError);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string Base64Encode(byte[] plainText)
 		{
 			if (plainText == null)
@@ -614,7 +595,6 @@ namespace WebSocketsCmd.Server
 			return System.Convert.ToBase64String(plainText);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string Base64Decode(string base64EncodedData)
 		{
 			if (base64EncodedData == null)
@@ -625,7 +605,6 @@ namespace WebSocketsCmd.Server
 			return System.Text.Encoding.UTF8.GetString(base64EncodedBytes);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected static bool IsFileLocked(FileInfo file)
 		{
 			FileStream stream = null;
@@ -652,7 +631,6 @@ namespace WebSocketsCmd.Server
 			return false;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string ChooseFile()
 		{
 			string result = "";
@@ -706,7 +684,6 @@ namespace WebSocketsCmd.Server
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SetLicenseKey(JArray jArray)
 		{
 			List<string> ls = JArrayToArray(jArray);
@@ -728,7 +705,6 @@ namespace WebSocketsCmd.Server
 			return CreateJsonResult(1, "", message);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SignMessage(JArray jArray)
 		{
 			List<string> ls = JArrayToArray(jArray);
@@ -742,7 +718,6 @@ namespace WebSocketsCmd.Server
 		}
 
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int ValidateCertificate(JArray jArray)
 		{
 			try
@@ -759,7 +734,6 @@ namespace WebSocketsCmd.Server
 		}
 
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int ValidateCertificateBase64(JArray jArray)
 		{
 			try
@@ -775,7 +749,6 @@ namespace WebSocketsCmd.Server
 			return 1;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int CheckValidTime(JArray jArray)
 		{
 			try
@@ -791,7 +764,6 @@ namespace WebSocketsCmd.Server
 			return 1;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int CheckValidTimeBase64(JArray jArray)
 		{
 			try
@@ -807,7 +779,6 @@ namespace WebSocketsCmd.Server
 			return 1;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int CheckOCSP(JArray jArray)
 		{
 			try
@@ -824,7 +795,6 @@ namespace WebSocketsCmd.Server
 		}
 
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int CheckOCSPBase64(JArray jArray)
 		{
 			try
@@ -840,7 +810,6 @@ namespace WebSocketsCmd.Server
 			return 1;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int CheckCRL(JArray jArray)
 		{
 			try
@@ -857,7 +826,6 @@ namespace WebSocketsCmd.Server
 		}
 
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int CheckCRLBase64(JArray jArray)
 		{
 			try
@@ -873,7 +841,6 @@ namespace WebSocketsCmd.Server
 			return 1;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int ShowCertificateViewer(JArray jArray)
 		{
 			try
@@ -889,7 +856,6 @@ namespace WebSocketsCmd.Server
 			return 0;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SetLanguage(JArray jArray)
 		{
 			List<string> ls = JArrayToArray(jArray);
@@ -901,7 +867,6 @@ namespace WebSocketsCmd.Server
 			return CreateJsonResult(1, "", Logger.SUCCESS);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SetGetCertFromUsbToken(JArray jArray)
 		{
 			List<string> ls = JArrayToArray(jArray);
@@ -921,7 +886,6 @@ namespace WebSocketsCmd.Server
 			return CreateJsonResult(1, "", Logger.SUCCESS);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SetGetCertByPkcs11(JArray jArray)
 		{
 			List<string> ls = JArrayToArray(jArray);
@@ -941,7 +905,6 @@ namespace WebSocketsCmd.Server
 			return CreateJsonResult(1, "", Logger.SUCCESS);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string SetShowCertListDialog(JArray jArray)
 		{
 			List<string> ls = JArrayToArray(jArray);
@@ -961,7 +924,6 @@ namespace WebSocketsCmd.Server
 			return CreateJsonResult(1, "", "Thiết lập thành công");
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int CheckToken()
 		{
 			try
@@ -975,7 +937,6 @@ namespace WebSocketsCmd.Server
 			return -1;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string GetCertInfo(JArray jArray)
 		{
 			List<string> ls = JArrayToArray(jArray);

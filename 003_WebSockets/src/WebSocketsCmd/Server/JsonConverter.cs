@@ -6,14 +6,12 @@ using System.IO;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
 using PrivoRio.Common;
-using System.Runtime.CompilerServices;
 
 namespace WebSocketsCmd.Server
 {
     public class JsonConverter
     {
         public string ConvertObjectToJsonString<T>(T obj) { return ConvertObjectToJsonString((object)obj); }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string ConvertObjectToJsonString(object obj)
         {
             string json = null;
@@ -60,7 +58,6 @@ namespace WebSocketsCmd.Server
             return json;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public T ConvertStringToObject<T>(string text)
         {
             try
@@ -111,7 +108,6 @@ namespace WebSocketsCmd.Server
             GC.Collect();
             return (default(T));
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] DecodeBase64(string input)
         {
             byte[] data = null;
@@ -137,7 +133,6 @@ namespace WebSocketsCmd.Server
             return data;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Encode(string inFileName, string outFileName)
         {
             var tsf = new ToBase64Transform();
@@ -157,7 +152,6 @@ namespace WebSocketsCmd.Server
                 outStream.FlushFinalBlock();
             }
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string EncodeBase64(byte[] input)
         {
             try
@@ -192,7 +186,6 @@ namespace WebSocketsCmd.Server
 
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string Bytes2String(byte[] input)
         {
             string tmpFile = null;
@@ -235,7 +228,6 @@ namespace WebSocketsCmd.Server
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] String2Bytes(string input)
         {
             string tmpFile = null;

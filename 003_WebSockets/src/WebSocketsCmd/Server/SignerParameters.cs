@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace WebSocketsCmd.Server
 {
     public class SignerParameters
@@ -12,12 +10,10 @@ namespace WebSocketsCmd.Server
 
         public string jsArr
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return jsArrValue;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 jsArrValue = value;
@@ -26,12 +22,10 @@ namespace WebSocketsCmd.Server
 
         public string type
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return typeValue;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 typeValue = value;
@@ -40,12 +34,10 @@ namespace WebSocketsCmd.Server
 
         public string serial
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return serialValue;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 serialValue = value;
@@ -54,12 +46,10 @@ namespace WebSocketsCmd.Server
 
         public string clearPIN
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return clearPinValue;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 clearPinValue = value;
@@ -68,19 +58,16 @@ namespace WebSocketsCmd.Server
 
         public string sigOptions
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return sigOptionsValue;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 sigOptionsValue = value;
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SignerParameters()
         {
         }

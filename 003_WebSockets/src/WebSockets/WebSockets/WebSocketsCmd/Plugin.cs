@@ -16,7 +16,6 @@ using WebSockets.Common;
 using System.Security;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Runtime.CompilerServices;
 using FileLogging;
 using ServiceHosting;
 using WebSocketsCmd.Properties;
@@ -37,7 +36,6 @@ namespace WebSocketsCmd
         [DllImport("user32.dll")]
         static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static bool IsAlreadyRunning()
         {
             Process[] processes = Process.GetProcessesByName("NORVOVAN-CA Plugin");
@@ -45,7 +43,6 @@ namespace WebSocketsCmd
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static void KillOtherInstances(string processName)
         {
             try
@@ -67,7 +64,6 @@ namespace WebSocketsCmd
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string ShiftCharacters(string text, short offset)
         {
             Int32 unicodeLimit = Convert.ToInt32(65535);
@@ -93,7 +89,6 @@ namespace WebSocketsCmd
             return new string(chars);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ConvertToUnsecureString(SecureString securePassword)
         {
             if (securePassword == null)
@@ -111,7 +106,6 @@ namespace WebSocketsCmd
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static X509Certificate2 LoadMediumCertificate()
         {
             var s1 = new SecureString();
@@ -130,7 +124,6 @@ namespace WebSocketsCmd
             return certificate;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static X509Certificate2 LoadBasicCertificate()
         {
             var s1 = new SecureString();
@@ -149,7 +142,6 @@ namespace WebSocketsCmd
             return certificate;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static X509Certificate2 LoadOuterCertificate()
         {
             var s1 = new SecureString();
@@ -169,7 +161,6 @@ namespace WebSocketsCmd
         }
 
         [STAThread]
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static void Main(string[] args)
         {
             logger = new FileWebSocketLogger();
