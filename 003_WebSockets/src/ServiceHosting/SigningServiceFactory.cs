@@ -22,21 +22,21 @@ namespace ServiceHosting
 			this.logger = ae;
 		}
 
-		public IService CreateInstance(ConnectionDetails o)
+		public IService CreateInstance(ConnectionDetails connection)
 		{
-			ConnectionType connectionType = o.ConnectionType;
+			ConnectionType connectionType = connection.ConnectionType;
 			if (connectionType != ConnectionType.Http)
 			{
-				if (connectionType == ConnectionType.WebSocket && o.Path == StringResources.StringResources.GetTrans(66648))
+				if (connectionType == ConnectionType.WebSocket && connection.Path == StringResources.StringResources.GetTrans(66648))
 				{
-					return new SigningWebSocketService(o.Stream, o.TcpClient, o.Header, this.logger);
+					return new SigningWebSocketService(connection.Stream, connection.TcpClient, connection.Header, this.logger);
 				}
 			}
 			else
 			{
-				return new HttpService(o.Stream, o.Path, this.webRoot, this.logger);
+				return new HttpService(connection.Stream, connection.Path, this.webRoot, this.logger);
 			}
-			return new BadRequestService(o.Stream, o.Header, this.logger);
+			return new BadRequestService(connection.Stream, connection.Header, this.logger);
 		}
 
 		private readonly IWebSocketLogger logger;

@@ -15,15 +15,15 @@ namespace SigningHost
 {
 	internal class SigningWebSocketService : WebSocketService
 	{
-		public SigningWebSocketService(Stream o, TcpClient ae, string af, IWebSocketLogger ag) : base(o, ae, af, true, ag)
+		public SigningWebSocketService(Stream stream, TcpClient tcpClient, string header, IWebSocketLogger logger) : base(stream, tcpClient, header, true, logger)
 		{
 			this.functionKey = StringResources.StringResources.GetTrans(66352);
 			this.callbackKey = StringResources.StringResources.GetTrans(66376);
 			this.parametersKey = StringResources.StringResources.GetTrans(66404);
-			this.logger = ag;
+			this.logger = logger;
 		}
 
-		protected override void OnTextFrame(string o)
+		protected override void OnTextFrame(string text)
 		{
 			string callback = StringResources.StringResources.GetTrans(66416);
 			try
@@ -37,12 +37,12 @@ namespace SigningHost
 				List<string> ignoreList;
 				try
 				{
-					if (o.Equals(StringResources.StringResources.GetTrans(66444)))
+					if (text.Equals(StringResources.StringResources.GetTrans(66444)))
 					{
 						Send(StringResources.StringResources.GetTrans(66456));
 						return;
 					}
-					request = new WebSocketsCmd.Server.JsonConverter().ConvertStringToObject<JObject>(o);
+					request = new WebSocketsCmd.Server.JsonConverter().ConvertStringToObject<JObject>(text);
 					if (request == null)
 					{
 						logger.Error(GetType(), StringResources.StringResources.GetTrans(66468), new object[0]);
