@@ -181,7 +181,7 @@ namespace WebSocketsCmd.Server
 		public string SignXML(JArray jArray)
 		{
 			List<string> args = JArrayToArray(jArray);
-			Xml pdf = new Xml(System.Convert.FromBase64String(args[0]));
+			Xml xml = new Xml(System.Convert.FromBase64String(args[0]));
 			byte[] theResultData = null;
 			int returnCode = 3;
 			try
@@ -205,7 +205,7 @@ namespace WebSocketsCmd.Server
 				}
 
 
-				returnCode = pdf.Sign(out theResultData, cert, signer);
+				returnCode = xml.Sign(out theResultData, cert, signer);
 			}
 			catch (Exception ex)
 			{
@@ -218,9 +218,9 @@ namespace WebSocketsCmd.Server
 		public string SignCMS(JArray jArray)
 		{
 			List<string> args = JArrayToArray(jArray);
-			Cms pdf = new Cms(System.Convert.FromBase64String(args[0]));
+			Cms cms = new Cms(System.Convert.FromBase64String(args[0]));
 			byte[] theResultData = null;
-			int returnCode = pdf.Sign(out theResultData);
+			int returnCode = cms.Sign(out theResultData);
 
 			return CreateResult(returnCode, theResultData);
 		}
@@ -229,12 +229,12 @@ namespace WebSocketsCmd.Server
 		public string SignHash(JArray jArray)
 		{
 			List<string> args = JArrayToArray(jArray);
-			Cms pdf = new Cms(System.Convert.FromBase64String(args[0]));
+			Cms cms = new Cms(System.Convert.FromBase64String(args[0]));
 			byte[] theResultData = null;
 
 			CertificateHandle cerHandle = new CertificateHandle();
 			X509Certificate2 cert = cerHandle.LoadCertificateFromWindowsStore();
-			int returnCode = pdf.SignHash(out theResultData, cert);
+			int returnCode = cms.SignHash(out theResultData, cert);
 
 			return CreateResult(returnCode, theResultData);
 		}
@@ -302,9 +302,9 @@ namespace WebSocketsCmd.Server
 		public string SignOffice(JArray jArray)
 		{
 			List<string> args = JArrayToArray(jArray);
-			Office pdf = new Office(System.Convert.FromBase64String(args[0]));
+			Office office = new Office(System.Convert.FromBase64String(args[0]));
 			byte[] theResultData = null;
-			int returnCode = pdf.Sign(out theResultData);
+			int returnCode = office.Sign(out theResultData);
 
 			return CreateResult(returnCode, theResultData);
 		}
@@ -358,9 +358,9 @@ namespace WebSocketsCmd.Server
 				foreach (string tmp in jsonArr)
 				{
 					// sign
-					Cms pdf = new Cms(System.Convert.FromBase64String(tmp));
+					Cms cms = new Cms(System.Convert.FromBase64String(tmp));
 					byte[] theResultData = null;
-					int returnCode = pdf.Sign(out theResultData, cert);
+					int returnCode = cms.Sign(out theResultData, cert);
 					string text = this.CreateResult(returnCode, theResultData, null);
 					ls.Add(text);
 				}
@@ -375,9 +375,9 @@ namespace WebSocketsCmd.Server
 				foreach (string tmp in jsonArr)
 				{
 					// sign
-					Xml pdf = new Xml(System.Convert.FromBase64String(tmp));
+					Xml xml = new Xml(System.Convert.FromBase64String(tmp));
 					byte[] theResultData = null;
-					int returnCode = pdf.Sign(out theResultData, cert, signer);
+					int returnCode = xml.Sign(out theResultData, cert, signer);
 					string text = this.CreateResult(returnCode, theResultData, null);
 					ls.Add(text);
 				}
@@ -387,9 +387,9 @@ namespace WebSocketsCmd.Server
 				foreach (string tmp in jsonArr)
 				{
 					// sign
-					Office pdf = new Office(System.Convert.FromBase64String(tmp));
+					Office office = new Office(System.Convert.FromBase64String(tmp));
 					byte[] theResultData = null;
-					int returnCode = pdf.Sign(out theResultData, cert);
+					int returnCode = office.Sign(out theResultData, cert);
 					string text = this.CreateResult(returnCode, theResultData, null);
 					ls.Add(text);
 				}
@@ -399,9 +399,9 @@ namespace WebSocketsCmd.Server
 				foreach (string tmp in jsonArr)
 				{
 					// sign
-					Cms pdf = new Cms(System.Convert.FromBase64String(tmp));
+					Cms cms = new Cms(System.Convert.FromBase64String(tmp));
 					byte[] theResultData = null;
-					int returnCode = pdf.SignHash(out theResultData, cert);
+					int returnCode = cms.SignHash(out theResultData, cert);
 					string text = this.CreateResult(returnCode, theResultData, null);
 					ls.Add(text);
 				}
@@ -460,11 +460,11 @@ namespace WebSocketsCmd.Server
 
 				List<string> jsonArr = new JsonConverter().ConvertStringToObject<List<string>>(parameters.jsArr);
 				returnCode = 0;
-				foreach (string um in jsonArr)
+				foreach (string dataJson in jsonArr)
 				{
 					if (returnCode == 11)
 						break;
-					ObjData theData = new JsonConverter().ConvertStringToObject<ObjData>(um);
+					ObjData theData = new JsonConverter().ConvertStringToObject<ObjData>(dataJson);
 					if (theData.type.Equals(FileType.PDF))
 					{
 						PdfSigner signer = null;
@@ -495,17 +495,17 @@ namespace WebSocketsCmd.Server
 					else if (theData.type.Equals(FileType.CMS) || theData.type.Equals(FileType.P7s))
 					{
 						// sign
-						Cms pdf = new Cms(System.Convert.FromBase64String(theData.data));
+						Cms cms = new Cms(System.Convert.FromBase64String(theData.data));
 						byte[] theResultData = null;
 						X509Certificate2 selectedCert = cerHandle.GetCertificate(cert.GetSerialNumberString());
-						int IreturnCode = pdf.Sign(out theResultData, selectedCert);
+						int IreturnCode = cms.Sign(out theResultData, selectedCert);
 						string text = this.CreateResult(IreturnCode, theResultData, theData.type, selectedCert.GetSerialNumberString());
 						ls.Add(text);
 						returnCode = IreturnCode;
 					}
 					else if (theData.type.Equals(FileType.XML))
 					{
-						Xml pdf = new Xml(System.Convert.FromBase64String(theData.data));
+						Xml xml = new Xml(System.Convert.FromBase64String(theData.data));
 						XmlSigner signer = null;
 						if (theData.sigOptions != null)
 						{
@@ -514,7 +514,7 @@ namespace WebSocketsCmd.Server
 						// sign
 						byte[] theResultData = null;
 						X509Certificate2 selectedCert = cerHandle.GetCertificate(cert.GetSerialNumberString());
-						int IreturnCode = pdf.Sign(out theResultData, selectedCert, signer);
+						int IreturnCode = xml.Sign(out theResultData, selectedCert, signer);
 						string text = this.CreateResult(IreturnCode, theResultData, theData.type, selectedCert.GetSerialNumberString());
 						ls.Add(text);
 						returnCode = IreturnCode;
@@ -522,10 +522,10 @@ namespace WebSocketsCmd.Server
 					else if (theData.type.Equals(FileType.OFFICE) || theData.type.Equals(FileType.DOCX) || theData.type.Equals(FileType.XLSX))
 					{
 						// sign
-						Office pdf = new Office(System.Convert.FromBase64String(theData.data));
+						Office office = new Office(System.Convert.FromBase64String(theData.data));
 						byte[] theResultData = null;
 						X509Certificate2 selectedCert = cerHandle.GetCertificate(cert.GetSerialNumberString());
-						int IreturnCode = pdf.Sign(out theResultData, selectedCert);
+						int IreturnCode = office.Sign(out theResultData, selectedCert);
 						string text = this.CreateResult(IreturnCode, theResultData, theData.type, selectedCert.GetSerialNumberString());
 						ls.Add(text);
 						returnCode = IreturnCode;
@@ -533,10 +533,10 @@ namespace WebSocketsCmd.Server
 					else if (theData.type.Equals(FileType.CMS_HASH))
 					{
 						// sign
-						Cms pdf = new Cms(System.Convert.FromBase64String(theData.data));
+						Cms cms = new Cms(System.Convert.FromBase64String(theData.data));
 						byte[] theResultData = null;
 						X509Certificate2 selectedCert = cerHandle.GetCertificate(cert.GetSerialNumberString());
-						int IreturnCode = pdf.SignHash(out theResultData, selectedCert);
+						int IreturnCode = cms.SignHash(out theResultData, selectedCert);
 						string text = this.CreateResult(IreturnCode, theResultData, theData.type, selectedCert.GetSerialNumberString());
 						ls.Add(text);
 						returnCode = IreturnCode;
@@ -561,9 +561,9 @@ namespace WebSocketsCmd.Server
 						string serialString = null;
 						if (sha1Result != null)
 						{
-							Cms pdf = new Cms(sha1Result);
+							Cms cms = new Cms(sha1Result);
 							X509Certificate2 selectedCert = cerHandle.GetCertificate(cert.GetSerialNumberString());
-							IreturnCode = pdf.SignHash(out theResultData, selectedCert);
+							IreturnCode = cms.SignHash(out theResultData, selectedCert);
 							serialString = selectedCert.GetSerialNumberString();
 						}
 
