@@ -928,7 +928,7 @@ namespace WebSocketsCmd.Server
 		{
 			try
 			{
-				return new Pkcs11CryptoToken((string)null).CheckToken();
+				return new Pkcs11CryptoToken(null).CheckToken();
 			}
 			catch (Exception ex)
 			{

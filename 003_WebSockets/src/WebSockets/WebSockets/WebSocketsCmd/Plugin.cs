@@ -66,8 +66,8 @@ namespace WebSocketsCmd
 
         private static string ShiftCharacters(string text, short offset)
         {
-            Int32 unicodeLimit = Convert.ToInt32(65535);
-            Int32 unicodeFirstLimit = Convert.ToInt32(0);
+            Int32 unicodeLimit = char.MaxValue;
+            Int32 unicodeFirstLimit = char.MinValue;
             char[] chars = text.ToCharArray();
 
             for (int j = 0; j < chars.Length; j++)
