@@ -75,7 +75,7 @@ namespace WebSocketsCmd.Server
                     {
                         fileName = Path.GetTempPath()+Guid.NewGuid().ToString()+".json";
                         File.WriteAllText(fileName, text);
-                        T itemsJsonPostMass;
+                        T deserialized;
                         using (FileStream fileDebugStream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                         {
                             using (StreamReader readerDebug = new StreamReader(fileDebugStream))
@@ -84,7 +84,7 @@ namespace WebSocketsCmd.Server
                                 {
                                     JsonSerializer serializer = new JsonSerializer();
                                     serializer.NullValueHandling = NullValueHandling.Ignore;
-                                    itemsJsonPostMass = serializer.Deserialize<T>(reader);
+                                    deserialized = serializer.Deserialize<T>(reader);
                                 }
                             }
                         }
@@ -93,7 +93,7 @@ namespace WebSocketsCmd.Server
                             File.Delete(fileName);
                         }
                         GC.Collect();
-                        return itemsJsonPostMass;
+                        return deserialized;
                     }
                     catch (Exception eex)
                     {
@@ -197,15 +197,15 @@ namespace WebSocketsCmd.Server
                 PrivoRio.Common.FileUtils.WriteFileFromByte(input, tmpFile);
 
                 string text;
-                using (StreamReader srAgr = new StreamReader((string)tmpFile))
+                using (StreamReader srAgr = new StreamReader(tmpFile))
                 {
 
                     StringBuilder sbRet = new StringBuilder();
 
-                    int lineArgs;
-                    while ((lineArgs = srAgr.Read()) != -1)
+                    int character;
+                    while ((character = srAgr.Read()) != -1)
                     {
-                        sbRet.Append((char)lineArgs);
+                        sbRet.Append((char)character);
                     }
 
                     text = sbRet.ToString();
