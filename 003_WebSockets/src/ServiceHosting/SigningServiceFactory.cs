@@ -16,10 +16,10 @@ namespace ServiceHosting
 			return Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(StringResources.StringResources.GetTrans(66632), string.Empty);
 		}
 
-		public SigningServiceFactory(string o, IWebSocketLogger ae)
+		public SigningServiceFactory(string webRoot, IWebSocketLogger logger)
 		{
-			this.webRoot = o;
-			this.logger = ae;
+			this.webRoot = webRoot;
+			this.logger = logger;
 		}
 
 		public IService CreateInstance(ConnectionDetails connection)
