@@ -1,13 +1,9 @@
-using System.Runtime.CompilerServices;
-
 namespace WebSocketsCmd.Server
 {
     public class DataResponse
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DataResponse() { }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DataResponse(int code, string data, string type, string error, string serial)
         {
             this.code = code;
@@ -18,36 +14,31 @@ namespace WebSocketsCmd.Server
         }
         public int code
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            get; [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
             set;
         }
 
         public string data
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            get; [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
             set;
         }
 
         public string type
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            get; [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
             set;
         }
 
         public string error
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            get; [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
             set;
         }
 
         public string serial
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            get; [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
             set;
         }
     }

@@ -1,31 +1,25 @@
-using System.Runtime.CompilerServices;
-
 namespace WebSocketsCmd.Server
 {
     public class PluginFileInfo
     {
         public string path
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            get; [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
             set;
         }
 
         public string base64
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            get; [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
             set;
         }
 
         public int error
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            get; [MethodImpl(MethodImplOptions.NoInlining)]
+            get;
             set;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public PluginFileInfo() { }
     }
 }
