@@ -47,13 +47,13 @@ namespace InternetExplorerModule
         {
             if (other == null)
             {
-                m_tickDelegate = null;
+                m_pluginDelegate = null;
                 m_lastData = null;
             }
             else
             {
                 // Note that MulticastDelegate is immutable, we don't need to clone anything here.
-                m_tickDelegate = other.m_tickDelegate;
+                m_pluginDelegate = other.m_pluginDelegate;
                 m_lastData = other.m_lastData;
             }
         }
@@ -61,17 +61,17 @@ namespace InternetExplorerModule
         // Implement the "+=" operator
         static public IEModuleDelegate operator +(IEModuleDelegate del, PluginDelegate handler)
         {
-            IEModuleDelegate delegate2 = new IEModuleDelegate(del);
-            delegate2.AddEventHandler(handler, EventCondition.FireToNoSubscriber);
-            return delegate2;
+            IEModuleDelegate copy = new IEModuleDelegate(del);
+            copy.AddEventHandler(handler, EventCondition.FireToNoSubscriber);
+            return copy;
         }
 
         // Implement the "-=" operator
         static public IEModuleDelegate operator -(IEModuleDelegate del, PluginDelegate handler)
         {
-            IEModuleDelegate delegate2 = new IEModuleDelegate(del);
-            delegate2.RemoveEventHandler(handler, EventCondition.FireToNoSubscriber);
-            return delegate2;
+            IEModuleDelegate copy = new IEModuleDelegate(del);
+            copy.RemoveEventHandler(handler, EventCondition.FireToNoSubscriber);
+            return copy;
         }
 
         public void AddEventHandler(PluginDelegate handler, EventCondition condition)
@@ -98,14 +98,14 @@ namespace InternetExplorerModule
         {
             lock (m_EventLock)
             {
-                if (m_tickDelegate == null)
+                if (m_pluginDelegate == null)
                 {
-                    m_tickDelegate = handler;
+                    m_pluginDelegate = handler;
                 }
                 else
                 {
                     // Change the multicast event
-                    m_tickDelegate += handler;
+                    m_pluginDelegate += handler;
                 }
             }
 
@@ -134,10 +134,10 @@ namespace InternetExplorerModule
 
             lock (m_EventLock)
             {
-                if (m_tickDelegate != null)
+                if (m_pluginDelegate != null)
                 {
                     // Change the multicast event
-                    m_tickDelegate -= handler;
+                    m_pluginDelegate -= handler;
                 }
             }
         }
@@ -162,7 +162,7 @@ namespace InternetExplorerModule
             }
         }
 
-        private void TriggerScriptCallback(string time)
+        private void TriggerScriptCallback(string text)
         {
             if (m_scriptCallbackObject == null)
             {
@@ -188,7 +188,7 @@ namespace InternetExplorerModule
                     BindingFlags.InvokeMethod,
                     null /* Binder, this thing let us specify more detailed way to look for method name, type etc.*/,
                     tmpScriptObject /* Callback script object*/,
-                    new object[] { time } /* Argument list for the invoke method*/
+                    new object[] { text } /* Argument list for the invoke method*/
                     );
             }
             catch (Exception)
@@ -201,22 +201,22 @@ namespace InternetExplorerModule
         private static object m_EventLock = new object();
         private object m_scriptCallbackObject;
 
-        private PluginDelegate m_tickDelegate;
+        private PluginDelegate m_pluginDelegate;
         private string m_lastData;
 
         // This is the our trigger 
-        public void TriggerEvent(string time)
+        public void TriggerEvent(string text)
         {
             PluginDelegate tmpDel = null;
             lock (m_EventLock)
             {
-                tmpDel = m_tickDelegate;
-                m_lastData = time;
+                tmpDel = m_pluginDelegate;
+                m_lastData = text;
             }
 
             if (tmpDel != null)
             {
-                tmpDel(time);
+                tmpDel(text);
             }
         }
         

@@ -330,7 +330,7 @@ namespace InternetExplorerModule
         private readonly string FUNC_CALLBACK = "funcCallback";
         private readonly string FUNC_ARGS = "args";
         private readonly string DOMAIN = "domain";
-        private IEModuleDelegate m_extendedClockEvents = new IEModuleDelegate();       
+        private IEModuleDelegate m_pluginEvents = new IEModuleDelegate();       
         public static string VERSION = "1.0.1.0";
         public void Execute(string text)
         {
@@ -339,11 +339,11 @@ namespace InternetExplorerModule
         }
         public IEModuleDelegate PluginEvents
         {
-            get { return m_extendedClockEvents; }
-            set { m_extendedClockEvents = value; }
+            get { return m_pluginEvents; }
+            set { m_pluginEvents = value; }
         }
         public void Send(string result) {
-            m_extendedClockEvents.TriggerEvent(result);            
+            m_pluginEvents.TriggerEvent(result);            
         }
         public void Handle(string text){
             JObject jsonArr = null;
