@@ -361,88 +361,88 @@ namespace WebSocketsCmd.Server
                         // không tiếp tục ký, và không phải throw exception 
                         break;
                     }
-                    ObjData data2 = JsonConvert.DeserializeObject<ObjData>(jsonData);
-                    if(data2.type.Equals("pdf")) // sign PDF
+                    ObjData item = JsonConvert.DeserializeObject<ObjData>(jsonData);
+                    if(item.type.Equals("pdf")) // sign PDF
                     {
                         PdfSigner pdfOptions = null;
-                        if(data2.sigOptions != null)
+                        if(item.sigOptions != null)
                         {
-                            pdfOptions = JsonConvert.DeserializeObject<PdfSigner>(data2.sigOptions);
+                            pdfOptions = JsonConvert.DeserializeObject<PdfSigner>(item.sigOptions);
                         }
 
                         byte[] outputPdf = null;
                         string serialSigned = null;
-                        int ret2 = 3;
+                        int ret = 3;
                         try
                         {
-                            Pdf pdfSigner = new Pdf(Convert.FromBase64String(data2.data));
+                            Pdf pdfSigner = new Pdf(Convert.FromBase64String(item.data));
                             X509Certificate2 cert = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                             serialSigned = cert.GetSerialNumberString();
-                            ret2 = pdfSigner.Sign(out outputPdf, cert, pdfOptions);
+                            ret = pdfSigner.Sign(out outputPdf, cert, pdfOptions);
                         }
                         catch(Exception ex)
                         {
                             Utils.LOG("Signer.Pdf" , ex.Message);
                         }
 
-                        string s = GetResult(ret2, outputPdf, data2.type, serialSigned);
+                        string s = GetResult(ret, outputPdf, item.type, serialSigned);
                         list.Add(s);
-                        signResult = ret2;
+                        signResult = ret;
 
                     }
-                    else if(data2.type.Equals("txt") || data2.type.Equals("cms")) // sign CMS/TXT
+                    else if(item.type.Equals("txt") || item.type.Equals("cms")) // sign CMS/TXT
                     {
-                        Cms cms = new Cms(Convert.FromBase64String(data2.data));
+                        Cms cms = new Cms(Convert.FromBase64String(item.data));
                         byte[] output;
                         X509Certificate2 cert = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         int ret = cms.Sign(out output, cert);
-                        string s = GetResult(ret, output, data2.type, cert.GetSerialNumberString());
+                        string s = GetResult(ret, output, item.type, cert.GetSerialNumberString());
                         list.Add(s);
                         signResult = ret;
                     }
-                    else if(data2.type.Equals("xml")) // sign XML
+                    else if(item.type.Equals("xml")) // sign XML
                     {
-                        Xml xmlSigner = new Xml(Convert.FromBase64String(data2.data));
+                        Xml xmlSigner = new Xml(Convert.FromBase64String(item.data));
 
                         XmlSigner xmlOptions = null;
-                        if(data2.sigOptions != null)
+                        if(item.sigOptions != null)
                         {
-                            xmlOptions = JsonConvert.DeserializeObject<XmlSigner>(data2.sigOptions);
+                            xmlOptions = JsonConvert.DeserializeObject<XmlSigner>(item.sigOptions);
                         }
 
                         byte[] output;
                         X509Certificate2 cert = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         int ret = xmlSigner.Sign(out output, cert, xmlOptions);
 
-                        string s = GetResult(ret, output, data2.type, cert.GetSerialNumberString());
+                        string s = GetResult(ret, output, item.type, cert.GetSerialNumberString());
                         list.Add(s);
                         signResult = ret;
                     }
-                    else if(data2.type.Equals("docx") || data2.type.Equals("xlsx") || data2.type.Equals("pptx")) // sign Office
+                    else if(item.type.Equals("docx") || item.type.Equals("xlsx") || item.type.Equals("pptx")) // sign Office
                     {
-                        Office officeSigner = new Office(Convert.FromBase64String(data2.data));
+                        Office officeSigner = new Office(Convert.FromBase64String(item.data));
 
                         byte[] output;
                         X509Certificate2 cert = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         int ret = officeSigner.Sign(out output, cert);
 
-                        string s = GetResult(ret, output, data2.type, cert.GetSerialNumberString());
+                        string s = GetResult(ret, output, item.type, cert.GetSerialNumberString());
                         list.Add(s);
                         signResult = ret;
                     }
-                    else if(data2.type.Equals("hash")) // sign Hash
+                    else if(item.type.Equals("hash")) // sign Hash
                     {
-                        Cms cms = new Cms(Convert.FromBase64String(data2.data));
+                        Cms cms = new Cms(Convert.FromBase64String(item.data));
 
                         byte[] output;
                         X509Certificate2 cert = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         int ret = cms.SignHash(out output, cert);
 
-                        string s = GetResult(ret, output, data2.type, cert.GetSerialNumberString());
+                        string s = GetResult(ret, output, item.type, cert.GetSerialNumberString());
                         list.Add(s);
                         signResult = ret;
                     }
-                    else if(data2.type.Equals("cmsdetached")) // sign detached
+                    else if(item.type.Equals("cmsdetached")) // sign detached
                     {
                         int ret = 3;
 
@@ -451,7 +451,7 @@ namespace WebSocketsCmd.Server
                         try
                         {
                             var sha1 = new System.Security.Cryptography.SHA1Managed();
-                            sha1Hash = sha1.ComputeHash(Convert.FromBase64String(data2.data));
+                            sha1Hash = sha1.ComputeHash(Convert.FromBase64String(item.data));
                         }
                         catch(Exception e)
                         {
@@ -471,7 +471,7 @@ namespace WebSocketsCmd.Server
                             serialNumber = cert.GetSerialNumberString();
                         }
 
-                        string s = GetResult(ret, output, data2.type, serialNumber);
+                        string s = GetResult(ret, output, item.type, serialNumber);
                         list.Add(s);
                         signResult = ret;
                     }
@@ -636,19 +636,19 @@ namespace WebSocketsCmd.Server
             string result = "";    
             try
             {
-                OpenFileDialog openFileDialog1 = new OpenFileDialog();             
-                openFileDialog1.FilterIndex = 1;
-                openFileDialog1.Multiselect = false; // the answer carries one file
+                OpenFileDialog openFileDialog = new OpenFileDialog();             
+                openFileDialog.FilterIndex = 1;
+                openFileDialog.Multiselect = false; // the answer carries one file
                 List<System.Threading.Thread> threads = new List<System.Threading.Thread>();
                 var t = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart((param) =>   //Wrapper thread
                 {
                     Form owner = new Form() { TopMost = true, WindowState = FormWindowState.Minimized };
-                    DialogResult showDialog = openFileDialog1.ShowDialog(owner);
+                    DialogResult showDialog = openFileDialog.ShowDialog(owner);
                     owner.Dispose();
                     if(DialogResult.OK == (showDialog))
                     {
-                        string content = Convert.ToBase64String(FileUtils.ReadFileToByte(openFileDialog1.FileName));
-                        result = String.Format("\"path\":\"{0}\", \"base64\":\"{1}\"", openFileDialog1.FileName.Replace("\\" , "\\\\"), content);
+                        string content = Convert.ToBase64String(FileUtils.ReadFileToByte(openFileDialog.FileName));
+                        result = String.Format("\"path\":\"{0}\", \"base64\":\"{1}\"", openFileDialog.FileName.Replace("\\" , "\\\\"), content);
                     }
                 }));
                 t.SetApartmentState(System.Threading.ApartmentState.STA);
@@ -659,7 +659,7 @@ namespace WebSocketsCmd.Server
                 {
                     thread.Join();
                 }
-                openFileDialog1.Dispose();
+                openFileDialog.Dispose();
             }
             catch(Exception e)
             {
@@ -714,10 +714,10 @@ namespace WebSocketsCmd.Server
             return Utils.SignMessage(certHex, defaultSerialApp, message);
         }
 
-        private string StringToHex(string hexstring)
+        private string StringToHex(string text)
         {
             StringBuilder sb = new StringBuilder();
-            foreach(char t in hexstring) { sb.Append(Convert.ToInt32(t).ToString("x")); }
+            foreach(char t in text) { sb.Append(Convert.ToInt32(t).ToString("x")); }
             return sb.ToString();
         }
 
