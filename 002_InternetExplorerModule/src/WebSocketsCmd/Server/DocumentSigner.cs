@@ -227,9 +227,7 @@ namespace WebSocketsCmd.Server
                         Utils.LOG("Signer.Pdf", ex.Message);
                     }
 
-                    string s = GetResult(ret, outputPdf);
-
-                    list.Add(s);
+                    list.Add(GetResult(ret, outputPdf));
                 }
             }
             else if(signOptions.type.Equals("txt") || signOptions.type.Equals("cms")) // sign CMS/TXT
@@ -241,8 +239,7 @@ namespace WebSocketsCmd.Server
                     Cms cms = new Cms(Convert.FromBase64String(base64InputData));
                     int ret = cms.Sign(out output, cert);
 
-                    string s = GetResult(ret, output);
-                    list.Add(s);
+                    list.Add(GetResult(ret, output));
                 }
             }
             else if(signOptions.type.Equals("xml")) // sign XML
@@ -260,8 +257,7 @@ namespace WebSocketsCmd.Server
 
                     Xml xmlSigner = new Xml(Convert.FromBase64String(base64InputData));
                     int ret = xmlSigner.Sign(out output, cert, xmlOptions);
-                    string s = GetResult(ret, output);
-                    list.Add(s);
+                    list.Add(GetResult(ret, output));
                 }
             }
             else if(signOptions.type.Equals("docx") || signOptions.type.Equals("xlsx") || signOptions.type.Equals("pptx"))  // sign Office
@@ -272,8 +268,7 @@ namespace WebSocketsCmd.Server
 
                     Office officeSigner = new Office(Convert.FromBase64String(base64InputData));
                     int ret = officeSigner.Sign(out output, cert);
-                    string s = GetResult(ret, output);
-                    list.Add(s);
+                    list.Add(GetResult(ret, output));
                 }
             }
             else if(signOptions.type.Equals("hash")) // sign Hash
@@ -284,8 +279,7 @@ namespace WebSocketsCmd.Server
 
                     Cms cms = new Cms(Convert.FromBase64String(base64InputData));
                     int ret = cms.SignHash(out output, cert);
-                    string s = GetResult(ret, output);
-                    list.Add(s);
+                    list.Add(GetResult(ret, output));
                 }
             }
 
@@ -385,8 +379,7 @@ namespace WebSocketsCmd.Server
                             Utils.LOG("Signer.Pdf" , ex.Message);
                         }
 
-                        string s = GetResult(ret, outputPdf, item.type, serialSigned);
-                        list.Add(s);
+                        list.Add(GetResult(ret, outputPdf, item.type, serialSigned));
                         signResult = ret;
 
                     }
@@ -396,8 +389,7 @@ namespace WebSocketsCmd.Server
                         byte[] output;
                         X509Certificate2 cert = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         int ret = cms.Sign(out output, cert);
-                        string s = GetResult(ret, output, item.type, cert.GetSerialNumberString());
-                        list.Add(s);
+                        list.Add(GetResult(ret, output, item.type, cert.GetSerialNumberString()));
                         signResult = ret;
                     }
                     else if(item.type.Equals("xml")) // sign XML
@@ -414,8 +406,7 @@ namespace WebSocketsCmd.Server
                         X509Certificate2 cert = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         int ret = xmlSigner.Sign(out output, cert, xmlOptions);
 
-                        string s = GetResult(ret, output, item.type, cert.GetSerialNumberString());
-                        list.Add(s);
+                        list.Add(GetResult(ret, output, item.type, cert.GetSerialNumberString()));
                         signResult = ret;
                     }
                     else if(item.type.Equals("docx") || item.type.Equals("xlsx") || item.type.Equals("pptx")) // sign Office
@@ -426,8 +417,7 @@ namespace WebSocketsCmd.Server
                         X509Certificate2 cert = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         int ret = officeSigner.Sign(out output, cert);
 
-                        string s = GetResult(ret, output, item.type, cert.GetSerialNumberString());
-                        list.Add(s);
+                        list.Add(GetResult(ret, output, item.type, cert.GetSerialNumberString()));
                         signResult = ret;
                     }
                     else if(item.type.Equals("hash")) // sign Hash
@@ -438,8 +428,7 @@ namespace WebSocketsCmd.Server
                         X509Certificate2 cert = certificateHandle.GetCertificate(certificate.GetSerialNumberString());
                         int ret = cms.SignHash(out output, cert);
 
-                        string s = GetResult(ret, output, item.type, cert.GetSerialNumberString());
-                        list.Add(s);
+                        list.Add(GetResult(ret, output, item.type, cert.GetSerialNumberString()));
                         signResult = ret;
                     }
                     else if(item.type.Equals("cmsdetached")) // sign detached
@@ -471,8 +460,7 @@ namespace WebSocketsCmd.Server
                             serialNumber = cert.GetSerialNumberString();
                         }
 
-                        string s = GetResult(ret, output, item.type, serialNumber);
-                        list.Add(s);
+                        list.Add(GetResult(ret, output, item.type, serialNumber));
                         signResult = ret;
                     }
                 }
@@ -485,8 +473,7 @@ namespace WebSocketsCmd.Server
             }
 
             List<string> list2 = new List<string>();
-            string s2 = GetResult(3, null, "");
-            list2.Add(s2);
+            list2.Add(GetResult(3, null, ""));
             return JsonConvert.SerializeObject(list2);
         }
 
@@ -581,10 +568,9 @@ namespace WebSocketsCmd.Server
         private static List<string> JArrayToArray(JArray jArr)
         {
             List<string> list = new List<string>();
-            foreach(var output in jArr.Children())
+            foreach(var token in jArr.Children())
             {
-                string s = (string)output;
-                list.Add(s);
+                list.Add((string)token);
             }
             return list;
         }
