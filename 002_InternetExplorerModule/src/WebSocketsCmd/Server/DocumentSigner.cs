@@ -49,7 +49,7 @@ namespace WebSocketsCmd.Server
             List<string> data = JArrayToArray(jArray);
             Xml xmlSigner = new Xml(Convert.FromBase64String(data[0]));
             byte[] output = null;
-            int ret = 3;
+            int ret = (int)SIGNING_RESULT.sigSigningFailed;
             try
             {
                 XmlSigner signOptions = null;
@@ -111,7 +111,7 @@ namespace WebSocketsCmd.Server
         public string SignPDF(JArray jArray)
         {
             byte[] outputBytes = null;
-            int ret = 3;
+            int ret = (int)SIGNING_RESULT.sigSigningFailed;
             PdfSigner signOptions = null;
             try
             {
@@ -148,7 +148,7 @@ namespace WebSocketsCmd.Server
         public string SignPDFMutilplePages(JArray jArray)
         {
             byte[] outputBytes = null;
-            int ret = 3;
+            int ret = (int)SIGNING_RESULT.sigSigningFailed;
 
             try
             {
@@ -217,7 +217,7 @@ namespace WebSocketsCmd.Server
                 {
                     byte[] outputPdf = null;
 
-                    int ret = 3;
+                    int ret = (int)SIGNING_RESULT.sigSigningFailed;
                     try
                     {
                         ret = new Pdf(Convert.FromBase64String(base64InputData)).Sign(out outputPdf, cert, pdfOptions);
@@ -327,9 +327,9 @@ namespace WebSocketsCmd.Server
                 if(certificate == null)
                 {
                     string response;
-                    if(certRet == 0) // close the select list
+                    if(certRet == (int)ErrorCode.ERR_NUMBER_CANCEL) // close the select list
                     {
-                        response = GetResult(11, null, signOptions.type);
+                        response = GetResult((int)SIGNING_RESULT.sigUserCancel, null, signOptions.type);
                     } 
                     else // not found cert
                     {
@@ -350,7 +350,7 @@ namespace WebSocketsCmd.Server
                 int signResult = 0;
                 foreach(string jsonData in lstBase64Data)
                 {
-                    if(signResult == 11) // user has cancelled
+                    if(signResult == (int)SIGNING_RESULT.sigUserCancel) // user has cancelled
                     {
                         // không tiếp tục ký, và không phải throw exception 
                         break;
@@ -366,7 +366,7 @@ namespace WebSocketsCmd.Server
 
                         byte[] outputPdf = null;
                         string serialSigned = null;
-                        int ret = 3;
+                        int ret = (int)SIGNING_RESULT.sigSigningFailed;
                         try
                         {
                             Pdf pdfSigner = new Pdf(Convert.FromBase64String(item.data));
@@ -433,7 +433,7 @@ namespace WebSocketsCmd.Server
                     }
                     else if(item.type.Equals("cmsdetached")) // sign detached
                     {
-                        int ret = 3;
+                        int ret = (int)SIGNING_RESULT.sigSigningFailed;
 
                         // compute Hash
                         byte[] sha1Hash = null;
@@ -444,7 +444,7 @@ namespace WebSocketsCmd.Server
                         }
                         catch(Exception e)
                         {
-                            ret = 1;
+                            ret = (int)SIGNING_RESULT.sigBadInput;
                             Utils.LOG("DocumentSigner.SignDetached", e.Message);
                         }
 
@@ -473,7 +473,7 @@ namespace WebSocketsCmd.Server
             }
 
             List<string> list2 = new List<string>();
-            list2.Add(GetResult(3, null, ""));
+            list2.Add(GetResult((int)SIGNING_RESULT.sigSigningFailed, null, ""));
             return JsonConvert.SerializeObject(list2);
         }
 
