@@ -1,13 +1,11 @@
 using System;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace WebSocketsCmd
 {
     public class CustomConsoleTraceListener : TraceListener
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType,
             int id, string format, params object[] args)
         {
@@ -38,20 +36,17 @@ namespace WebSocketsCmd
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id,
             string message)
         {
             TraceEvent(eventCache, source, eventType, id, "{0}", new object[] { message });
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void WriteLine(string message)
         {
             Console.WriteLine(message);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Write(string message)
         {
             Console.Write(message);

@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -35,7 +34,6 @@ namespace WebSocketsCmd
 
         #endregion
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static bool isOpened()
         {
             if (Process.GetProcessesByName(APP_NAME).Length > 1)
@@ -43,7 +41,6 @@ namespace WebSocketsCmd
             return false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static void CloseExistPrecess(string procName)
         {
             try
@@ -62,7 +59,6 @@ namespace WebSocketsCmd
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string strEncrypt(string strEncryptTemp, short iKey)
         {
             int MAX = Convert.ToInt32('\uFFFF');
@@ -80,7 +76,6 @@ namespace WebSocketsCmd
             return new string(r);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ConvertToUnsecureString(SecureString securePassword)
         {
             if (securePassword == null)
@@ -98,7 +93,6 @@ namespace WebSocketsCmd
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static X509Certificate2 LoadDefaultCertificate()
         {
             var password = new SecureString();
@@ -118,7 +112,6 @@ namespace WebSocketsCmd
             return cert;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static X509Certificate2 LoadCertificateForApp2()
         {
             var password = new SecureString();
@@ -138,7 +131,6 @@ namespace WebSocketsCmd
             return cert;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static X509Certificate2 LoadCertificateForApp1()
         {
             var password = new SecureString();
@@ -158,7 +150,6 @@ namespace WebSocketsCmd
             return cert;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static X509Certificate2 LoadCertificateForApp3()
         {
             var password = new SecureString();
@@ -179,7 +170,6 @@ namespace WebSocketsCmd
             return cert;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [STAThread]
         static void Main(string[] args)
         {

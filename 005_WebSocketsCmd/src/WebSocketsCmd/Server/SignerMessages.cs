@@ -1,15 +1,11 @@
-using System.Runtime.CompilerServices;
-
 namespace WebSocketsCmd.Server
 {
     public class DataResponse
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DataResponse()
         {
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DataResponse(int code, string data, string type, string error, string serial)
         {
             this.code = code;
