@@ -106,9 +106,9 @@ namespace WebSocketHandlers
                         _logger.Information(GetType(), StringLookup.Get(45206));
                         System.GC.Collect();
                     }
-                    catch (Exception exxxx)
+                    catch (Exception ex)
                     {
-                        _logger.Error(GetType(), exxxx);
+                        _logger.Error(GetType(), ex);
                     }
                     result = null;
                     JsonConverter json = new JsonConverter();
