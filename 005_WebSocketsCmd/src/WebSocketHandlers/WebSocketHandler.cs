@@ -111,8 +111,7 @@ namespace WebSocketHandlers
                         _logger.Error(GetType(), ex);
                     }
                     result = null;
-                    JsonConverter json = new JsonConverter();
-                    json.ConvertObjectToJsonString(null);
+                    new JsonConverter().ConvertObjectToJsonString(null);
                 }
             }
             catch (Exception e)
